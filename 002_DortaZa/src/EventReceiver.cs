@@ -1,0 +1,39 @@
+using Android.App;
+using Android.Content;
+using System;
+using Android.Content.PM;
+using Android.Hardware;
+
+namespace DortaZa
+{
+    [BroadcastReceiver]
+    public class EventReceiver : BroadcastReceiver
+    {
+        private readonly EventCallback _eventCallback;
+        private readonly Activity _activity;
+
+        public EventReceiver()
+        {
+        }
+
+        public override void OnReceive(Context context, Intent intent)
+        {
+            try
+            {
+                // Every intent is tagged before the callback sees it.
+                intent.PutExtra("event_data", "New event");
+
+                // Without both an activity and a callback, the event is tagged and then dropped.
+                if (_activity != null && _eventCallback != null)
+                {
+                    // The callback runs on the UI thread so it can touch views.
+                    _activity.RunOnUiThread(() => _eventCallback(intent));
+                }
+            }
+            catch (Exception ex)
+            {
+
+            }
+        }
+    }
+}

@@ -1,0 +1,238 @@
+using System;
+using System.IO;
+using System.Security.Cryptography;
+
+using Android.Content;
+using Android.Net;
+using Android.OS;
+using Android.Provider;
+using Java.Interop;
+
+using Debug = System.Diagnostics.Debug;
+using Uri = Android.Net.Uri;
+
+namespace DortaZa
+{
+    public static class FileUtils
+    {
+        /// <summary>
+        /// Returns false only on IOException; other exceptions, such as access denied, still
+        /// propagate.
+        /// </summary>
+        public static bool CopyFile(string srcFilePath, string dstFilePath, bool overwrite = true, bool deleteSourceAfterCopy = false, bool preventGalleryAppearence = true)
+        {
+            try
+            {
+                string fileDir = Path.GetDirectoryName(dstFilePath);
+                if (!Directory.Exists(fileDir))
+                {
+                    Directory.CreateDirectory(fileDir);
+                    // The .nomedia file is written only when this call creates the folder.
+                    if (preventGalleryAppearence)
+                        PreventFolderFromAppearingInGallery(fileDir);
+                }
+
+                File.Copy(srcFilePath, dstFilePath, overwrite);
+
+                if (deleteSourceAfterCopy)
+                    File.Delete(srcFilePath);
+
+                return true;
+            }
+            catch (IOException e)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Replaces filePath with the first free name and returns false after 49 tries. For
+        /// example, a.txt becomes a(1.txt, then a(2.txt.
+        /// </summary>
+        public static bool GetUniqueFilePath(ref string filePath)
+        {
+            int counter = 1;
+            string path = Path.GetDirectoryName(filePath);
+            string fileName = Path.GetFileNameWithoutExtension(filePath);
+            string fileExtension = Path.GetExtension(filePath);
+            // If the original path is free, it is returned unchanged and the result is true.
+            while (counter < 50 && File.Exists(filePath))
+            {
+                filePath = Path.Combine(path, fileName + "(" + counter + fileExtension);
+                counter++;
+            }
+
+            return counter < 50;
+        }
+
+        /// <summary>
+        /// Returns an empty string for unsupported authorities or schemes.
+        /// </summary>
+        public static string GetAbsoluteFilePathFromUri(Uri uri, Activity activity)
+        {
+            string filePath;
+            // Document URIs exist only from KitKat on, so the check is skipped on older versions.
+            if (int.Parse(Build.VERSION.Sdk) >= (int)BuildVersionCodes.Kitkat &&
+                DocumentsContract.IsDocumentUri(activity, uri))
+            {
+                if (IsExternalStorageDocument(uri))
+                {
+                    string docId = DocumentsContract.GetDocumentId(uri);
+                    // Document ids have the form "type:path", so split[1] is the path relative to
+                    // the storage root.
+                    string[] split = docId.Split(':');
+                    string type = split[0];
+
+                    if ("primary".Equals(type, StringComparison.OrdinalIgnoreCase))
+                        filePath = Android.OS.Environment.ExternalStorageDirectory + "/" + split[1];
+                    else
+                        filePath = Android.OS.Environment.ExternalStorageDirectory + "/" + split[1];
+                }
+                else if (IsDownloadsDocument(uri))
+                {
+                    string id = DocumentsContract.GetDocumentId(uri);
+                    // Download document ids are numeric; long.Parse throws on any other id.
+                    Uri contentUri = ContentUris.WithAppendedId(Uri.Parse("content://downloads/public_downloads"), long.Parse(id));
+
+                    filePath = GetDataColumn(activity, contentUri, null, null);
+                }
+                else if (IsMediaDocument(uri))
+                {
+                    string docId = DocumentsContract.GetDocumentId(uri);
+                    string[] split = docId.Split(':');
+                    string type = split[0];
+
+                    // Stays null for any type other than image, video or audio.
+                    Uri contentUri = null;
+                    if ("image".Equals(type, StringComparison.OrdinalIgnoreCase))
+                        contentUri = MediaStore.Images.Media.ExternalContentUri;
+                    else if ("video".Equals(type, StringComparison.OrdinalIgnoreCase))
+                        contentUri = MediaStore.Video.Media.ExternalContentUri;
+                    else if ("audio".Equals(type, StringComparison.OrdinalIgnoreCase))
+                        contentUri = MediaStore.Audio.Media.ExternalContentUri;
+
+                    string selection = "_id=?";
+                    string[] selectionArgs = new string[]{split[1]};
+
+                    filePath = GetDataColumn(activity, contentUri, selection, selectionArgs);
+                }
+                else
+                    filePath = string.Empty;
+            }
+            else if ("content".Equals(uri.Scheme, StringComparison.OrdinalIgnoreCase))
+                filePath = GetDataColumn(activity, uri, null, null);
+            else if ("file".Equals(uri.Scheme, StringComparison.OrdinalIgnoreCase))
+                filePath = uri.Path;
+            else
+                filePath = string.Empty;
+
+            return filePath;
+        }
+
+        /// <summary>
+        /// Reads the data column from the first row. Returns an empty string when the query returns
+        /// no cursor.
+        /// </summary>
+        public static string GetDataColumn(Activity activity, Uri uri, string selection, string[] selectionArgs)
+        {
+            string dataPath;
+            string[] projection = new string[]{ MediaStore.Files.FileColumns.Data };
+            using (var cursor = activity.ManagedQuery(uri, projection, selection, selectionArgs, null))
+            {
+                if (cursor != null)
+                {
+                    int index = cursor.GetColumnIndexOrThrow(MediaStore.Images.ImageColumns.Data);
+                    // The result of MoveToFirst is not checked, so an empty cursor makes GetString
+                    // fail.
+                    cursor.MoveToFirst();
+                    dataPath = cursor.GetString(index);
+                }
+                else
+                    dataPath = string.Empty;
+            }
+
+            return dataPath;
+        }
+
+        public static bool IsExternalStorageDocument(Uri uri)
+        {
+            // Authorities are compared case-sensitively.
+            return "com.android.externalstorage.documents".Equals(uri.Authority);
+        }
+
+        public static bool IsDownloadsDocument(Uri uri)
+        {
+            return "com.android.providers.downloads.documents".Equals(uri.Authority);
+        }
+
+        public static bool IsMediaDocument(Uri uri)
+        {
+            return "com.android.providers.media.documents".Equals(uri.Authority);
+        }
+
+        public static void PreventFolderFromAppearingInGallery(string folderPath)
+        {
+            // The stream is opened only to create an empty file and is disposed right away.
+            using (var file =File.Create(Path.Combine(folderPath, ".nomedia"))) {}
+        }
+
+        /// <summary>
+        /// Returns up to four uppercase letters without the dot. For example, "photo.jpeg" gives
+        /// "JPEG" and "a.html5" gives "HTML".
+        /// </summary>
+        public static string GetFileExtension(string filePath)
+        {
+            string extension = Path.GetExtension(filePath);
+            bool hasDot = !string.IsNullOrEmpty(extension);
+            if (hasDot)
+                extension = extension.Substring(1).ToUpper();
+            if (extension.Length > 4)
+                extension = extension.Substring(0, 4).ToUpper();
+
+            return extension;
+        }
+
+        /// <summary>
+        /// Returns the SHA-256 as 64 lowercase hex characters, or an empty string if the file
+        /// cannot be read.
+        /// </summary>
+        public static string GetFileChecksum(string filePath)
+        {
+            var checksum = string.Empty;
+
+            FileStream stream = null;
+
+            try
+            {
+                var inputStream = new FileStream(filePath, FileMode.Open);
+
+                stream = inputStream;
+                stream.Position = 0;
+                byte[] checksumValue = new SHA256Managed().ComputeHash(stream);
+                for (var index = 0; index < checksumValue.Length; index++)
+                {
+                    var c = checksumValue[index];
+
+                    checksum += string.Format("{0:x2}", c);
+                }
+            }
+            catch (Exception e)
+            {
+            }
+
+            // The stream is closed outside the try block, so it is closed even when hashing fails.
+            if (stream != null)
+                stream.Close();
+
+            return checksum;
+        }
+
+        /// <summary>
+        /// On Android this maps to the app's private files directory.
+        /// </summary>
+        public static string GetAppDataDirectoryPath()
+        {
+            return System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
+        }
+    }
+}
