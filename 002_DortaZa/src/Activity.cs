@@ -1,10 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
-using System.Json;
 using System.Reflection;
-using System.Diagnostics;
-using Android.App;
-using Android.Util;
 using Android.OS;
 using Android.Content;
 using Android.Support.V4.Content;
@@ -13,10 +9,7 @@ using Android.Views;
 using Android.Widget;
 using Android.Support.V4.Widget;
 using Android.Support.Design.Widget;
-using Android.Support.V7.Widget;
 using Android.Content.PM;
-using Android.Content.Res;
-using Android.Runtime;
 
 namespace DortaZa {
 	/// <summary>

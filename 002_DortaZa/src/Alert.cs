@@ -1,10 +1,8 @@
 using Android.Content;
-using Android.Support.V7.App;
 
 namespace DortaZa
 {
 	using AlertDialog = Android.Support.V7.App.AlertDialog;
-	using Android.OS;
 
 	/// <summary>
 	/// An AlertDialog class that abstracts AlertDialog.Buider from AlertDialog.

@@ -1,8 +1,5 @@
-using Android.App;
 using Android.Content;
 using System;
-using Android.Content.PM;
-using Android.Hardware;
 
 namespace DortaZa
 {

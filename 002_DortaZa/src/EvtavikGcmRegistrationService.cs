@@ -2,7 +2,6 @@ using Android.App;
 using Android.Content;
 using Android.Gms.Gcm;
 using Android.Gms.Iid;
-using Android.OS;
 using System;
 
 namespace DortaZa

@@ -3,12 +3,9 @@ using System.IO;
 using System.Security.Cryptography;
 
 using Android.Content;
-using Android.Net;
 using Android.OS;
 using Android.Provider;
-using Java.Interop;
 
-using Debug = System.Diagnostics.Debug;
 using Uri = Android.Net.Uri;
 
 namespace DortaZa

@@ -1,8 +1,5 @@
-using Android.App;
 using Android.OS;
-using Android.Runtime;
 using Android.Views;
-using Android.Widget;
 
 namespace DortaZa
 {

@@ -1,9 +1,5 @@
-using System;
 using System.Threading.Tasks;
-using Android.App;
 using Android.Widget;
-using Java.Lang;
-using Exception = Java.Lang.Exception;
 
 namespace DortaZa
 {

@@ -1,8 +1,5 @@
-using System;
 using System.Threading.Tasks;
-using Android.App;
 using Android.Widget;
-using Java.Lang;
 using Exception = System.Exception;
 
 namespace DortaZa

@@ -1,6 +1,4 @@
 using Android.App;
-using Android.Content;
-using Android.Runtime;
 using Android.Widget;
 using System;
 

@@ -1,10 +1,7 @@
-using System;
 using System.IO;
 
-using Android.App;
 using Android.Content;
 using Android.Content.PM;
-using Android.Net;
 using Android.Views;
 using Android.Webkit;
 using Android.Widget;

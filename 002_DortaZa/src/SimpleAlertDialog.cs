@@ -1,5 +1,4 @@
 using Android.Content;
-using Android.Runtime;
 using Android.Support.V7.App;
 using Android.Views;
 

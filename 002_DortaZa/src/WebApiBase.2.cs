@@ -1,12 +1,9 @@
 using System;
 using System.IO;
-using System.Json;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
-using System.Runtime.ConstrainedExecution;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 
 namespace DortaZa

@@ -1,10 +1,7 @@
 using System;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
-using System.Json;
 using System.Runtime.CompilerServices;
-using Android.Graphics;
 
 namespace DortaZa
 {
