@@ -126,6 +126,9 @@ namespace DortaZa {
 		protected override void OnResume() {
             base.OnResume();
             _isUIActive = true;
+            // Registered while in the foreground; OnPause and OnStop unregister it.
+            _eventReceiver = new EventReceiver(this, OnEventReceived);
+            LocalBroadcastManager.GetInstance(this).RegisterReceiver(_eventReceiver, GetEventFilter());
             // OnStop dismisses the dialog but leaves _alertProcessing and _alertParams set, so an
             // alert still unanswered when the activity stops is shown again on every resume until
             // a button clears it. A custom msgView is not kept in _alertParams, so a re-shown
@@ -286,6 +289,14 @@ namespace DortaZa {
         #region event receiver
 
         private EventReceiver _eventReceiver;
+
+		/// <summary>
+		/// Subclasses override to name the event actions the activity receives; none by default.
+		/// </summary>
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		protected virtual IntentFilter GetEventFilter() {
+            return new IntentFilter();
+        }
 
 		/// <summary>
 		/// Override to handle a received event; does nothing by default.

@@ -13,6 +13,18 @@ namespace DortaZa
 		readonly OnAlertDismissed _onDismissedCallback;
 		AlertDialog _dialog;
 
+		public Alert(Context context, OnAlertDismissed onDismissedCallback, int id) : base(context)
+		{
+			_onDismissedCallback = onDismissedCallback;
+			_id = id;
+		}
+
+		public Alert(Context context, int themeResId, OnAlertDismissed onDismissedCallback, int id) : base(context, themeResId)
+		{
+			_onDismissedCallback = onDismissedCallback;
+			_id = id;
+		}
+
 		public bool CancelOnTouchOutside { get; set; }
 
 		public bool IsCancelable { get; set; }

@@ -18,6 +18,15 @@ namespace DortaZa
         }
         readonly Android.Content.Context context;
 
+        /// <summary>
+        /// Opens (or creates) the database file; the application context is the lock.
+        /// </summary>
+        public DataAccessLayer(string dbPath, bool storeDateTimeAsTicks)
+        {
+            database = new SQLiteConnection(dbPath, storeDateTimeAsTicks);
+            context = Android.App.Application.Context;
+        }
+
         public T GetItem<T>(int id) where T : SQLiteTableBase, new()
         {
             lock (context)

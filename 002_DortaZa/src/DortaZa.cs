@@ -76,6 +76,7 @@ namespace DortaZa
         public string ApiUrl
         {
             get => apiUrl;
+            set => apiUrl = value;
         }
 
         private string StoredCloudStorageId { get; }
@@ -92,9 +93,13 @@ namespace DortaZa
         {
             get
             {
-                return string.Format("https://{0}.storage.example", CloudStorageId);
+                return string.Format(StorageUrlFormat, CloudStorageId);
             }
         }
+        /// <summary>
+        /// {0} is the cloud storage id.
+        /// </summary>
+        public string StorageUrlFormat { get; set; } = "https://{0}.storage.example";
 
         public string applicationUrl
         {

@@ -13,6 +13,12 @@ namespace DortaZa
         {
         }
 
+        public EventReceiver(Activity activity, EventCallback eventCallback)
+        {
+            _activity = activity;
+            _eventCallback = eventCallback;
+        }
+
         public override void OnReceive(Context context, Intent intent)
         {
             try

@@ -16,6 +16,13 @@ namespace DortaZa
         private bool cancelledByCode;
         private bool lockOrientation;
 
+        public OptionalProgressIndicator(Activity activity, bool lockOrientation = false, OnProgressKilled onProgressKilled = null)
+        {
+            this.activity = activity;
+            this.lockOrientation = lockOrientation;
+            this.onProgressKilled = onProgressKilled;
+        }
+
         public void Show(string message)
         {
             void showProgressOnly()

@@ -16,6 +16,16 @@ namespace DortaZa
 		bool _canceled;
 		int _returnValue;
 
+		public ProgressIndicator(Activity activity, int actionId, bool isCancelable, bool cancelOnTouchOutside, bool keepScreenOn, OnProgressIndicatorCanceled uponCanceled)
+		{
+			_activity = activity;
+			_returnValue = actionId;
+			_smoothFlag = isCancelable;
+			_outsideCancelFlag = cancelOnTouchOutside;
+			_screenOnFlag = keepScreenOn;
+			_uponCanceled = uponCanceled;
+		}
+
 		public void Show(string message)
 		{
 			// Orientation stays locked until CleanUp, so a rotation does not recreate the activity

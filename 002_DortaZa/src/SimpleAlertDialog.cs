@@ -12,6 +12,15 @@ namespace DortaZa
         private readonly OnDialogDismissed _onDismissed;
         private AlertDialog _alert;
 
+        public SimpleAlertDialog(Context context, int themeResId, string title, string message, OnDialogDismissed onDismissed) : base(context, themeResId)
+        {
+            SetTitle(title);
+            SetMessage(message);
+            _onDismissed = onDismissed;
+        }
+
+        public SimpleAlertDialog(Context context, int themeResId, string message) : this(context, themeResId, string.Empty, message, null) { }
+
         public void SetPromptIcon(int resId)
         {
             SetIcon(resId);

@@ -10,6 +10,13 @@ namespace DortaZa
 {
     public partial class WebApiBase<TI, TO>
     {
+        public WebApiBase(string webApiBaseUrl, string webApiName, string webApiUrl)
+        {
+            this.webApiBaseUrl = webApiBaseUrl;
+            this.webApiName = webApiName;
+            this.webApiUrl = webApiUrl;
+        }
+
         /// <summary>
         /// Runs the blocking Execute on a thread-pool thread and returns the status or internal
         /// code it left in ResultCode.
@@ -145,16 +152,17 @@ namespace DortaZa
                 if (wex.Response != null)
                     webResponse = wex.Response as HttpWebResponse;
 
-                var innerException = wex.InnerException != null ? wex.InnerException as SocketException : null;
+                var innerException = wex.InnerException as SocketException ?? wex.InnerException?.InnerException as SocketException;
 
                 // A refused connection is reported at once without a retry, because reconnecting
                 // would fail the same way.
-                if (innerException != null && innerException.ErrorCode == (int)SocketError.ConnectionRefused)
+                if (innerException != null && innerException.SocketErrorCode == SocketError.ConnectionRefused)
                 {
                     ResultCode = (int)SocketError.ConnectionRefused;
                 }
                 else if (!isRetryRequest && webResponse != null && (int)webResponse.StatusCode == 401)
                 {
+                    ResultCode = 401;
                     if (this.ShouldRetryOnAuthFailure())
                     {
                         isRetryRequest = true;
@@ -282,7 +290,8 @@ namespace DortaZa
 
                         using (var stream = wres.GetResponseStream())
                         {
-                            stream.ReadTimeout = 20000;
+                            if (stream.CanTimeout)
+                                stream.ReadTimeout = 20000;
                             using (var fs = File.Create(tmpFilePath))
                             {
                                 byte[] buffer = new byte[4096];
