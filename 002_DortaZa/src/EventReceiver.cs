@@ -23,8 +23,9 @@ namespace DortaZa
         {
             try
             {
-                // Every intent is tagged before the callback sees it.
-                intent.PutExtra("event_data", "New event");
+                // Every intent is marked handled locally before the callback sees it, so
+                // Application.SendEvent's GlobalIfNoLocalHandlerExit skips the global receiver.
+                intent.PutExtra("event_status", "handled_locally");
 
                 // Without both an activity and a callback, the event is tagged and then dropped.
                 if (_activity != null && _eventCallback != null)

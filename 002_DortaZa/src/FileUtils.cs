@@ -44,7 +44,7 @@ namespace DortaZa
 
         /// <summary>
         /// Replaces filePath with the first free name and returns false after 49 tries. For
-        /// example, a.txt becomes a(1.txt, then a(2.txt.
+        /// example, a.txt becomes a(1).txt, then a(2).txt.
         /// </summary>
         public static bool GetUniqueFilePath(ref string filePath)
         {
@@ -55,7 +55,7 @@ namespace DortaZa
             // If the original path is free, it is returned unchanged and the result is true.
             while (counter < 50 && File.Exists(filePath))
             {
-                filePath = Path.Combine(path, fileName + "(" + counter + fileExtension);
+                filePath = Path.Combine(path, fileName + "(" + counter + ")" + fileExtension);
                 counter++;
             }
 

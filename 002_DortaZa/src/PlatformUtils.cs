@@ -14,6 +14,11 @@ namespace DortaZa
 {
     public static class PlatformUtils
     {
+        /// <summary>
+        /// The app's own preferences file name: its package name.
+        /// </summary>
+        public static string AppName => Application.Context.PackageName;
+
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static string GetStringPreference (string prefName, string prefKey, string defValue)
         {
