@@ -378,7 +378,7 @@ namespace DortaZa
             }
             catch (WebException wex)
             {
-                System.IO.File.Delete(filePath);
+                System.IO.File.Delete(tmpFilePath);
 
                 if (wex.Response == null && resetConnectionOnError)
                 {
@@ -415,7 +415,7 @@ namespace DortaZa
             }
             catch (Exception ex)
             {
-                System.IO.File.Delete(filePath);
+                System.IO.File.Delete(tmpFilePath);
                 return 10001;
             }
         }
