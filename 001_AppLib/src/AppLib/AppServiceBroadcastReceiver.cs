@@ -1,4 +1,3 @@
-using System;
 using Android.App;
 using Android.Content;
 using ALmgn1RMbc5Ifmal5f;
@@ -10,6 +9,12 @@ namespace AppLib
     {
         readonly ApiCallback callback;
         readonly Activity activity;
+
+        public AppServiceBroadcastReceiver(Activity activity, ApiCallback callback)
+        {
+            this.activity = activity;
+            this.callback = callback;
+        }
 
         /// <summary>
         /// Marks the intent, reads its code (0 if absent) and lets the callback decide on the UI

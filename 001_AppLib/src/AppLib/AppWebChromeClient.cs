@@ -1,17 +1,6 @@
-using Android.Content;
-using Android.Graphics;
-using Android.Net;
-using Android.OS;
-using Android.Util;
-using Java.Interop;
-using Newtonsoft.Json.Linq;
-using Org.Apache.Cordova;
 using Org.Apache.Cordova.Engine;
-using Plugin.FilePicker;
 using System;
 using Android.Webkit;
-using Android.Widget;
-using Java.IO;
 
 namespace AppLib
 {
@@ -20,6 +9,11 @@ namespace AppLib
         private OnProgressChanged onProgressChanged;
         private DateTime lastTime = DateTime.Now;
         private int curProgress;
+
+        public AppWebChromeClient(SystemWebViewEngine engine, OnProgressChanged onProgressChanged) : base(engine)
+        {
+            this.onProgressChanged = onProgressChanged;
+        }
 
         /// <summary>
         /// Reports progress at most once a second, plus at start and finish. Example: 10 at 0s is

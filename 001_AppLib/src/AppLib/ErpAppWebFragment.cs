@@ -1,25 +1,15 @@
 using Android.Content;
 using Android.OS;
-using Android.Runtime;
-using Android;
 using Android.Views;
-using Android.Webkit;
 using Android.Widget;
 using System;
-using Java.Lang;
 using Org.Apache.Cordova;
 using Org.Apache.Cordova.Engine;
 using System.Threading.Tasks;
-using Org.Apache.Cordova.Core;
 using DortaZa;
 using System.Text;
 using System.Security.Cryptography;
 using System.IO;
-using Android.Content.PM;
-using Android.Content.Res;
-using Android.Net;
-using Android.Support.V4.App;
-using Android.Support.V4.Content.Res;
 using Org.Json;
 using ErpAppShell;
 

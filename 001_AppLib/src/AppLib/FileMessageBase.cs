@@ -1,4 +1,5 @@
 using System;
+using ALmgn1RMbc5Ifmal5f;
 
 namespace AppLib
 {
@@ -19,7 +20,7 @@ namespace AppLib
 		{
 			base.OnCreate(savedInstanceState);
 
-			string msgToken = this.Intent.GetStringExtra("msg_token");
+			string msgToken = this.Intent.GetStringExtra(StrLib.SESSION_TOKEN);
 
 			if (!string.IsNullOrEmpty(msgToken))
 			{

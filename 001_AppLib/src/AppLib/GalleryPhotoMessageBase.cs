@@ -6,18 +6,12 @@ using Android.Content;
 using Android.Content.PM;
 using Android.Graphics;
 using Android.OS;
-using Android.Runtime;
-using Android.Support.V4.App;
-using Android.Support.V7.App;
 using Android.Views;
-using Android.Views.InputMethods;
 using Android.Widget;
 
 using Newtonsoft.Json;
 
 using DortaZa;
-
-using ExplorerLib;
 
 namespace AppLib
 {
@@ -35,7 +29,7 @@ namespace AppLib
         {
             base.OnCreate(savedInstanceState);
 
-            if (!string.IsNullOrEmpty(Intent.GetStringExtra("ServerMsgToken")))
+            if (!string.IsNullOrEmpty(Intent.GetStringExtra(StrLib.SESSION_TOKEN)))
             {
                 try
                 {
@@ -43,7 +37,7 @@ namespace AppLib
                     // both InstKey and InstCode are present. A token without them is dropped
                     // silently and the screen carries on without it. Only a decrypt or parse
                     // failure closes the activity.
-                    ServerMsgToken tok = JsonConvert.DeserializeObject<ServerMsgToken>(Utils.DecryptSessionString(Intent.GetStringExtra("ServerMsgToken")));
+                    ServerMsgToken tok = JsonConvert.DeserializeObject<ServerMsgToken>(Utils.DecryptSessionString(Intent.GetStringExtra(StrLib.SESSION_TOKEN)));
                     if (!string.IsNullOrEmpty(tok.InstKey) && !string.IsNullOrEmpty(tok.InstCode))
                     {
                         MyServerMsgToken = tok;

@@ -4,7 +4,6 @@ using Android.App;
 using Android.Content;
 using System.IO;
 using DortaZa;
-using Java.Util.Concurrent;
 
 namespace AppLib
 {

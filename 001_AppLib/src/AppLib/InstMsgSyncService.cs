@@ -7,6 +7,7 @@ using System.IO;
 using System.Net;
 using System.Text;
 using DortaZa;
+using ALmgn1RMbc5Ifmal5f;
 using Uri = System.Uri;
 
 namespace AppLib

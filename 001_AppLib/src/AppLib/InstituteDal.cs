@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using DortaZa;
-using SQLite;
 using ALmgn1RMbc5Ifmal5f;
 
 namespace AppLib

@@ -748,6 +748,7 @@ namespace AppLib {
             // so both must come from mTmStamp.
             mTmStamp = DateTime.UtcNow.ToString("yyMMddHHmmssfff");
             mImgSrcFilePath = System.IO.Path.Combine(TempStoragePath, mTmStamp + "_ImgSrcTmp.png");
+            mImgFilePath = System.IO.Path.Combine(TempStoragePath, mTmStamp + "_ImgTmp.jpg");
 
             TvChar.Text = "0";
             if(mSessionMsgToken != null && !string.IsNullOrEmpty(mSessionMsgToken.MsgGrpTitle)) {

@@ -6,13 +6,9 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
-using Android.Graphics;
-using Android.Runtime;
 using Android.Webkit;
 using ExplorerLib;
 using DortaZa;
-using static Android.Content.ClipData;
-using static Android.Content.Res.Resources;
 
 namespace ErpAppShell
 {
@@ -35,6 +31,17 @@ namespace ErpAppShell
 
         public bool IsResourceMapLoaded;//checks that local content are loaded into cache or not
 
+        public ErpWebViewClient(AppLib.ErpAppWebFragment fragment, Org.Apache.Cordova.Engine.SystemWebViewEngine engine,
+            int packVersion, string homePageName, AppLib.OnHomePageLoaded onHomePageLoaded) : base(engine)
+        {
+            this.fragment = fragment;
+            this.BUNDLE_VERSION = packVersion;
+            this.ASSET_DIRECTORY = Path.Combine(PlatformUtils.GetAppDataDirectoryPath(), ApiRoutes.AssetDirectoryName);
+            // The same address as the fragment's WebSource.
+            this.PROTOCOL_PREFIX = PxErp.Constants.LocalFileProtocol + homePageName + ".app-host.example";
+            this.LOADED_PAGE_URL = this.PROTOCOL_PREFIX + PxErp.Constants.HomePageRelativePath;
+            this.onHomePageLoaded = onHomePageLoaded;
+        }
 
         private string BuildKeySalt()
         {

@@ -17,7 +17,7 @@ namespace App.Web
 
         public AppLib.OnPageStart PageStartCallback;
         public AppLib.OnPageFinish PageFinishCallback;
-        public AppLib.AppWebFragment HostFragment;
+        public AppLib.ErpAppWebFragment HostFragment;
 
         #region Properties
 
@@ -50,7 +50,7 @@ namespace App.Web
 
         #region Constructor
 
-        public AppWebViewClient(SystemWebViewEngine e, AppLib.AppWebFragment v)
+        public AppWebViewClient(SystemWebViewEngine e, AppLib.ErpAppWebFragment v)
             : base(e)
         {
             HostFragment = v;

@@ -1,15 +1,3 @@
-using Android.App;
-using Android.Content;
-using Android.Graphics;
-using Android.Graphics.Drawables;
-using Android.OS;
-using Android.Support.V4.Content;
-using Android.Views;
-using Android.Views.Animations;
-using Android.Widget;
-
-using Java.IO;
-
 namespace App.Ui.Styles
 {
     /// <summary>
@@ -71,57 +59,57 @@ namespace App.Ui.Styles
         /// <summary>
         /// 获取或设置尺寸.
         /// </summary>
-        public int Size { get => _Size; set => _Size = value; }
+        public int Size() => _Size; public void SetSize(int value) => _Size = value;
 
         /// <summary>
         /// 获取或设置标题.
         /// </summary>
-        public string Title { get => _Title; set => _Title = value; }
+        public string Title() => _Title; public void SetTitle(string value) => _Title = value;
 
         /// <summary>
         /// 获取或设置权重.
         /// </summary>
-        public int Weight { get => _Weight; set => _Weight = value; }
+        public int Weight() => _Weight; public void SetWeight(int value) => _Weight = value;
 
         /// <summary>
         /// 获取或设置左边距.
         /// </summary>
-        public int Left { get => _Left; set => _Left = value; }
+        public int Left() => _Left; public void SetLeft(int value) => _Left = value;
 
         /// <summary>
         /// 获取或设置上边距.
         /// </summary>
-        public int Top { get => _Top; set => _Top = value; }
+        public int Top() => _Top; public void SetTop(int value) => _Top = value;
 
         /// <summary>
         /// 获取或设置右边距.
         /// </summary>
-        public int Right { get => _Right; set => _Right = value; }
+        public int Right() => _Right; public void SetRight(int value) => _Right = value;
 
         /// <summary>
         /// 获取或设置下边距.
         /// </summary>
-        public int Bottom { get => _Bottom; set => _Bottom = value; }
+        public int Bottom() => _Bottom; public void SetBottom(int value) => _Bottom = value;
 
         /// <summary>
         /// 获取或设置背景颜色.
         /// </summary>
-        public Android.Graphics.Color BackgroundColor { get => _BackgroundColor; set => _BackgroundColor = value; }
+        public Android.Graphics.Color BackgroundColor() => _BackgroundColor; public void SetBackgroundColor(Android.Graphics.Color value) => _BackgroundColor = value;
 
         /// <summary>
         /// 获取或设置边框颜色.
         /// </summary>
-        public Android.Graphics.Color BorderColor { get => _BorderColor; set => _BorderColor = value; }
+        public Android.Graphics.Color BorderColor() => _BorderColor; public void SetBorderColor(Android.Graphics.Color value) => _BorderColor = value;
 
         /// <summary>
         /// 获取左右边距的总尺寸.
         /// </summary>
-        public int HorizontalInset { get => Left + Right; }
+        public int HorizontalInset() => _Left + _Right;
 
         /// <summary>
         /// 获取上下边距的总尺寸.
         /// </summary>
-        public int VerticalInset { get => Top + Bottom; }
+        public int VerticalInset() => _Top + _Bottom;
 
         #endregion
 
@@ -140,7 +128,7 @@ namespace App.Ui.Styles
             // int sums with no bounds check: Left 12 and Right 8 give 12 + 8 = 20, and negative
             // margins reduce the total. The sum is unchecked, so very large margins can wrap to a
             // negative value.
-            Size = 1;
+            _Size = 1;
         }
 
         #endregion
