@@ -60,7 +60,7 @@ namespace Android.App
             foreach (var d in new[] { FilesDir, CacheDir, ExternalStorageDir, Path.Combine(DataDir, "shared_prefs") })
                 Directory.CreateDirectory(d);
             // On Android the Personal special folder is the app's files folder.
-            System.Environment.SetEnvironmentVariable("HOME", FilesDir);
+            System.Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", FilesDir);
             lock (queue) queue.Clear();
             foreach (System.Collections.IList l in new System.Collections.IList[] { Toasts, Dialogs, StartedActivities, Broadcasts, Crashes, PendingResults, PendingPermissions, Android.OS.PowerManager.WakeLocks, Android.Gms.Gcm.GcmPubSub.Subscriptions })
                 lock (l) l.Clear();

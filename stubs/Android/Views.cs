@@ -25,6 +25,17 @@ namespace Android.Views
 
     public interface IMenuItem { int ItemId { get; } }
 
+    public enum FocusSearchDirection { Backward = 1, Forward = 2, Left = 17, Up = 33, Right = 66, Down = 130 }
+    public enum Keycode { Back = 4, Enter = 66 }
+    public enum KeyEventActions { Down = 0, Up = 1 }
+
+    public partial class KeyEvent : Java.Lang.Object
+    {
+        public KeyEvent(KeyEventActions action, Keycode code) { Action = action; KeyCode = code; }
+        public KeyEventActions Action { get; }
+        public Keycode KeyCode { get; }
+    }
+
     public partial class View : Java.Lang.Object
     {
         static readonly IBinder windowToken = new Binder();
@@ -55,7 +66,28 @@ namespace Android.Views
             return h != null;
         }
 
-        public bool RequestFocus() { if (!Focusable || Visibility != ViewStates.Visible) return false; focused = this; return true; }
+        /// <summary>Moves the focus here (an editor brings up the soft keypad); both views hear of it.</summary>
+        public bool RequestFocus()
+        {
+            if (!Focusable || Visibility != ViewStates.Visible) return false;
+            if (focused == this) return true;
+            var old = focused;
+            focused = this;
+            old?.OnFocusChanged(false, FocusSearchDirection.Forward, null);
+            if (this is Android.Widget.EditText) Android.Views.InputMethods.InputMethodManager.Instance.ShowSoftInput(this, 0);
+            OnFocusChanged(true, FocusSearchDirection.Forward, null);
+            return true;
+        }
+
+        protected virtual void OnFocusChanged(bool gainFocus, FocusSearchDirection direction, Android.Graphics.Rect previouslyFocusedRect) { }
+
+        /// <summary>A key event before the soft keypad handles it (Back while it is up).</summary>
+        public bool DispatchKeyEventPreIme(KeyEvent e) { return OnKeyPreIme(e.KeyCode, e); }
+        public virtual bool OnKeyPreIme(Keycode keyCode, KeyEvent e)
+        {
+            if (keyCode == Keycode.Back && e.Action == KeyEventActions.Up) Android.Views.InputMethods.InputMethodManager.Instance.HideSoftInputFromWindow(WindowToken, 0);
+            return false;
+        }
         public void BringToFront() { }
 
         public virtual View FindViewById(int id) { return id == Id ? this : null; }
