@@ -181,13 +181,6 @@ namespace Android.App
             });
             return intent.Component;
         }
-
-        internal static bool Stop(System.Type type)
-        {
-            State s;
-            lock (Running) if (!Running.TryGetValue(type, out s)) return false;
-            return s.Instance != null && s.Instance.StopSelfResult(-1);
-        }
     }
 
     /// <summary>Handles its intents one by one, in order, on one worker thread; stops after the last.</summary>

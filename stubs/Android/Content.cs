@@ -48,13 +48,6 @@ namespace Android.Content
         public virtual Java.IO.File FilesDir => new Java.IO.File(Host.FilesDir);
         public virtual Java.IO.File CacheDir => new Java.IO.File(Host.CacheDir);
 
-        public virtual Java.IO.File GetExternalFilesDir(string type)
-        {
-            var d = Path.Combine(Host.ExternalStorageDir, "Android", "data", PackageName, "files", type ?? "");
-            Directory.CreateDirectory(d);
-            return new Java.IO.File(d);
-        }
-
         public string GetString(int resId) { return Resources.GetString(resId); }
 
         /// <summary>Preferences of this name, kept in shared_prefs/NAME.xml under the data folder.</summary>
@@ -92,8 +85,6 @@ namespace Android.Content
         public virtual void StartActivity(Intent intent) { Host.Record(Host.StartedActivities, intent); }
 
         public virtual ComponentName StartService(Intent service) { return Service.Start(service); }
-
-        public virtual bool StopService(Intent service) { return Service.Stop(service.Component.Type); }
 
         public virtual void SendBroadcast(Intent intent) { Broadcast(intent); }
 
@@ -175,7 +166,6 @@ namespace Android.Content
         public Intent SetType(string type) { Type = type; Data = null; return this; }
         public Intent SetDataAndType(Uri data, string type) { Data = data; Type = type; return this; }
         public Intent AddFlags(ActivityFlags flags) { Flags |= flags; return this; }
-        public Intent SetFlags(ActivityFlags flags) { Flags = flags; return this; }
         public Intent SetClass(Context packageContext, System.Type type) { Component = new ComponentName(packageContext, type); return this; }
 
         Intent Put(string name, object value) { (extras ?? (extras = new Bundle())).Put(name, value); return this; }
@@ -185,13 +175,9 @@ namespace Android.Content
         public Intent PutExtra(string name, long value) { return Put(name, value); }
         public Intent PutExtra(string name, double value) { return Put(name, value); }
         public Intent PutExtra(string name, IParcelable value) { return Put(name, value); }
-        public Intent PutExtras(Bundle bundle) { foreach (var k in bundle.KeySet()) Put(k, bundle.Get(k)); return this; }
 
-        public bool HasExtra(string name) { return extras != null && extras.ContainsKey(name); }
         public string GetStringExtra(string name) { return extras?.GetString(name); }
         public int GetIntExtra(string name, int defaultValue) { return extras == null ? defaultValue : extras.GetInt(name, defaultValue); }
-        public bool GetBooleanExtra(string name, bool defaultValue) { return extras == null ? defaultValue : extras.GetBoolean(name, defaultValue); }
-        public long GetLongExtra(string name, long defaultValue) { return extras == null ? defaultValue : extras.GetLong(name, defaultValue); }
         public Java.Lang.Object GetParcelableExtra(string name) { return extras?.Get(name) as Java.Lang.Object; }
 
         public static Intent CreateChooser(Intent target, string title)

@@ -33,7 +33,6 @@ namespace Java.Lang
         public Type Type { get; }
         Class(Type type) { Type = type; }
         public static Class FromType(Type type) { return new Class(type); }
-        public string Name => Type.FullName;
     }
 
     public partial class Throwable : System.Exception
@@ -59,12 +58,8 @@ namespace Java.IO
     public partial class File : Java.Lang.Object
     {
         public File(string path) { Path = path; }
-        public File(string parent, string child) { Path = System.IO.Path.Combine(parent, child); }
         public string Path { get; }
         public string AbsolutePath => System.IO.Path.GetFullPath(Path);
-        public string Name => System.IO.Path.GetFileName(Path);
-        public bool Exists() { return System.IO.File.Exists(Path) || System.IO.Directory.Exists(Path); }
-        public bool Mkdirs() { System.IO.Directory.CreateDirectory(Path); return true; }
         public override string ToString() { return Path; }
     }
 }

@@ -32,7 +32,6 @@ namespace Android.Net
         Uri(string s) { this.s = s; }
 
         public static Uri Parse(string uriString) { return new Uri(uriString); }
-        public static Uri FromFile(Java.IO.File file) { return Parse("file://" + string.Join("/", file.AbsolutePath.Split('/').Select(System.Uri.EscapeDataString))); }
 
         string Part(bool path)
         {
@@ -49,7 +48,6 @@ namespace Android.Net
         public string EncodedPath => Part(true);
         public string Path => EncodedPath == null ? null : System.Uri.UnescapeDataString(EncodedPath);
         public IList<string> PathSegments => EncodedPath.Split('/', StringSplitOptions.RemoveEmptyEntries).Select(System.Uri.UnescapeDataString).ToList();
-        public string LastPathSegment => PathSegments.LastOrDefault();
 
         public override string ToString() { return s; }
         public override bool Equals(object obj) { return obj is Uri u && u.s == s; }
@@ -102,7 +100,6 @@ namespace Android.Database
     {
         int Count { get; }
         bool MoveToFirst();
-        bool MoveToNext();
         int GetColumnIndexOrThrow(string columnName);
         string GetString(int columnIndex);
         void Close();
@@ -118,7 +115,6 @@ namespace Android.Database
         public void AddRow(object[] columnValues) { rows.Add(columnValues); }
         public int Count => rows.Count;
         public bool MoveToFirst() { position = 0; return rows.Count > 0; }
-        public bool MoveToNext() { position++; return position < rows.Count; }
 
         public int GetColumnIndexOrThrow(string columnName)
         {

@@ -24,10 +24,6 @@ namespace Android.OS
         T Get<T>(string key, T def) { lock (map) return map.TryGetValue(key, out var v) && v is T t ? t : def; }
 
         public object Get(string key) { lock (map) return map.TryGetValue(key, out var v) ? v : null; }
-        public bool ContainsKey(string key) { lock (map) return map.ContainsKey(key); }
-        public ICollection<string> KeySet() { lock (map) return new List<string>(map.Keys); }
-        public void Remove(string key) { lock (map) map.Remove(key); }
-        public int Size() { lock (map) return map.Count; }
 
         public void PutInt(string key, int value) { Put(key, value); }
         public void PutString(string key, string value) { Put(key, value); }

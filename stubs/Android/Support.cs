@@ -77,7 +77,6 @@ namespace Android.Support.V4.Widget
         readonly HashSet<int> open = new HashSet<int>();
         public DrawerLayout(Context context) : base(context) { }
         public void OpenDrawer(int gravity) { open.Add(gravity); }
-        public void CloseDrawer(int gravity) { open.Remove(gravity); }
         public bool IsDrawerOpen(int drawerGravity) { return open.Contains(drawerGravity); }
     }
 }
@@ -92,8 +91,6 @@ namespace Android.Support.V4.App
         public FragmentActivity Activity { get; private set; }
         public Context Context => Activity;
         public Android.Views.View View { get; private set; }
-        public Bundle Arguments { get; set; }
-        public bool IsAdded => Activity != null;
         public bool IsResumed { get; private set; }
         public Android.Content.Res.Resources Resources => Activity.Resources;
 
@@ -101,15 +98,12 @@ namespace Android.Support.V4.App
         public virtual void OnAttach(Android.App.Activity activity) { }
         public virtual void OnCreate(Bundle savedInstanceState) { }
         public virtual Android.Views.View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState) { return null; }
-        public virtual void OnViewCreated(Android.Views.View view, Bundle savedInstanceState) { }
         public virtual void OnStart() { }
         public virtual void OnResume() { }
         public virtual void OnPause() { }
         public virtual void OnSaveInstanceState(Bundle outState) { }
         public virtual void OnStop() { }
-        public virtual void OnDestroyView() { }
         public virtual void OnDestroy() { }
-        public virtual void OnDetach() { }
 
         public void StartActivity(Intent intent) { Activity.StartActivity(intent); }
 
@@ -118,16 +112,14 @@ namespace Android.Support.V4.App
         public void PerformCreate(Bundle savedInstanceState) { OnCreate(savedInstanceState); }
         public Android.Views.View PerformCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {
-            View = OnCreateView(inflater, container, savedInstanceState);
-            if (View != null) OnViewCreated(View, savedInstanceState);
-            return View;
+            return View = OnCreateView(inflater, container, savedInstanceState);
         }
         public void PerformStart() { OnStart(); }
         public void PerformResume() { OnResume(); IsResumed = true; }
         public void PerformPause() { IsResumed = false; OnPause(); }
         public void PerformSaveInstanceState(Bundle outState) { OnSaveInstanceState(outState); }
         public void PerformStop() { OnStop(); }
-        public void PerformDestroy() { if (View != null) OnDestroyView(); View = null; OnDestroy(); OnDetach(); Activity = null; }
+        public void PerformDestroy() { View = null; OnDestroy(); Activity = null; }
     }
 }
 

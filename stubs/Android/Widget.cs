@@ -202,7 +202,6 @@ namespace Android.Widget
 
         public void SetDropDownViewResource(int resource) { dropDownResource = resource; }
         public override int Count => items.Count;
-        public string GetItem(int position) { return items[position]; }
         public override long GetItemId(int position) { return position; }
 
         public override View GetView(int position, View convertView, ViewGroup parent)
