@@ -1,0 +1,34 @@
+// Stand-in for Android.Net's ConnectivityManager and NetworkInfo (Xamarin.Android): the run sets the connection the device reports.
+namespace Android.Net
+{
+    public enum ConnectivityType { Mobile = 0, Wifi = 1, MobileMms = 2, MobileSupl = 3, MobileDun = 4, MobileHipri = 5, Wimax = 6, Bluetooth = 7, Dummy = 8, Ethernet = 9, Vpn = 17 }
+
+    public class NetworkInfo
+    {
+        internal NetworkInfo(ConnectivityType type, bool connected) { Type = type; IsConnected = connected; }
+
+        public ConnectivityType Type { get; private set; }
+        public string TypeName { get { return Type == ConnectivityType.Wifi ? "WIFI" : Type == ConnectivityType.Mobile ? "MOBILE" : Type.ToString().ToUpperInvariant(); } }
+        public bool IsConnected { get; private set; }
+        public bool IsConnectedOrConnecting { get { return IsConnected; } }
+        public bool IsAvailable { get { return IsConnected; } }
+    }
+
+    public class ConnectivityManager
+    {
+        public const string ConnectivityAction = "android.net.conn.CONNECTIVITY_CHANGE";
+
+        /// <summary>Host side: the connection the device has; null when it has none.</summary>
+        public static ConnectivityType? DeviceConnection { get; set; } = ConnectivityType.Wifi;
+
+        public NetworkInfo ActiveNetworkInfo
+        {
+            get { return DeviceConnection == null ? null : new NetworkInfo(DeviceConnection.Value, true); }
+        }
+
+        public NetworkInfo GetNetworkInfo(ConnectivityType networkType)
+        {
+            return new NetworkInfo(networkType, DeviceConnection == networkType);
+        }
+    }
+}
