@@ -1,10 +1,8 @@
 using Android.Content;
-using Android.Support.V7.App;
 
 namespace DortaZa
 {
 	using AlertDialog = Android.Support.V7.App.AlertDialog;
-	using Android.OS;
 
 	/// <summary>
 	/// An AlertDialog class that abstracts AlertDialog.Buider from AlertDialog.
@@ -14,6 +12,18 @@ namespace DortaZa
 		readonly int _id;
 		readonly OnAlertDismissed _onDismissedCallback;
 		AlertDialog _dialog;
+
+		public Alert(Context context, OnAlertDismissed onDismissedCallback, int id) : base(context)
+		{
+			_onDismissedCallback = onDismissedCallback;
+			_id = id;
+		}
+
+		public Alert(Context context, int themeResId, OnAlertDismissed onDismissedCallback, int id) : base(context, themeResId)
+		{
+			_onDismissedCallback = onDismissedCallback;
+			_id = id;
+		}
 
 		public bool CancelOnTouchOutside { get; set; }
 

@@ -1,49 +1,6 @@
-using System;
 using System.Net;
-using Android.App;
-using Android.Content;
 using Android.OS;
-using Android.Preferences;
 using Android.Views;
-using Android.Widget;
-using Android.Database;
-using Android.Database.Sqlite;
-using Xamarin.Android.Net;
-using Android.Support.V4.App;
-using Android.Support.V4.Content;
-using Android.Content.PM;
-using Java.Net;
-using Java.Security.Cert;
-using Android.Graphics;
-using Android.Media;
-using System.Security.Cryptography;
-using Java.Util.Concurrent;
-using Java.Lang;
-using Java.IO;
-using Javax.Net.Ssl;
-using Android.App.Usage;
-using Java.Security;
-using Java.Util;
-using Org.Apache.Http.Client.Methods;
-using Org.Apache.Http.Entity;
-using Org.Apache.Http.Impl.Client;
-using Org.Apache.Http;
-using Org.Apache.Http.Client;
-using Org.Json;
-using Android.Gms.Gcm.Iid;
-using Android.Gms.Gcm;
-using Android.Telephony;
-using static Android.App.ActivityManager;
-using Android.Support.V4.Graphics.Drawable;
-using Java.Nio;
-using Action = System.Action;
-using Exception = Java.Lang.Exception;
-using SQLite;
-using CheckBox = Android.Widget.CheckBox;
-using EditText = Android.Widget.EditText;
-using Java.Interop;
-using Android.Views.InputMethods;
-using Java.Text;
 
 namespace DortaZa
 {
@@ -119,6 +76,7 @@ namespace DortaZa
         public string ApiUrl
         {
             get => apiUrl;
+            set => apiUrl = value;
         }
 
         private string StoredCloudStorageId { get; }
@@ -135,9 +93,13 @@ namespace DortaZa
         {
             get
             {
-                return string.Format("https://{0}.storage.example", CloudStorageId);
+                return string.Format(StorageUrlFormat, CloudStorageId);
             }
         }
+        /// <summary>
+        /// {0} is the cloud storage id.
+        /// </summary>
+        public string StorageUrlFormat { get; set; } = "https://{0}.storage.example";
 
         public string applicationUrl
         {

@@ -1,8 +1,5 @@
-using Android.App;
 using Android.Content;
 using System;
-using Android.Content.PM;
-using Android.Hardware;
 
 namespace DortaZa
 {
@@ -16,12 +13,19 @@ namespace DortaZa
         {
         }
 
+        public EventReceiver(Activity activity, EventCallback eventCallback)
+        {
+            _activity = activity;
+            _eventCallback = eventCallback;
+        }
+
         public override void OnReceive(Context context, Intent intent)
         {
             try
             {
-                // Every intent is tagged before the callback sees it.
-                intent.PutExtra("event_data", "New event");
+                // Every intent is marked handled locally before the callback sees it, so
+                // Application.SendEvent's GlobalIfNoLocalHandlerExit skips the global receiver.
+                intent.PutExtra("event_status", "handled_locally");
 
                 // Without both an activity and a callback, the event is tagged and then dropped.
                 if (_activity != null && _eventCallback != null)

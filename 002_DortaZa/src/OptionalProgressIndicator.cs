@@ -1,6 +1,4 @@
 using Android.App;
-using Android.Content;
-using Android.Runtime;
 using Android.Widget;
 using System;
 
@@ -17,6 +15,13 @@ namespace DortaZa
         private ProgressDialog progressDialog;
         private bool cancelledByCode;
         private bool lockOrientation;
+
+        public OptionalProgressIndicator(Activity activity, bool lockOrientation = false, OnProgressKilled onProgressKilled = null)
+        {
+            this.activity = activity;
+            this.lockOrientation = lockOrientation;
+            this.onProgressKilled = onProgressKilled;
+        }
 
         public void Show(string message)
         {

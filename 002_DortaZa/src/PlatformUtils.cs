@@ -1,10 +1,7 @@
-using System;
 using System.IO;
 
-using Android.App;
 using Android.Content;
 using Android.Content.PM;
-using Android.Net;
 using Android.Views;
 using Android.Webkit;
 using Android.Widget;
@@ -17,6 +14,11 @@ namespace DortaZa
 {
     public static class PlatformUtils
     {
+        /// <summary>
+        /// The app's own preferences file name: its package name.
+        /// </summary>
+        public static string AppName => Application.Context.PackageName;
+
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static string GetStringPreference (string prefName, string prefKey, string defValue)
         {

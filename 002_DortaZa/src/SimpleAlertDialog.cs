@@ -1,5 +1,4 @@
 using Android.Content;
-using Android.Runtime;
 using Android.Support.V7.App;
 using Android.Views;
 
@@ -12,6 +11,15 @@ namespace DortaZa
     {
         private readonly OnDialogDismissed _onDismissed;
         private AlertDialog _alert;
+
+        public SimpleAlertDialog(Context context, int themeResId, string title, string message, OnDialogDismissed onDismissed) : base(context, themeResId)
+        {
+            SetTitle(title);
+            SetMessage(message);
+            _onDismissed = onDismissed;
+        }
+
+        public SimpleAlertDialog(Context context, int themeResId, string message) : this(context, themeResId, string.Empty, message, null) { }
 
         public void SetPromptIcon(int resId)
         {
