@@ -62,7 +62,7 @@ namespace Android.Content
             }
         }
 
-        public virtual Java.Lang.Object GetSystemService(string name)
+        public virtual object GetSystemService(string name)
         {
             switch (name)
             {
@@ -71,6 +71,7 @@ namespace Android.Content
                 case PowerService: return new PowerManager();
                 case WindowService: return new Android.Views.WindowManager();
                 case LayoutInflaterService: return Android.Views.LayoutInflater.From(this);
+                case ConnectivityService: return new Android.Net.ConnectivityManager();
                 default: return null;
             }
         }
@@ -381,6 +382,8 @@ namespace Android.Content.Res
         public Configuration Configuration => Host.Configuration;
         public string GetString(int id) { return (string)Host.Value(id); }
         public string[] GetStringArray(int id) { return (string[])Host.Value(id); }
+        public Android.Graphics.Color GetColor(int id) { return (Android.Graphics.Color)Host.Value(id); }
+        public Android.Graphics.Drawables.Drawable GetDrawable(int id) { return (Android.Graphics.Drawables.Drawable)Host.Value(id); }
 
         public partial class NotFoundException : Java.Lang.RuntimeException { public NotFoundException(string message) : base(message) { } }
     }

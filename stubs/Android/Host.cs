@@ -38,7 +38,7 @@ namespace Android.App
         public static readonly List<System.Exception> Crashes = new List<System.Exception>();
         public static bool InMultiWindowMode { get; set; }
 
-        /// <summary>Resource ids the caller's views, colours, drawables, strings and arrays stand for.</summary>
+        /// <summary>Resource ids the caller's views, colours, drawables, strings and arrays stand for; a Func&lt;object&gt; value makes a new one per lookup (drawables).</summary>
         public static readonly Dictionary<int, Func<Context, View>> Layouts = new Dictionary<int, Func<Context, View>>();
         public static readonly Dictionary<int, object> Values = new Dictionary<int, object>();
 
@@ -177,7 +177,7 @@ namespace Android.App
         internal static object Value(int id)
         {
             lock (Values)
-                if (Values.TryGetValue(id, out var v)) return v;
+                if (Values.TryGetValue(id, out var v)) return v is Func<object> make ? make() : v;
             throw new Android.Content.Res.Resources.NotFoundException("Resource ID #0x" + id.ToString("x"));
         }
 
