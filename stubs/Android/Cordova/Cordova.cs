@@ -12,7 +12,7 @@ namespace Org.Apache.Cordova
     public interface ICordovaInterface
     {
         Android.App.Activity Activity { get; }
-        object OnMessage(string id, object data);
+        Android.Content.Context Context { get; }
     }
 
     public interface ICordovaWebView
@@ -198,7 +198,7 @@ namespace Org.Apache.Cordova
                 object obj = plugin.OnMessage(id, data);
                 if (obj != null) return obj;
             }
-            return ctx.OnMessage(id, data);
+            return null;
         }
 
         public void OnDestroy()

@@ -23,6 +23,8 @@ namespace Org.Json
         public string OptString(int index) { return OptString(index, ""); }
         public string OptString(int index, string fallback) { return index >= 0 && index < Node.Count ? JSONObject.AsString(Node[index]) : fallback; }
         public int GetInt(int index) { return JSONObject.AsInt(At(index), index.ToString()); }
+        public int OptInt(int index) { return OptInt(index, 0); }
+        public int OptInt(int index, int fallback) { try { return GetInt(index); } catch (JSONException) { return fallback; } }
         public bool GetBoolean(int index) { return JSONObject.AsBool(At(index), index.ToString()); }
         public JSONObject GetJSONObject(int index) { return new JSONObject(At(index) as JsonObject ?? throw new JSONException("Value at " + index + " is not a JSONObject")); }
         public JSONArray Put(object value) { Node.Add(JSONObject.ToNode(value)); return this; }

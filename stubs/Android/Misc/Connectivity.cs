@@ -14,7 +14,7 @@ namespace Android.Net
         public bool IsAvailable { get { return IsConnected; } }
     }
 
-    public class ConnectivityManager
+    public class ConnectivityManager : Java.Lang.Object
     {
         public const string ConnectivityAction = "android.net.conn.CONNECTIVITY_CHANGE";
 
