@@ -62,7 +62,7 @@ namespace Android.Content
             }
         }
 
-        public virtual object GetSystemService(string name)
+        public virtual Java.Lang.Object GetSystemService(string name)
         {
             switch (name)
             {
@@ -382,8 +382,6 @@ namespace Android.Content.Res
         public Configuration Configuration => Host.Configuration;
         public string GetString(int id) { return (string)Host.Value(id); }
         public string[] GetStringArray(int id) { return (string[])Host.Value(id); }
-        public Android.Graphics.Color GetColor(int id) { return (Android.Graphics.Color)Host.Value(id); }
-        public Android.Graphics.Drawables.Drawable GetDrawable(int id) { return (Android.Graphics.Drawables.Drawable)Host.Value(id); }
 
         public partial class NotFoundException : Java.Lang.RuntimeException { public NotFoundException(string message) : base(message) { } }
     }
