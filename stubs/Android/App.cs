@@ -79,15 +79,19 @@ namespace Android.App
 
         public virtual void OnBackPressed() { Finish(); }
 
+        /// <summary>The started activity covers this one (pause, stop) until Host.AnswerActivityResult.</summary>
         public void StartActivityForResult(Intent intent, int requestCode)
         {
             Host.Record(Host.StartedActivities, intent);
             Host.Record(Host.PendingResults, (this, requestCode, intent));
+            Host.Post(() => { if (IsResumed) PerformPause(); if (started) PerformStop(); });
         }
 
+        /// <summary>The permission prompt covers this one (pause) until Host.AnswerPermissions.</summary>
         public void RequestPermissions(string[] permissions, int requestCode)
         {
             Host.Record(Host.PendingPermissions, (this, requestCode, permissions));
+            Host.Post(() => { if (IsResumed) PerformPause(); });
         }
 
         public virtual void OnRequestPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults) { }
@@ -125,6 +129,15 @@ namespace Android.App
         public void PerformStop() { started = false; OnStop(); }
         public void PerformDestroy() { IsDestroyed = true; OnDestroy(); }
         public void PerformActivityResult(int requestCode, Result resultCode, Intent data) { OnActivityResult(requestCode, resultCode, data); }
+
+        /// <summary>Back in front after an answer: start if stopped, the answer, resume.</summary>
+        internal void Return(Action answer)
+        {
+            Host.RunPending();
+            if (!started && !IsFinishing) PerformStart();
+            answer();
+            if (!IsResumed && !IsFinishing) PerformResume();
+        }
     }
 
     /// <summary>A started service; StartService runs its lifecycle on the main thread.</summary>

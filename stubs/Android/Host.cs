@@ -147,7 +147,7 @@ namespace Android.App
         {
             (Activity activity, int requestCode, Intent intent) p;
             lock (PendingResults) { p = PendingResults[PendingResults.Count - 1]; PendingResults.RemoveAt(PendingResults.Count - 1); }
-            p.activity.PerformActivityResult(p.requestCode, resultCode, data);
+            p.activity.Return(() => p.activity.PerformActivityResult(p.requestCode, resultCode, data));
         }
 
         /// <summary>The user's answer to the last permission request.</summary>
@@ -161,7 +161,7 @@ namespace Android.App
                 results[i] = grant ? Android.Content.PM.Permission.Granted : Android.Content.PM.Permission.Denied;
                 if (grant) lock (GrantedPermissions) GrantedPermissions.Add(p.permissions[i]);
             }
-            p.activity.OnRequestPermissionsResult(p.requestCode, p.permissions, results);
+            p.activity.Return(() => p.activity.OnRequestPermissionsResult(p.requestCode, p.permissions, results));
         }
 
         /// <summary>A menu item as the action bar hands it to OnOptionsItemSelected.</summary>
