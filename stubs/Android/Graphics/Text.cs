@@ -1,4 +1,4 @@
-// Stand-in for Android.Text (Xamarin.Android): TextPaint, StaticLayout (word-wrapped text drawn through SkiaSharp).
+// Stand-in for Android.Text (Xamarin.Android): TextPaint, StaticLayout (word-wrapped text drawn through SkiaSharp) and the text-changed event data.
 using System;
 using System.Collections.Generic;
 using Android.Graphics;
@@ -74,5 +74,18 @@ namespace Android.Text
                 canvas.DrawText(lines[i], x, topPad + i * lineHeight - ascent, paint);
             }
         }
+    }
+
+    public class TextChangedEventArgs : EventArgs
+    {
+        public TextChangedEventArgs(IEnumerable<char> text, int start, int before, int after)
+        {
+            Text = text; Start = start; BeforeCount = before; AfterCount = after;
+        }
+
+        public IEnumerable<char> Text { get; private set; }
+        public int Start { get; private set; }
+        public int BeforeCount { get; private set; }
+        public int AfterCount { get; private set; }
     }
 }
