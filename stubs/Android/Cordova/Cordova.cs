@@ -19,8 +19,6 @@ namespace Org.Apache.Cordova
     {
         PluginManager PluginManager { get; }
         CordovaPreferences Preferences { get; }
-        View View { get; }
-        void LoadUrl(string url);
         void HandleDestroy();
         void SendPluginResult(PluginResult cr, string callbackId);
         object PostMessage(string id, object data);
@@ -36,22 +34,14 @@ namespace Org.Apache.Cordova
         void Destroy();
     }
 
-    public class CordovaPreferences
-    {
-        readonly Dictionary<string, string> prefs = new Dictionary<string, string>();
-
-        public void Set(string name, string value) { prefs[name.ToLowerInvariant()] = value; }
-        public string GetString(string name, string defaultValue) { string v; return prefs.TryGetValue(name.ToLowerInvariant(), out v) ? v : defaultValue; }
-    }
+    public class CordovaPreferences { }
 
     public class PluginEntry
     {
-        public PluginEntry(string service, CordovaPlugin plugin) { Service = service; Plugin = plugin; PluginClass = plugin.GetType().FullName; }
+        public PluginEntry(string service, CordovaPlugin plugin) { Service = service; Plugin = plugin; }
 
         public string Service { get; private set; }
-        public string PluginClass { get; private set; }
         public CordovaPlugin Plugin { get; private set; }
-        public bool Onload { get; private set; }
     }
 
     /// <summary>Reads the app's res/xml/config.xml; the libraries here ship none, so it leaves the lists empty for the caller to fill.</summary>
@@ -59,7 +49,6 @@ namespace Org.Apache.Cordova
     {
         public IList<PluginEntry> PluginEntries { get; } = new List<PluginEntry>();
         public CordovaPreferences Preferences { get; } = new CordovaPreferences();
-        public string LaunchUrl { get; private set; } = "file:///android_asset/www/index.html";
 
         public void Parse(Android.Content.Context action) { }
     }
@@ -71,10 +60,8 @@ namespace Org.Apache.Cordova
 
         public CordovaWebViewImpl(ICordovaWebViewEngine cordovaWebViewEngine) { engine = cordovaWebViewEngine; }
 
-        public ICordovaWebViewEngine Engine { get { return engine; } }
         public PluginManager PluginManager { get; private set; }
         public CordovaPreferences Preferences { get; private set; }
-        public View View { get { return engine.View; } }
         public bool IsInitialized { get { return cordova != null; } }
 
         public void Init(ICordovaInterface cordova, IList<PluginEntry> pluginEntries, CordovaPreferences preferences)
@@ -139,7 +126,6 @@ namespace Org.Apache.Cordova
         {
             OnDestroy();
             pluginMap.Clear();
-            foreach (PluginEntry entry in entryMap.Values) if (entry.Onload) GetPlugin(entry.Service);
         }
 
         public CordovaPlugin GetPlugin(string service)
@@ -211,15 +197,11 @@ namespace Org.Apache.Cordova
     {
         public ICordovaWebView WebView { get; private set; }
         public ICordovaInterface Cordova { get; private set; }
-        protected CordovaPreferences Preferences { get; private set; }
-        public string ServiceName { get; private set; }
 
         public void PrivateInitialize(string serviceName, ICordovaInterface cordova, ICordovaWebView webView, CordovaPreferences preferences)
         {
-            ServiceName = serviceName;
             Cordova = cordova;
             WebView = webView;
-            Preferences = preferences;
             Initialize(cordova, webView);
             PluginInitialize();
         }
@@ -258,10 +240,6 @@ namespace Org.Apache.Cordova
             completion.TrySetResult(pluginResult);
         }
 
-        public void Success() { SendPluginResult(new PluginResult(PluginResult.Status.Ok)); }
-        public void Success(string message) { SendPluginResult(new PluginResult(PluginResult.Status.Ok, message)); }
-        public void Success(JSONObject message) { SendPluginResult(new PluginResult(PluginResult.Status.Ok, message)); }
-        public void Success(JSONArray message) { SendPluginResult(new PluginResult(PluginResult.Status.Ok, message)); }
         public void Error(string message) { SendPluginResult(new PluginResult(PluginResult.Status.Error, message)); }
     }
 
@@ -269,7 +247,7 @@ namespace Org.Apache.Cordova
     {
         public enum Status { NoResult, Ok, ClassNotFoundException, IllegalAccessException, InstantiationException, MalformedUrlException, IoException, InvalidAction, JsonException, Error }
 
-        public const int MessageTypeString = 1, MessageTypeJson = 2, MessageTypeNumber = 3, MessageTypeBoolean = 4;
+        public const int MessageTypeString = 1, MessageTypeJson = 2;
 
         static readonly string[] StatusMessages = { "No result", "OK", "Class not found", "Illegal access", "Instantiation error", "Malformed url", "IO error", "Invalid action", "JSON error", "Error" };
 
@@ -278,9 +256,6 @@ namespace Org.Apache.Cordova
         public PluginResult(Status status) : this(status, StatusMessages[(int)status]) { }
         public PluginResult(Status status, string message) : this(status, MessageTypeString, message) { }
         public PluginResult(Status status, JSONArray message) : this(status, MessageTypeJson, message.ToString()) { }
-        public PluginResult(Status status, JSONObject message) : this(status, MessageTypeJson, message.ToString()) { }
-        public PluginResult(Status status, int i) : this(status, MessageTypeNumber, i.ToString()) { }
-        public PluginResult(Status status, bool b) : this(status, MessageTypeBoolean, b ? "true" : "false") { }
 
         PluginResult(Status status, int messageType, string message) { this.status = (int)status; MessageType = messageType; StrMessage = message; }
 

@@ -4,7 +4,6 @@ using Android.Content;
 using Android.Graphics;
 using Android.Views;
 using Android.Webkit;
-using Org.Json;
 
 namespace Org.Apache.Cordova.Engine
 {
@@ -64,7 +63,7 @@ namespace Org.Apache.Cordova.Engine
         public void Destroy() { webView.Destroy(); }
     }
 
-    /// <summary>Tells the Cordova web view (and so its plugins and the Cordova interface) of page start, finish and errors.</summary>
+    /// <summary>Tells the Cordova web view (and so its plugins) of page start and finish.</summary>
     public class SystemWebViewClient : WebViewClient
     {
         protected readonly SystemWebViewEngine parentEngine;
@@ -85,12 +84,6 @@ namespace Org.Apache.Cordova.Engine
             if (!isCurrentlyLoading && !url.StartsWith("about:")) return;
             isCurrentlyLoading = false;
             Post("onPageFinished", url);
-        }
-
-        public override void OnReceivedError(WebView view, ClientError errorCode, string description, string failingUrl)
-        {
-            isCurrentlyLoading = false;
-            Post("onReceivedError", new JSONObject().Put("errorCode", (int)errorCode).Put("description", description).Put("url", failingUrl));
         }
 
         void Post(string id, object data)

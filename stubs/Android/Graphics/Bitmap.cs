@@ -17,26 +17,12 @@ namespace Android.Graphics
 
         public int Width { get { return Sk.Width; } }
         public int Height { get { return Sk.Height; } }
-        public bool IsRecycled { get { return Sk == null; } }
 
         public static Bitmap CreateBitmap(int width, int height, Config config)
         {
             var sk = new SKBitmap(width, height, config == Config.Rgb565 ? SKColorType.Rgb565 : SKColorType.Rgba8888, SKAlphaType.Premul);
             sk.Erase(SKColors.Transparent);
             return new Bitmap(sk);
-        }
-
-        public static Bitmap CreateBitmap(Bitmap source, int x, int y, int width, int height)
-        {
-            var sk = new SKBitmap(width, height);
-            if (!source.Sk.ExtractSubset(sk, new SKRectI(x, y, x + width, y + height))) throw new ArgumentException("x + width must be <= bitmap.width()");
-            return new Bitmap(sk.Copy());
-        }
-
-        public static Bitmap CreateScaledBitmap(Bitmap src, int dstWidth, int dstHeight, bool filter)
-        {
-            var sampling = filter ? new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.None) : new SKSamplingOptions(SKFilterMode.Nearest);
-            return new Bitmap(src.Sk.Resize(new SKImageInfo(dstWidth, dstHeight, src.Sk.ColorType, src.Sk.AlphaType), sampling));
         }
 
         public int GetPixel(int x, int y) { return (int)(uint)Sk.GetPixel(x, y); }
@@ -52,8 +38,6 @@ namespace Android.Graphics
             }
         }
 
-        public Task<bool> CompressAsync(CompressFormat format, int quality, Stream stream) { return Task.Run(() => Compress(format, quality, stream)); }
-
         public void Recycle() { if (Sk != null) { Sk.Dispose(); Sk = null; } }
         public void Dispose() { Recycle(); }
     }
@@ -64,10 +48,8 @@ namespace Android.Graphics
         {
             public bool InJustDecodeBounds { get; set; }
             public int InSampleSize { get; set; }
-            public Bitmap.Config InPreferredConfig { get; set; } = Bitmap.Config.Argb8888;
             public int OutWidth { get; set; }
             public int OutHeight { get; set; }
-            public string OutMimeType { get; set; }
         }
 
         public static Bitmap DecodeFile(string pathName) { return DecodeFile(pathName, null); }
@@ -81,19 +63,6 @@ namespace Android.Graphics
         }
 
         public static Task<Bitmap> DecodeFileAsync(string pathName) { return Task.Run(() => DecodeFile(pathName, null)); }
-        public static Task<Bitmap> DecodeFileAsync(string pathName, Options opts) { return Task.Run(() => DecodeFile(pathName, opts)); }
-
-        public static Bitmap DecodeStream(Stream stream) { return DecodeStream(stream, null, null); }
-
-        public static Bitmap DecodeStream(Stream stream, Rect outPadding, Options opts)
-        {
-            var ms = new MemoryStream();
-            stream.CopyTo(ms);
-            return DecodeByteArray(ms.ToArray(), 0, (int)ms.Length, opts);
-        }
-
-        public static Bitmap DecodeByteArray(byte[] data, int offset, int length) { return DecodeByteArray(data, offset, length, null); }
-
         // As on Android: bounds only when asked, a power-of-two sample size, null for what is no image.
         public static Bitmap DecodeByteArray(byte[] data, int offset, int length, Options opts)
         {
@@ -105,7 +74,6 @@ namespace Android.Graphics
                 while (opts != null && sample * 2 <= opts.InSampleSize) sample *= 2;
                 if (opts != null)
                 {
-                    opts.OutMimeType = "image/" + codec.EncodedFormat.ToString().ToLowerInvariant();
                     opts.OutWidth = opts.InJustDecodeBounds ? codec.Info.Width : codec.Info.Width / sample;
                     opts.OutHeight = opts.InJustDecodeBounds ? codec.Info.Height : codec.Info.Height / sample;
                     if (opts.InJustDecodeBounds) return null;

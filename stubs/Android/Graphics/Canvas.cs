@@ -8,21 +8,12 @@ namespace Android.Graphics
     {
         internal SKCanvas Sk;
 
-        public Canvas(Bitmap bitmap) { Sk = new SKCanvas(bitmap.Sk); Width = bitmap.Width; Height = bitmap.Height; }
+        public Canvas(Bitmap bitmap) { Sk = new SKCanvas(bitmap.Sk); }
 
-        public int Width { get; private set; }
-        public int Height { get; private set; }
         public int Density { get; set; }
 
         public void DrawColor(Color color) { Sk.DrawColor(color.ToSk(), SKBlendMode.SrcOver); }
         public void Translate(float dx, float dy) { Sk.Translate(dx, dy); }
-        public int Save() { return Sk.Save(); }
-        public void Restore() { Sk.Restore(); }
-
-        public void DrawBitmap(Bitmap bitmap, float left, float top, Paint paint)
-        {
-            using (SKPaint p = paint == null ? new SKPaint() : paint.ToSk()) Sk.DrawBitmap(bitmap.Sk, left, top, p);
-        }
 
         public void DrawBitmap(Bitmap bitmap, Rect src, Rect dst, Paint paint)
         {
@@ -30,8 +21,6 @@ namespace Android.Graphics
             using (SKImage image = SKImage.FromBitmap(bitmap.Sk))
                 Sk.DrawImage(image, src == null ? new SKRect(0, 0, bitmap.Width, bitmap.Height) : src.ToSk(), dst.ToSk(), new SKSamplingOptions(SKFilterMode.Linear), p);
         }
-
-        public void DrawRect(Rect rect, Paint paint) { using (SKPaint p = paint.ToSk()) Sk.DrawRect(rect.ToSk(), p); }
 
         public void DrawText(string text, float x, float y, Paint paint)
         {
@@ -52,7 +41,6 @@ namespace Android.Graphics
         public float TextSize { get; set; } = 12;
         public Align TextAlign { get; set; }
         public bool AntiAlias { get; set; }
-        public int Alpha { get { return Color.A; } set { Color c = Color; c.A = (byte)value; Color = c; } }
 
         public float MeasureText(string text) { using (SKFont f = ToSkFont()) return f.MeasureText(text); }
 
@@ -71,8 +59,6 @@ namespace Android.Graphics
         public int Top { get; set; }
         public int Right { get; set; }
         public int Bottom { get; set; }
-        public int Width() { return Right - Left; }
-        public int Height() { return Bottom - Top; }
 
         internal SKRect ToSk() { return new SKRect(Left, Top, Right, Bottom); }
     }

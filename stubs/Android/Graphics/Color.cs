@@ -23,12 +23,9 @@ namespace Android.Graphics
 
         internal SKColor ToSk() { return new SKColor(R, G, B, A); }
 
-        public static Color Transparent { get { return new Color(0); } }
         public static Color Black { get { return new Color(0, 0, 0); } }
         public static Color White { get { return new Color(255, 255, 255); } }
         public static Color Gray { get { return new Color(0x88, 0x88, 0x88); } }
         public static Color Red { get { return new Color(255, 0, 0); } }
-        public static Color Green { get { return new Color(0, 255, 0); } }
-        public static Color Blue { get { return new Color(0, 0, 255); } }
     }
 }

@@ -8,8 +8,6 @@ namespace Android.Graphics.Drawables
     public abstract class Drawable : IDisposable
     {
         public Rect Bounds { get; set; } = new Rect();
-        public virtual int IntrinsicWidth { get { return -1; } }
-        public virtual int IntrinsicHeight { get { return -1; } }
 
         public void SetBounds(int left, int top, int right, int bottom) { Bounds = new Rect(left, top, right, bottom); }
         public abstract void Draw(Canvas canvas);
@@ -23,8 +21,6 @@ namespace Android.Graphics.Drawables
         public BitmapDrawable(Resources res, Bitmap bitmap) { Bitmap = bitmap; }
 
         public Bitmap Bitmap { get; private set; }
-        public override int IntrinsicWidth { get { return Bitmap.Width; } }
-        public override int IntrinsicHeight { get { return Bitmap.Height; } }
 
         public void SetTileModeXY(Shader.TileMode xmode, Shader.TileMode ymode) { tileX = xmode; tileY = ymode; }
 
@@ -58,9 +54,6 @@ namespace Android.Graphics.Drawables
             this.bitmap = bitmap;
             this.padding = padding ?? new Rect();
         }
-
-        public override int IntrinsicWidth { get { return bitmap.Width; } }
-        public override int IntrinsicHeight { get { return bitmap.Height; } }
 
         public override void Draw(Canvas canvas)
         {

@@ -13,7 +13,6 @@ namespace Android.Text
         public enum Alignment { AlignNormal, AlignOpposite, AlignCenter }
 
         public abstract int Height { get; }
-        public abstract int LineCount { get; }
         public abstract void Draw(Canvas canvas);
         public void Dispose() { }
     }
@@ -62,8 +61,6 @@ namespace Android.Text
         }
 
         public override int Height { get { return height; } }
-        public override int LineCount { get { return lines.Count; } }
-        public int Width { get { return width; } }
 
         public override void Draw(Canvas canvas)
         {

@@ -8,27 +8,17 @@ namespace Android.Net
         internal NetworkInfo(ConnectivityType type, bool connected) { Type = type; IsConnected = connected; }
 
         public ConnectivityType Type { get; private set; }
-        public string TypeName { get { return Type == ConnectivityType.Wifi ? "WIFI" : Type == ConnectivityType.Mobile ? "MOBILE" : Type.ToString().ToUpperInvariant(); } }
         public bool IsConnected { get; private set; }
-        public bool IsConnectedOrConnecting { get { return IsConnected; } }
-        public bool IsAvailable { get { return IsConnected; } }
     }
 
     public class ConnectivityManager : Java.Lang.Object
     {
-        public const string ConnectivityAction = "android.net.conn.CONNECTIVITY_CHANGE";
-
         /// <summary>Host side: the connection the device has; null when it has none.</summary>
         public static ConnectivityType? DeviceConnection { get; set; } = ConnectivityType.Wifi;
 
         public NetworkInfo ActiveNetworkInfo
         {
             get { return DeviceConnection == null ? null : new NetworkInfo(DeviceConnection.Value, true); }
-        }
-
-        public NetworkInfo GetNetworkInfo(ConnectivityType networkType)
-        {
-            return new NetworkInfo(networkType, DeviceConnection == networkType);
         }
     }
 }

@@ -58,7 +58,6 @@ namespace Android.Media
             return -1;
         }
 
-        public void Release() { }
         public void Dispose() { }
     }
 }

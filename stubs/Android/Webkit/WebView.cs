@@ -67,7 +67,7 @@ namespace Android.Webkit
         public void PerformLinkClick(string url)
         {
             WebViewClient client = WebViewClient ?? new WebViewClient();
-            if (!client.ShouldOverrideUrlLoading(this, new WebResourceRequest(url, true, true))) LoadUrl(url);
+            if (!client.ShouldOverrideUrlLoading(this, new WebResourceRequest(url, true))) LoadUrl(url);
         }
 
         void ReportProgress(int progress)
@@ -78,7 +78,7 @@ namespace Android.Webkit
 
         byte[] Request(WebViewClient client, string url, bool mainFrame, out string mime)
         {
-            var request = new WebResourceRequest(url, mainFrame, false);
+            var request = new WebResourceRequest(url, mainFrame);
             WebResourceResponse response = client.ShouldInterceptRequest(this, request);
             byte[] data = null;
             mime = null;
@@ -182,18 +182,14 @@ namespace Android.Webkit
     {
         Android.Net.Uri Url { get; }
         bool IsForMainFrame { get; }
-        bool HasGesture { get; }
-        string Method { get; }
     }
 
     class WebResourceRequest : IWebResourceRequest
     {
-        public WebResourceRequest(string url, bool mainFrame, bool gesture) { Url = Android.Net.Uri.Parse(url); IsForMainFrame = mainFrame; HasGesture = gesture; }
+        public WebResourceRequest(string url, bool mainFrame) { Url = Android.Net.Uri.Parse(url); IsForMainFrame = mainFrame; }
 
         public Android.Net.Uri Url { get; private set; }
         public bool IsForMainFrame { get; private set; }
-        public bool HasGesture { get; private set; }
-        public string Method { get { return "GET"; } }
     }
 
     public class WebResourceResponse
