@@ -1,4 +1,4 @@
-// Stand-in for Android.Text (Xamarin.Android): TextPaint, StaticLayout (word-wrapped text drawn through SkiaSharp).
+// Stand-in for Android.Text (Xamarin.Android): TextPaint, StaticLayout (word-wrapped text drawn through SkiaSharp) and the text-changed event data.
 using System;
 using System.Collections.Generic;
 using Android.Graphics;
@@ -13,7 +13,6 @@ namespace Android.Text
         public enum Alignment { AlignNormal, AlignOpposite, AlignCenter }
 
         public abstract int Height { get; }
-        public abstract int LineCount { get; }
         public abstract void Draw(Canvas canvas);
         public void Dispose() { }
     }
@@ -62,8 +61,6 @@ namespace Android.Text
         }
 
         public override int Height { get { return height; } }
-        public override int LineCount { get { return lines.Count; } }
-        public int Width { get { return width; } }
 
         public override void Draw(Canvas canvas)
         {
@@ -74,5 +71,18 @@ namespace Android.Text
                 canvas.DrawText(lines[i], x, topPad + i * lineHeight - ascent, paint);
             }
         }
+    }
+
+    public class TextChangedEventArgs : EventArgs
+    {
+        public TextChangedEventArgs(IEnumerable<char> text, int start, int before, int after)
+        {
+            Text = text; Start = start; BeforeCount = before; AfterCount = after;
+        }
+
+        public IEnumerable<char> Text { get; private set; }
+        public int Start { get; private set; }
+        public int BeforeCount { get; private set; }
+        public int AfterCount { get; private set; }
     }
 }
