@@ -50,12 +50,13 @@ namespace Android.Webkit
             string mime;
             PageContent = Request(client, url, true, out mime);
             PageMimeType = mime;
-            if (PageContent != null && (mime ?? "text/html").StartsWith("text/html"))
+            Uri page;
+            if (PageContent != null && (mime ?? "text/html").StartsWith("text/html") && Uri.TryCreate(url, UriKind.Absolute, out page))
             {
                 foreach (Match m in Subresource.Matches(Encoding.UTF8.GetString(PageContent)))
                 {
                     Uri sub;
-                    if (Uri.TryCreate(new Uri(url), m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value, out sub))
+                    if (Uri.TryCreate(page, m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value, out sub))
                         Request(client, sub.ToString(), false, out mime);
                 }
             }
