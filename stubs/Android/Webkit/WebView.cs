@@ -116,13 +116,13 @@ namespace Android.Webkit
             bool trust = false;
             while (true)
             {
-                System.Security.Cryptography.X509Certificates.X509Certificate2 badCert = null;
+                SslCertificate certificate = null;
                 SslPolicyErrors sslErrors = SslPolicyErrors.None;
                 var handler = new HttpClientHandler();
                 handler.ServerCertificateCustomValidationCallback = (m, cert, chain, errors) =>
                 {
                     sslErrors = errors;
-                    badCert = cert;
+                    if (cert != null) certificate = new SslCertificate(cert.Subject, cert.Issuer, cert.NotBefore.ToString("o"), cert.NotAfter.ToString("o"));
                     return errors == SslPolicyErrors.None || trust;
                 };
                 try
@@ -141,7 +141,6 @@ namespace Android.Webkit
                     var sslHandler = new SslErrorHandler();
                     SslErrorType type = (sslErrors & SslPolicyErrors.RemoteCertificateNameMismatch) != 0 ? SslErrorType.Idmismatch
                         : (sslErrors & SslPolicyErrors.RemoteCertificateNotAvailable) != 0 ? SslErrorType.Invalid : SslErrorType.Untrusted;
-                    SslCertificate certificate = badCert == null ? null : new SslCertificate(badCert.Subject, badCert.Issuer, badCert.NotBefore.ToString("o"), badCert.NotAfter.ToString("o"));
                     client.OnReceivedSslError(this, sslHandler, new SslError(type, certificate, url));
                     if (!sslHandler.Proceeded) return null;
                     trust = true;
