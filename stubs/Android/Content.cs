@@ -382,6 +382,8 @@ namespace Android.Content.Res
         public Configuration Configuration => Host.Configuration;
         public string GetString(int id) { return (string)Host.Value(id); }
         public string[] GetStringArray(int id) { return (string[])Host.Value(id); }
+        public Android.Graphics.Color GetColor(int id) { return (Android.Graphics.Color)Host.Value(id); }
+        public Android.Graphics.Drawables.Drawable GetDrawable(int id) { return (Android.Graphics.Drawables.Drawable)Host.Value(id); }
 
         public partial class NotFoundException : Java.Lang.RuntimeException { public NotFoundException(string message) : base(message) { } }
     }

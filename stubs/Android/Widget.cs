@@ -3,20 +3,10 @@ using System;
 using System.Collections.Generic;
 using Android.App;
 using Android.Content;
+using Android.Graphics;
+using Android.Graphics.Drawables;
 using Android.Util;
 using Android.Views;
-
-namespace Android.Text
-{
-    public partial class TextChangedEventArgs : EventArgs
-    {
-        public TextChangedEventArgs(IEnumerable<char> text, int start, int before, int after) { Text = text; Start = start; BeforeCount = before; AfterCount = after; }
-        public IEnumerable<char> Text { get; }
-        public int Start { get; }
-        public int BeforeCount { get; }
-        public int AfterCount { get; }
-    }
-}
 
 namespace Android.Widget
 {
@@ -57,6 +47,8 @@ namespace Android.Widget
         public TextView(Context context, IAttributeSet attrs) : base(context, attrs) { }
 
         public event EventHandler<Android.Text.TextChangedEventArgs> TextChanged;
+        public int CurrentTextColor { get; private set; } = Color.Black.ToArgb();
+        public void SetTextColor(Color color) { CurrentTextColor = color.ToArgb(); }
 
         /// <summary>Setting it (as typing does) raises TextChanged.</summary>
         public string Text
@@ -123,6 +115,12 @@ namespace Android.Widget
     {
         public ImageView(Context context) : base(context) { }
         public ImageView(Context context, IAttributeSet attrs) : base(context, attrs) { }
+        public Drawable Drawable { get; private set; }
+        public ColorFilter ColorFilter { get; private set; }
+        public void SetImageBitmap(Bitmap bm) { Drawable = bm == null ? null : new BitmapDrawable(Context?.Resources, bm); }
+        /// <summary>Tints the image with the colour (SrcAtop), as Android does.</summary>
+        public void SetColorFilter(Color color) { ColorFilter = new PorterDuffColorFilter(color, PorterDuff.Mode.SrcAtop); }
+        public void SetColorFilter(ColorFilter cf) { ColorFilter = cf; }
     }
 
     public partial class ImageButton : ImageView
