@@ -62,7 +62,7 @@ namespace Android.Content
             }
         }
 
-        public virtual object GetSystemService(string name)
+        public virtual Java.Lang.Object GetSystemService(string name)
         {
             switch (name)
             {

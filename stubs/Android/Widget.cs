@@ -47,7 +47,7 @@ namespace Android.Widget
         public TextView(Context context, IAttributeSet attrs) : base(context, attrs) { }
 
         public event EventHandler<Android.Text.TextChangedEventArgs> TextChanged;
-        public int CurrentTextColor { get; private set; }
+        public int CurrentTextColor { get; private set; } = Color.Black.ToArgb();
         public void SetTextColor(Color color) { CurrentTextColor = color.ToArgb(); }
 
         /// <summary>Setting it (as typing does) raises TextChanged.</summary>
