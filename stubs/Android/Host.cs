@@ -65,6 +65,12 @@ namespace Android.App
             foreach (System.Collections.IList l in new System.Collections.IList[] { Toasts, Dialogs, StartedActivities, Broadcasts, Crashes, PendingResults, PendingPermissions, Android.OS.PowerManager.WakeLocks, Android.Gms.Gcm.GcmPubSub.Subscriptions })
                 lock (l) l.Clear();
             Android.Content.Context.ResetState();
+            // The device as it comes: nothing granted or known, portrait, no split screen.
+            lock (GrantedPermissions) GrantedPermissions.Clear();
+            lock (Content) Content.Clear();
+            InMultiWindowMode = false;
+            Display.Rotation = SurfaceOrientation.Rotation0;
+            Configuration.Orientation = Android.Content.Res.Orientation.Portrait;
             uiThread = Thread.CurrentThread;
             SynchronizationContext.SetSynchronizationContext(new MainContext());
             PackageName = packageName;
@@ -114,7 +120,7 @@ namespace Android.App
             }
         }
 
-        /// <summary>Creates the activity the intent names (or T) and brings it to the front.</summary>
+        /// <summary>Creates T with the intent (default: one naming T) and brings it to the front; one that finishes in OnCreate goes no further.</summary>
         public static T Launch<T>(Intent intent = null) where T : Activity, new()
         {
             var a = new T();
