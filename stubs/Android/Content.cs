@@ -149,18 +149,12 @@ namespace Android.Content
         public Intent(string action) { Action = action; }
         public Intent(string action, Uri uri) { Action = action; Data = uri; }
         public Intent(Context packageContext, System.Type type) { SetClass(packageContext, type); }
-        public Intent(Intent o)
-        {
-            Action = o.Action; Data = o.Data; Type = o.Type; Flags = o.Flags; Component = o.Component;
-            if (o.extras != null) extras = new Bundle(o.extras);
-        }
 
         public string Action { get; set; }
         public Uri Data { get; set; }
         public string Type { get; set; }
         public ActivityFlags Flags { get; set; }
         public ComponentName Component { get; set; }
-        public Bundle Extras => extras == null ? null : new Bundle(extras);
 
         public Intent SetAction(string action) { Action = action; return this; }
         /// <summary>As on Android, setting the type alone clears the data.</summary>
@@ -299,26 +293,11 @@ namespace Android.Content
         }
     }
 
-    /// <summary>The device's clipboard.</summary>
+    /// <summary>The device's clipboard (one per app run).</summary>
     public partial class ClipboardManager : Java.Lang.Object
     {
-        public ClipData PrimaryClip { get; set; }
-        public bool HasText => PrimaryClip != null && PrimaryClip.ItemCount > 0 && PrimaryClip.GetItemAt(0).Text != null;
-        public string Text
-        {
-            get { return HasText ? PrimaryClip.GetItemAt(0).Text : null; }
-            set { PrimaryClip = ClipData.NewPlainText(null, value); }
-        }
-    }
-
-    public partial class ClipData : Java.Lang.Object
-    {
-        readonly List<Item> items = new List<Item>();
-        public string Label { get; private set; }
-        public static ClipData NewPlainText(string label, string text) { var c = new ClipData { Label = label }; c.items.Add(new Item(text)); return c; }
-        public int ItemCount => items.Count;
-        public Item GetItemAt(int index) { return items[index]; }
-        public partial class Item : Java.Lang.Object { public Item(string text) { Text = text; } public string Text { get; } }
+        public bool HasText => Text != null;
+        public string Text { get; set; }
     }
 
     public partial class DialogClickEventArgs : EventArgs

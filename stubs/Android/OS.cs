@@ -16,8 +16,6 @@ namespace Android.OS
     {
         readonly Dictionary<string, object> map = new Dictionary<string, object>();
 
-        public Bundle() { }
-        public Bundle(Bundle b) { lock (b.map) foreach (var p in b.map) map[p.Key] = p.Value; }
 
         internal void Put(string key, object value) { lock (map) map[key] = value; }
         /// <summary>A missing key or a value of another type reads as the default, as on Android.</summary>

@@ -54,7 +54,6 @@ namespace Android.Views
         public bool IsFocused => focused == this;
         public ViewGroup.LayoutParams LayoutParameters { get; set; }
         public IBinder WindowToken => windowToken;
-        public Java.Lang.Object Tag { get; set; }
 
         public event EventHandler Click;
 

@@ -21,7 +21,6 @@ namespace Android.Widget
         public ToastLength Duration { get; }
         public GravityFlags Gravity { get; private set; } = GravityFlags.Bottom;
         public static Toast MakeText(Context context, string text, ToastLength duration) { return new Toast(context, text, duration); }
-        public static Toast MakeText(Context context, int resId, ToastLength duration) { return new Toast(context, context.GetString(resId), duration); }
         public void SetGravity(GravityFlags gravity, int xOffset, int yOffset) { Gravity = gravity; }
         public void Show() { Host.Record(Host.Toasts, this); }
         public override string ToString() { return Text; }
