@@ -50,12 +50,13 @@ namespace Android.Webkit
             string mime;
             PageContent = Request(client, url, true, out mime);
             PageMimeType = mime;
-            if (PageContent != null && (mime ?? "text/html").StartsWith("text/html"))
+            Uri page;
+            if (PageContent != null && (mime ?? "text/html").StartsWith("text/html") && Uri.TryCreate(url, UriKind.Absolute, out page))
             {
                 foreach (Match m in Subresource.Matches(Encoding.UTF8.GetString(PageContent)))
                 {
                     Uri sub;
-                    if (Uri.TryCreate(new Uri(url), m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value, out sub))
+                    if (Uri.TryCreate(page, m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value, out sub))
                         Request(client, sub.ToString(), false, out mime);
                 }
             }
@@ -115,13 +116,13 @@ namespace Android.Webkit
             bool trust = false;
             while (true)
             {
-                System.Security.Cryptography.X509Certificates.X509Certificate2 badCert = null;
+                SslCertificate certificate = null;
                 SslPolicyErrors sslErrors = SslPolicyErrors.None;
                 var handler = new HttpClientHandler();
                 handler.ServerCertificateCustomValidationCallback = (m, cert, chain, errors) =>
                 {
                     sslErrors = errors;
-                    badCert = cert;
+                    if (cert != null) certificate = new SslCertificate(cert.Subject, cert.Issuer, cert.NotBefore.ToString("o"), cert.NotAfter.ToString("o"));
                     return errors == SslPolicyErrors.None || trust;
                 };
                 try
@@ -140,7 +141,6 @@ namespace Android.Webkit
                     var sslHandler = new SslErrorHandler();
                     SslErrorType type = (sslErrors & SslPolicyErrors.RemoteCertificateNameMismatch) != 0 ? SslErrorType.Idmismatch
                         : (sslErrors & SslPolicyErrors.RemoteCertificateNotAvailable) != 0 ? SslErrorType.Invalid : SslErrorType.Untrusted;
-                    SslCertificate certificate = badCert == null ? null : new SslCertificate(badCert.Subject, badCert.Issuer, badCert.NotBefore.ToString("o"), badCert.NotAfter.ToString("o"));
                     client.OnReceivedSslError(this, sslHandler, new SslError(type, certificate, url));
                     if (!sslHandler.Proceeded) return null;
                     trust = true;
