@@ -7,7 +7,7 @@ namespace AppLib
     public class AppWebChromeClient : SystemWebChromeClient
     {
         private OnProgressChanged onProgressChanged;
-        private DateTime lastTime = DateTime.Now;
+        private DateTime lastTime = DateTime.MinValue;
         private int curProgress;
 
         public AppWebChromeClient(SystemWebViewEngine engine, OnProgressChanged onProgressChanged) : base(engine)
