@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Threading.Tasks;
-using Android.Views;
 using Org.Json;
 
 namespace Org.Apache.Cordova
@@ -27,7 +26,6 @@ namespace Org.Apache.Cordova
     public interface ICordovaWebViewEngine
     {
         ICordovaWebView CordovaWebView { get; }
-        View View { get; }
         void Init(ICordovaWebView parentWebView, ICordovaInterface cordova, PluginManager pluginManager);
         void LoadUrl(string url, bool clearNavigationStack);
         void ClearCache();

@@ -2,7 +2,6 @@
 using System;
 using Android.Content;
 using Android.Graphics;
-using Android.Views;
 using Android.Webkit;
 
 namespace Org.Apache.Cordova.Engine
@@ -47,7 +46,6 @@ namespace Org.Apache.Cordova.Engine
         public SystemWebViewEngine(SystemWebView webView) { this.webView = webView; }
 
         public ICordovaWebView CordovaWebView { get { return parentWebView; } }
-        public View View { get { return webView; } }
 
         public void Init(ICordovaWebView parentWebView, ICordovaInterface cordova, PluginManager pluginManager)
         {
