@@ -299,10 +299,10 @@ namespace Android.App
         /// <summary>The back key while shown.</summary>
         public virtual void OnBackPressed() { if (cancelable) Cancel(); }
 
-        /// <summary>The host's part: a touch outside the dialog; true when that cancelled it.</summary>
+        /// <summary>The host's part: a touch outside the dialog cancels it when it is cancelable and set to; true when it did.</summary>
         public bool PerformTouchOutside()
         {
-            if (!IsShowing || !canceledOnTouchOutside) return false;
+            if (!IsShowing || !cancelable || !canceledOnTouchOutside) return false;
             Cancel();
             return true;
         }
