@@ -130,10 +130,10 @@ namespace DortaZa {
             _eventReceiver = new EventReceiver(this, OnEventReceived);
             LocalBroadcastManager.GetInstance(this).RegisterReceiver(_eventReceiver, GetEventFilter());
             // OnStop dismisses the dialog but leaves _alertProcessing and _alertParams set, so an
-            // alert still unanswered when the activity stops is shown again on every resume until
+            // alert still unanswered when the activity stops is shown again on the next resume until
             // a button clears it. A custom msgView is not kept in _alertParams, so a re-shown
             // alert has only the text message.
-            if (_alertProcessing && _alertParams != null) {
+            if (_alertProcessing && _alertParams != null && _alert == null) {
                 ShowAlert(
                     _alertParams.AlertMessage,
                     _alertParams.AlertPositiveBtnText,
