@@ -195,3 +195,85 @@ namespace DortaZaTests
         }
     }
 }
+
+namespace DortaZaTests
+{
+    using DortaZa;
+
+    // D12: the dialog helpers as their callers use them.
+    public class DialogTests : AppTest
+    {
+        readonly Screen a;
+
+        public DialogTests() { Screen.Register(); a = Host.Launch<Screen>(); }
+
+        [Fact]
+        public void SimpleAlertDialogReportsABackCancelButNotADismissAndCanRefuseBack()
+        {
+            int cancels = 0;
+            var s = new SimpleAlertDialog(a, 3, "T", "M", () => cancels++);
+            s.Display();
+            var d = Host.LastDialog;
+            Assert.Equal(("T", "M", 3, false), (d.Title, d.Message, d.ThemeResId, d.PerformTouchOutside()));
+            d.OnBackPressed();
+            s.Display();
+            s.Dismiss();
+            Host.RunPending();
+            Assert.Equal(1, cancels);
+            Assert.DoesNotContain(Host.Dialogs, x => x.IsShowing);
+            new SimpleAlertDialog(a, 3, "only").Display(isCancelable: false);
+            Host.LastDialog.OnBackPressed();
+            Assert.True(Host.LastDialog.IsShowing);
+        }
+
+        [Fact]
+        public void AlertHandsTheDialogToOnPreparedBeforeShowingAndReportsCancelNotDismiss()
+        {
+            var calls = new List<string>();
+            var alert = new Alert(a, id => calls.Add("dismissed:" + id), 8) { IsCancelable = true, Message = "m" };
+            alert.Display((dialog, actionId) => calls.Add("prepared:" + actionId + dialog.IsShowing), 8);
+            Host.LastDialog.OnBackPressed();
+            alert.Display();
+            alert.Dismiss();
+            Host.RunPending();
+            Assert.Equal(new[] { "prepared:8False", "dismissed:8" }, calls);
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void OptionalProgressIndicatorReportsOnlyTheUsersCancel(bool user)
+        {
+            int killed = 0;
+            var p = new OptionalProgressIndicator(a, true, () => killed++);
+            p.Show("wait");
+            Assert.Equal(ScreenOrientation.Portrait, a.RequestedOrientation);
+            if (user) Host.LastDialog.OnBackPressed(); else p.Cancel();
+            Host.RunPending();
+            Assert.False(Host.LastDialog.IsShowing);
+            Assert.Equal(user ? 1 : 0, killed);
+            Assert.Equal(user ? "progress cancelled" : null, Host.LastToast?.Text);
+            if (!user) Assert.Equal(ScreenOrientation.Unspecified, a.RequestedOrientation);
+        }
+
+        [Fact]
+        public void StrictAndScreenOnIndicatorsIgnoreBackAndCancelReleasesTheirLocks()
+        {
+            var strict = new StrictProgressIndicator(a);
+            strict.Show("one");
+            var pi = new ProgressIndicator(a, 1, false, false, true, null);
+            pi.Show("two");
+            var wl = Assert.Single(PowerManager.WakeLocks);
+            Assert.Equal((WakeLockFlags.ScreenDim, true), (wl.Flags, wl.IsHeld));
+            foreach (var d in Host.Dialogs) d.OnBackPressed();
+            Host.RunPending();
+            Assert.Equal(2, Host.Dialogs.Count(d => d.IsShowing));
+            pi.Cancel();
+            strict.Cancel();
+            Host.RunPending();
+            Assert.DoesNotContain(Host.Dialogs, d => d.IsShowing);
+            Assert.False(wl.IsHeld);
+            Assert.Equal(ScreenOrientation.Unspecified, a.RequestedOrientation);
+        }
+    }
+}
