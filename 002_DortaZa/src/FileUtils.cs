@@ -43,7 +43,7 @@ namespace DortaZa
         }
 
         /// <summary>
-        /// Replaces filePath with the first free name and returns false after 49 tries. For
+        /// Replaces filePath with the first free name and returns false when 49 tries find none. For
         /// example, a.txt becomes a(1).txt, then a(2).txt.
         /// </summary>
         public static bool GetUniqueFilePath(ref string filePath)
@@ -59,7 +59,7 @@ namespace DortaZa
                 counter++;
             }
 
-            return counter < 50;
+            return !File.Exists(filePath);
         }
 
         /// <summary>
