@@ -14,14 +14,14 @@ using Host = Android.App.Host;
 
 namespace DortaZaTests
 {
-    /// <summary>The test's web server on a free loopback port: records each request and answers it with reply(context, number).</summary>
+    /// <summary>The test's web server on a free loopback port: records each request and answers it with reply.</summary>
     sealed class TestServer : IDisposable
     {
         readonly HttpListener listener = new HttpListener();
         public readonly string Url = "http://127.0.0.1:" + FreePort() + "/";
         public readonly List<(string method, string body, WebHeaderCollection headers)> Requests = new List<(string, string, WebHeaderCollection)>();
 
-        public TestServer(Action<HttpListenerContext, int> reply)
+        public TestServer(Action<HttpListenerContext> reply)
         {
             listener.Prefixes.Add(Url);
             listener.Start();
@@ -33,9 +33,8 @@ namespace DortaZaTests
                     try { c = await listener.GetContextAsync(); } catch (Exception) { return; }
                     var headers = new WebHeaderCollection();
                     headers.Add(c.Request.Headers);
-                    int n;
-                    lock (Requests) { Requests.Add((c.Request.HttpMethod, new StreamReader(c.Request.InputStream).ReadToEnd(), headers)); n = Requests.Count; }
-                    try { reply(c, n); c.Response.Close(); } catch (Exception) { }
+                    lock (Requests) Requests.Add((c.Request.HttpMethod, new StreamReader(c.Request.InputStream).ReadToEnd(), headers));
+                    try { reply(c); c.Response.Close(); } catch (Exception) { }
                 }
             });
         }
@@ -104,7 +103,7 @@ namespace DortaZaTests
         [Fact]
         public void ExecuteAsyncPostsInAsJsonAndFillsOutFromTheReply()
         {
-            using (var s = new TestServer((c, n) => TestServer.Send(c, 200, "{\"id\":7,\"title\":\"t\",\"ok\":true,\"score\":0.5,\"big\":1099511627776}")))
+            using (var s = new TestServer(c => TestServer.Send(c, 200, "{\"id\":7,\"title\":\"t\",\"ok\":true,\"score\":0.5,\"big\":1099511627776}")))
             {
                 var api = new ThingsApi(s.Url + "things");
                 (api.In.Name, api.In.Count, api.In.Flag, api.In.Ratio, api.In.Big) = ("n", 3, true, 0.25, 1L << 40);
@@ -125,7 +124,7 @@ namespace DortaZaTests
         [InlineData(500, 2)]
         public void AnErrorStatusIsTheResultCodeAndOnlyOthersThan403And404AreRetried(int status, int requests)
         {
-            using (var s = new TestServer((c, n) => TestServer.Send(c, status, "{}")))
+            using (var s = new TestServer(c => TestServer.Send(c, status, "{}")))
             {
                 var api = new ThingsApi(s.Url);
                 Assert.Equal(status, api.Execute());
@@ -140,7 +139,7 @@ namespace DortaZaTests
         [InlineData("<html>", 10001, null)]
         public void TheReplyFillsOutOrGivesItsCode(string reply, int code, string title)
         {
-            using (var s = new TestServer((c, n) => TestServer.Send(c, 200, reply)))
+            using (var s = new TestServer(c => TestServer.Send(c, 200, reply)))
             {
                 var api = new ThingsApi(s.Url);
                 Assert.Equal(code, api.Execute());
@@ -171,7 +170,7 @@ namespace DortaZaTests
         [InlineData(true, "never", 2, 401)]
         public void A401IsRetriedOnceWithNewHeadersWhenTheApiAsks(bool retry, string accepted, int requests, int code)
         {
-            using (var s = new TestServer((c, n) => TestServer.Send(c, c.Request.Headers["Token"] == accepted ? 200 : 401, "{\"id\":1}")))
+            using (var s = new TestServer(c => TestServer.Send(c, c.Request.Headers["Token"] == accepted ? 200 : 401, "{\"id\":1}")))
             {
                 var api = new ThingsApi(s.Url) { Retry = retry };
                 Assert.Equal(code, api.Execute());
@@ -191,7 +190,7 @@ namespace DortaZaTests
         [Fact]
         public void DownloadFileAsyncSavesTheFileInAHiddenFolderAndReportsProgress()
         {
-            using (var s = new TestServer((c, n) => TestServer.Send(c, 200, Data)))
+            using (var s = new TestServer(c => TestServer.Send(c, 200, Data)))
             {
                 var progress = new List<(string id, int p)>();
                 var t = new ThingsApi(s.Url).DownloadFileAsync(s.Url + "f.bin", Target(), "t1", (id, p) => { lock (progress) progress.Add((id, p)); });
@@ -212,7 +211,7 @@ namespace DortaZaTests
         [InlineData("missing", 404)]
         public void ADownloadReplacesTheOldFileOnlyWhenCompleteAndVerifiedAndLeavesNoPartFile(string kind, int code)
         {
-            using (var s = new TestServer((c, n) =>
+            using (var s = new TestServer(c =>
             {
                 if (kind == "missing") { TestServer.Send(c, 404, "no"); return; }
                 if (kind != "short") { TestServer.Send(c, 200, Data); return; }
