@@ -221,9 +221,14 @@ namespace DortaZaTests
             Host.RunPending();
             Assert.Equal(1, cancels);
             Assert.DoesNotContain(Host.Dialogs, x => x.IsShowing);
-            new SimpleAlertDialog(a, 3, "only").Display(isCancelable: false);
+            var only = new SimpleAlertDialog(a, 3, "only");
+            only.SetPositiveButton("OK", (o, e) => cancels += 10);
+            only.Display(false, null);
             Host.LastDialog.OnBackPressed();
             Assert.True(Host.LastDialog.IsShowing);
+            Host.LastDialog.GetButton((int)DialogButtonType.Positive).PerformClick();
+            Host.RunPending();
+            Assert.Equal((11, false), (cancels, Host.LastDialog.IsShowing));
         }
 
         [Fact]
