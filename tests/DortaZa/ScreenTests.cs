@@ -79,9 +79,9 @@ namespace DortaZaTests
             Assert.Equal(("T", "msg", 9), (d.Title, d.Message, d.ThemeResId));
             Tap(DialogButtonType.Negative);
             Assert.Equal(new[] { "Negative:5" }, b.Calls);
-            Host.Recreate(b);
+            var c = Host.Recreate(b);
             Assert.Empty(Showing());
-            b.ShowToast("saved", ToastLength.Long, GravityFlags.Top);
+            c.ShowToast("saved", ToastLength.Long, GravityFlags.Top);
             Assert.Equal(("saved", ToastLength.Long, GravityFlags.Top), (Host.LastToast.Text, Host.LastToast.Duration, Host.LastToast.Gravity));
         }
 
