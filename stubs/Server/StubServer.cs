@@ -126,7 +126,7 @@ namespace Stubs.Server
             string text;
             try
             {
-                h = JsonSerializer.Deserialize<MessageHeader>(DecryptHeader(Str(body, "msgheader")), CaseInsensitive);
+                h = JsonSerializer.Deserialize<MessageHeader>(AppLib.Utils.DecryptSessionString(Str(body, "msgheader")), CaseInsensitive);
                 text = Encoding.UTF8.GetString(Convert.FromBase64String(Str(body, "msgtextb64")));
             }
             catch (Exception) { return Results.BadRequest(); }
@@ -152,15 +152,6 @@ namespace Stubs.Server
             File.WriteAllText(Path.Combine(DataDir, "messages", m.Id + ".json"), JsonSerializer.Serialize(m));
             Console.WriteLine($"stored message {m.Id}: {m.Type} \"{m.Text}\" {m.ResName}");
             return Results.Json(new { });
-        }
-
-        static string DecryptHeader(string header)
-        {
-#if NO_APPLIB
-            throw new NotSupportedException("built without AppLib");
-#else
-            return AppLib.Utils.DecryptSessionString(header);
-#endif
         }
 
         static async Task<JsonElement> ReadBody(HttpContext c)
