@@ -9,14 +9,12 @@ namespace AppLib
     /// </summary>
     public class MsgWebApiBase<TI, TO> : WebApiBase<TI, TO> where TI : new() where TO : new()
     {
-        private readonly string url;
         private readonly int appInternalVersion;
         private readonly string instCode;
 
         protected MsgWebApiBase(string apiUrl, string apiName, int appInternalVersion, string instCode)
             : base(apiUrl, apiName, (apiUrl ?? "").TrimEnd('/') + "/" + apiName)
         {
-            url = (apiUrl ?? "").TrimEnd('/') + "/" + apiName;
             this.appInternalVersion = appInternalVersion;
             this.instCode = instCode;
             Method = WebApiRequestMethod.Post;
@@ -26,7 +24,7 @@ namespace AppLib
 
         public override string GetApiUrl()
         {
-            return url;
+            return ApiUrl;
         }
 
         public override void OnPreparingRequestHeader(WebHeaderCollection headers)
