@@ -37,9 +37,10 @@ namespace ErpAppShell
             this.fragment = fragment;
             this.BUNDLE_VERSION = packVersion;
             this.ASSET_DIRECTORY = Path.Combine(PlatformUtils.GetAppDataDirectoryPath(), ApiRoutes.AssetDirectoryName);
-            // The same address as the fragment's WebSource.
-            this.PROTOCOL_PREFIX = PxErp.Constants.LocalFileProtocol + homePageName + ".app-host.example";
-            this.LOADED_PAGE_URL = this.PROTOCOL_PREFIX + PxErp.Constants.HomePageRelativePath;
+            // The bundle's own host, as in the fragment's WebSource: its pages are served from the
+            // bundle and stay in the web view, every other address goes outside.
+            this.PROTOCOL_PREFIX = PxErp.Constants.LocalFileProtocol + homePageName + ".app-host.example/";
+            this.LOADED_PAGE_URL = this.PROTOCOL_PREFIX + PxErp.Constants.HomePageRelativePath.TrimStart('/');
             this.onHomePageLoaded = onHomePageLoaded;
         }
 
@@ -50,7 +51,7 @@ namespace ErpAppShell
 
         public override bool ShouldOverrideUrlLoading(Android.Webkit.WebView e, string v)
         {
-            if(v.StartsWith(PxErp.Constants.LocalFileProtocol, StringComparison.OrdinalIgnoreCase))
+            if(v.StartsWith(PROTOCOL_PREFIX, StringComparison.OrdinalIgnoreCase))
             {
                 return false;
             }
@@ -65,7 +66,7 @@ namespace ErpAppShell
         public override bool ShouldOverrideUrlLoading(Android.Webkit.WebView e, IWebResourceRequest v)
         {
             string url = v.Url.ToString();
-            if (url.StartsWith(PxErp.Constants.LocalFileProtocol, StringComparison.OrdinalIgnoreCase)) return false;
+            if (url.StartsWith(PROTOCOL_PREFIX, StringComparison.OrdinalIgnoreCase)) return false;
             else if (fragment != null)
             {
                 fragment.OpenExternalUrl(url);
@@ -90,7 +91,7 @@ namespace ErpAppShell
 
         public override WebResourceResponse ShouldInterceptRequest(Android.Webkit.WebView e, string v)
         {
-            if (v.StartsWith(PxErp.Constants.LocalFileProtocol, StringComparison.OrdinalIgnoreCase))
+            if (v.StartsWith(PROTOCOL_PREFIX, StringComparison.OrdinalIgnoreCase))
             {
                 string pathSegment = new Uri(v).AbsolutePath;
                 byte[] pageContent = null;

@@ -1,7 +1,8 @@
 namespace PxErp
 {
     /// <summary>
-    /// The web shell's pages are served from the local bundle under https://{home page name}.app-host.example.
+    /// The web shell's pages are served from the local bundle under LocalFileProtocol + the home
+    /// page name + ".app-host.example", as the fragment's WebSource names them.
     /// </summary>
     public static class Constants
     {
