@@ -1,3 +1,5 @@
+using ALmgn1RMbc5Ifmal5f;
+
 namespace AppLib
 {
     /// <summary>
@@ -11,10 +13,10 @@ namespace AppLib
         public const string ProcessCommandAppCleanupTmpDir = "AppCleanupTmpDir";
         public const string ExtraKeyClearPostId = "ClearPostId";
 
-        // FileSyncService requests.
-        public const string ExtraKeyProcessType = "ProcessType";
-        public const string ExtraKeyPostId = "PostId";
-        public const string ProcessTypeAdd = "Add";
+        // FileSyncService requests, under the names InstMsgSyncService starts it with.
+        public static readonly string ExtraKeyProcessType = ResourceStringDecryptor.ReadDecryptedString(3956);
+        public static readonly string ExtraKeyPostId = ResourceStringDecryptor.ReadDecryptedString(4094);
+        public static readonly string ProcessTypeAdd = ResourceStringDecryptor.ReadDecryptedString(4110);
         public const string ProcessTypeCancel = "Cancel";
 
         public const string IntentInstMsgsRefreshAction = "AppLib.InstMsgsRefresh";
