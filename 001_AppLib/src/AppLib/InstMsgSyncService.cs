@@ -1079,7 +1079,8 @@ namespace AppLib
 
                             using (Stream responseStream = response.GetResponseStream())
                             {
-                                responseStream.ReadTimeout = 20000;
+                                if (responseStream.CanTimeout)
+                                    responseStream.ReadTimeout = 20000;
 
                                 using (FileStream fileStream = File.Create(tempFilePath))
                                 {
