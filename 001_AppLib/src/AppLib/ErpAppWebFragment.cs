@@ -607,6 +607,7 @@ namespace AppLib
 
                             //---encrypt for future
                             var combine = EncryptBytes(System.Text.Encoding.UTF8.GetBytes(content), key);
+                            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(localFilePath));
                             System.IO.File.WriteAllBytes(localFilePath, combine);
 
                             System.IO.File.Delete(oldFilePath);
@@ -666,6 +667,7 @@ namespace AppLib
                         while (System.IO.File.Exists(oldFilePath) == true)
                         {
                             content = System.IO.File.ReadAllText(oldFilePath, Encoding.UTF8);
+                            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(localFilePath));
                             System.IO.File.WriteAllText(localFilePath, content, Encoding.UTF8);
 
                             System.IO.File.Delete(oldFilePath);
