@@ -270,7 +270,7 @@ namespace AppLib
                 string filePath = System.IO.Path.Combine(DownloadsFolder, fileNameClean);
 
                 //---copies the stream of bytes to a disk file and opens it in doc view
-                PlatformUtils.OpenFileInOtherApp(this.RootActivity, localFilePath, filePath, extension);
+                PlatformUtils.OpenFileInOtherApp(this.RootActivity, localFilePath, filePath, extension.TrimStart('.'));
             }
         }
 
