@@ -1128,7 +1128,7 @@ namespace AppLib
                                     FileSyncService.GetFileChecksum(tempFilePath) != fileChksm)
                                 {
                                     File.Delete(tempFilePath);
-                                    return HttpStatusCode.RequestedRangeNotSatisfiable;
+                                    return HttpStatusCode.Conflict;
                                 }
 
                                 if (File.Exists(filePath))
