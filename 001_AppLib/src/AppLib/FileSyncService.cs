@@ -149,12 +149,11 @@ namespace AppLib
                     DownloadProgressMessageHandler(tempPost.Key, (int)PostFileState.OnDevice_Downloading_Cancelled);
                 }
 
+                LatestStartId = startId;
                 if(TaskIds.Count == 0)
                 {
                     ExitService();
                 }
-
-                LatestStartId = startId;
             }
         }
 
