@@ -29,6 +29,7 @@ namespace AppLibTests.Services
             State.InstCode = "I1";
             State.StorageId = "S1";
             State.AppInternalVersion = 7;
+            Directory.CreateDirectory(State.ThumbnailImagesPath);
         }
 
         protected static string Hidden(int n) { return ResourceStringDecryptor.ReadDecryptedString(n); }
