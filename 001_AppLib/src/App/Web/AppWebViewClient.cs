@@ -11,7 +11,7 @@ namespace App.Web
     /// WebView client for the portal: keeps portal pages in the WebView and hands every other link
     /// to the host fragment to open outside the app.
     /// </summary>
-    class AppWebViewClient : SystemWebViewClient
+    public class AppWebViewClient : SystemWebViewClient
     {
         public AppLib.OnInternetError InternetErrorCallback;
 
