@@ -216,6 +216,7 @@ namespace AppLib
                 GetMeta(out source, out publicSource);
                 if (string.IsNullOrEmpty(source) && string.IsNullOrEmpty(publicSource))
                     return 2;
+                syncState = DataAccessLayer.GetItem<SyncState>(syncState.Key);
             }
 
             source += ResourceStringDecryptor.ReadDecryptedString(5172);
