@@ -1,4 +1,6 @@
-// Example: the host's and the caller's part. Start the stub server first (README), then: dotnet run --project example -- [server URL]
+// The example: does the host's and the app's part against a running stub server.
+// Start the server first: dotnet run --project stubs/Server -- --urls http://127.0.0.1:5080
+// Then: dotnet run --project example -- http://127.0.0.1:5080
 using System;
 using System.IO;
 using System.Linq;
@@ -14,132 +16,128 @@ using AppLib;
 using Org.Apache.Cordova.Engine;
 
 string server = args.Length > 0 ? args[0].TrimEnd('/') : "http://127.0.0.1:5080";
-string dir = Path.Combine(Path.GetTempPath(), "example-app");
-var app = new ExampleApp();
-app.MainAppState = new DortaZa.ApplicationState
-{
-    ApiUrl = server + "/api", StorageUrlFormat = server + "/storage/", StorageId = "school", InstCode = "SCHOOL", AppInternalVersion = 1,
-    TempStoragePath = Path.Combine(dir, "tmp")
-};
-Directory.CreateDirectory(app.MainAppState.TempStoragePath);
+string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "example-" + Guid.NewGuid().ToString("N"));
+var app = new DortaZa.Application { MainAppState = new DortaZa.ApplicationState() };
 Host.Boot(app, dir);
-Note.Register();
+var state = app.MainAppState;
+(state.ApiUrl, state.StorageUrlFormat, state.InstCode, state.AppInternalVersion, state.TempStoragePath) =
+    (server + "/api", server + "/storage/", "DEMO", 1, Host.CacheDir);
+NoteScreen.Register();
 
-void Tap() { Host.LastDialog.GetButton((int)DialogButtonType.Positive).PerformClick(); Host.RunPending(); }
-void Shown(string what) => Console.WriteLine($"{what}: dialog \"{Host.LastDialog?.Message}\", toast \"{Host.LastToast?.Text}\"");
+// The note screen, opened with the message token the web shell hands on.
+var intent = new Android.Content.Intent(app, typeof(NoteScreen));
+intent.PutExtra(StrLib.SESSION_TOKEN, Utils.EncryptSessionString(JsonSerializer.Serialize(new { InstCode = "DEMO", InstKey = "K1", MsgGrpId = 7, MsgGrpTitle = "Class 3" })));
+void Send(bool asImage)
+{
+    var note = Host.Launch<NoteScreen>(intent);
+    note.EtMessage.Text = asImage ? "Sports day moves to Friday." : "Homework: page 12.";
+    Console.WriteLine($"note for '{note.TvFor.Text}': {note.TvChar.Text} characters");
+    (asImage ? note.BtnSendAsImage : note.BtnSendAsText).PerformClick();
+    if (asImage) Host.RunUntil(() => Host.LastDialog.View?.FindViewById<ImageView>(NoteScreen.Preview).Drawable != null);
+    Console.WriteLine($"dialog: {Host.LastDialog.Message}" + (asImage ? " (with the rendered preview)" : ""));
+    Host.LastDialog.GetButton((int)DialogButtonType.Positive).PerformClick();
+    Host.RunUntil(() => note.IsFinishing);
+    Console.WriteLine($"toast: {Host.LastToast?.Text}");
+}
+Send(false);
+Send(true);
 
-// A note as text, then as an image.
-var text = Host.Launch<Note>();
-text.EtMessage.Text = "Sports day moves to Friday.";
-Console.WriteLine($"note typed, counter {text.TvChar.Text}");
-text.BtnSendAsText.PerformClick();
-Shown("send as text");
-Tap();
-Host.RunUntil(() => text.IsFinishing);
-Shown("text sent");
-var image = Host.Launch<Note>();
-image.EtMessage.Text = "Bring your sports kit!";
-image.BtnSendAsImage.PerformClick();
-var preview = image.Prompt.FindViewById<ImageView>(Note.Preview);
-Host.RunUntil(() => preview.Drawable != null);
-Shown("send as image (preview rendered)");
-Tap();
-Host.RunUntil(() => image.IsFinishing);
-Shown("image sent");
-
-// The web shell: bundle, home page, one local data call through the plugin.
-var home = Host.Launch<Home>();
-var shell = new Shell { HomePageName = "school", PackVersion = 1, ApiUrl = app.MainAppState.ApiUrl, InstCode = "SCHOOL",
-    StorageUrl = app.MainAppState.StorageUrl, VolatileStorageId = app.MainAppState.VolatileStorageId, TempStoragePath = Host.CacheDir };
+// The web shell: bundle download, home page from the local bundle, one local data call through the plugin.
+var home = Host.Launch<ShellScreen>();
+var shell = new ShellFragment { HomePageName = "school", PackVersion = 1, ApiUrl = state.ApiUrl, InstCode = state.InstCode, TempStoragePath = Host.CacheDir };
 shell.PerformAttach(home);
 shell.PerformCreate(null);
 shell.PerformCreateView(home.LayoutInflater, null, null);
 shell.PerformStart();
 shell.PerformResume();
 var download = shell.DownloadThemeAsync(server + "/content/bundle.zip", server + "/content/index.html", null);
-Host.RunUntil(() => download.IsCompleted, 30000);
-Console.WriteLine($"bundle download: \"{download.Result}\" (empty = done)");
+Host.RunUntil(() => download.IsCompleted);
+Console.WriteLine($"bundle download: {(download.Result == "" ? "done" : download.Result)}");
 shell.PrepareResources();
 shell.LoadUrl();
-var web = (SystemWebView)shell.FragmentView.FindViewById(Home.WebId);
-string page = System.Text.Encoding.UTF8.GetString(web.PageContent);
-Console.WriteLine($"home page {web.Url} loaded {shell.HomeLoaded}x, {page.Length} bytes, title \"{page.Split("<title>").Last().Split("</title>")[0]}\"");
-var plugins = web.CordovaWebView.PluginManager;
-var set = plugins.Exec("ErpFragmentPG", "SetLocalData", JsonSerializer.Serialize(new[] { "prefs", "user", "{\"name\":\"Kim\"}" }));
-Host.RunUntil(() => set.IsFinished);
-var get = plugins.Exec("ErpFragmentPG", "GetLocalData", JsonSerializer.Serialize(new[] { "prefs", "user" }));
-Host.RunUntil(() => get.IsFinished);
+Host.RunUntil(() => shell.HomeLoaded);
+var web = (SystemWebView)shell.FragmentView.FindViewById(ShellScreen.WebId);
+Console.WriteLine($"home page {web.Url}:\n{System.Text.Encoding.UTF8.GetString(web.PageContent ?? new byte[0])}");
+var pm = web.CordovaWebView.PluginManager;
+var set = pm.Exec("ErpFragmentPG", "SetLocalData", "[\"profile\",\"user\",\"{\\\"name\\\":\\\"Dana\\\"}\"]");
+Host.RunUntil(() => set.Result != null);
+var get = pm.Exec("ErpFragmentPG", "GetLocalData", "[\"profile\",\"user\"]");
+Host.RunUntil(() => get.Result != null);
 Console.WriteLine($"local data stored and read back: {get.Result.StrMessage}");
 
 // What the server stored.
 using (var http = new HttpClient())
     foreach (var m in JsonDocument.Parse(http.GetStringAsync(server + "/messages").Result).RootElement.EnumerateArray())
-        Console.WriteLine($"server message {m.GetProperty("id")}: {m.GetProperty("type")} \"{m.GetProperty("text")}\" resource {m.GetProperty("resId")} {m.GetProperty("resName")} {m.GetProperty("resSize")}");
+        Console.WriteLine($"stored message: {m}");
+Directory.Delete(dir, true);
 
-class ExampleApp : DortaZa.Application { }
-
-/// <summary>The app's note screen: views made in code, the image prompt and theme resources in the host's registry.</summary>
-class Note : TextMessageBase
+/// <summary>The app's note screen: its views made in code, its dialog views, colours and drawables in the registry.</summary>
+class NoteScreen : TextMessageBase
 {
-    public const int PromptId = 1, Progress = 2, Preview = 3, Chk = 4, Seek = 5, Row = 6, Themes = 7, Titles = 8, Item = 9, L = 10, C = 11, R = 12, Bg = 13, Ink = 14;
-    public View Prompt => Host.Dialogs.Last(d => d.View != null).View;
+    public const int Prompt = 200, Progress = 201, Preview = 202, Chk = 203, Seek = 204, WmRow = 205, Themes = 206, Titles = 207,
+        Left = 209, Center = 210, Right = 211, Paper = 220, Ink = 221, Tile = 222;
 
     protected override void OnCreate(Bundle savedInstanceState)
     {
         base.OnCreate(savedInstanceState);
-        (OuterLayout, EtMessage) = (new LinearLayout(this), new TextMessageEditText(this));
+        OuterLayout = new LinearLayout(this);
+        EtMessage = new TextMessageEditText(this);
         (BtnDone, BtnSendAsText, BtnSendAsImage, BtnCancel) = (new Button(this), new Button(this), new Button(this), new Button(this));
         (TvChar, TvTotal, TvFor) = (new TextView(this), new TextView(this), new TextView(this));
-        foreach (View v in new View[] { EtMessage, TvChar, TvTotal, TvFor, BtnDone, BtnSendAsText, BtnSendAsImage, BtnCancel }) OuterLayout.AddView(v);
+        foreach (View v in new View[] { TvFor, EtMessage, TvChar, TvTotal, BtnDone, BtnSendAsText, BtnSendAsImage, BtnCancel }) OuterLayout.AddView(v);
         SetContentView(OuterLayout);
-        (PromptViewResId, PbProgressResId, PreviewImageResId, ChkWatermarkResId, SbWatermarkResId, LlWatermarkResId) = (PromptId, Progress, Preview, Chk, Seek, Row);
-        (SpinnerResId, AdapterDataResId, AdapterViewResId, LeftBtnResId, CenterBtnResId, RightBtnResId) = (Themes, Titles, Item, L, C, R);
+        (PromptViewResId, PbProgressResId, PreviewImageResId, ChkWatermarkResId, SbWatermarkResId, LlWatermarkResId) = (Prompt, Progress, Preview, Chk, Seek, WmRow);
+        (SpinnerResId, AdapterDataResId, AdapterViewResId, LeftBtnResId, CenterBtnResId, RightBtnResId) = (Themes, Titles, Titles, Left, Center, Right);
         foreach (var p in typeof(TextMessageBase).GetProperties().Where(p => p.Name.StartsWith("Theme")))
-            p.SetValue(this, p.Name.EndsWith("TxtClrId") ? Ink : Bg);
-        (BtnColor, TipTileBorderColor) = (new Color(255, 0, 0), new Color(120, 60, 20));
+            p.SetValue(this, p.Name.EndsWith("TxtClrId") ? Ink : new[] { "CorkBoard", "BrickWall", "RedLeather" }.Any(p.Name.Contains) ? Tile : Paper);
+        (BtnColor, TipTileBorderColor) = (Color.Red, Color.Gray);
         TempStoragePath = ((DortaZa.Application)Application).MainAppState.TempStoragePath;
         Init();
     }
 
     public static void Register()
     {
-        Host.Layouts[PromptId] = c =>
+        Host.Layouts[Prompt] = c =>
         {
             var root = new FrameLayout(c);
-            var row = new LinearLayout(c) { Id = Row };
+            var row = new LinearLayout(c) { Id = WmRow };
             row.AddView(new CheckBox(c) { Id = Chk });
             row.AddView(new SeekBar(c) { Id = Seek });
             foreach (View v in new View[] { new ProgressBar(c) { Id = Progress }, new ImageView(c) { Id = Preview }, row, new Spinner(c) { Id = Themes },
-                new ImageButton(c) { Id = L }, new ImageButton(c) { Id = C }, new ImageButton(c) { Id = R } }) root.AddView(v);
+                new ImageButton(c) { Id = Left }, new ImageButton(c) { Id = Center }, new ImageButton(c) { Id = Right } })
+                root.AddView(v);
             return root;
         };
-        Host.Values[Titles] = new[] { "Plain", "Yellow Note", "Blue Note", "Green Note", "Classic Board", "Black Board", "Green Board", "Cork Board",
-            "Calm Ivory", "Bright Blue", "Vintage", "Angel Pink", "Elegant Strips", "Vibrant", "Vivid", "Brick Wall", "Red Leather" };
+        Host.Values[Titles] = new[] { "Plain", "Yellow Note", "Blue Note", "Green Note", "Classic Board", "Black Board", "Green Board", "Cork Board", "Calm Ivory",
+            "Bright Blue", "Vintage", "Angel Pink", "Elegant Strips", "Vibrant", "Vivid", "Brick Wall", "Red Leather" };
         Host.Values[Ink] = new Color(20, 20, 80);
-        Host.Values[Bg] = (Func<object>)(() =>
-        {
-            var b = Bitmap.CreateBitmap(24, 24, Bitmap.Config.Argb8888);
-            using (var canvas = new Canvas(b)) canvas.DrawColor(new Color(250, 220, 40));
-            return new NinePatchDrawable(null, b, null, new Rect(8, 8, 8, 8), null);
-        });
+        Host.Values[Paper] = (Func<object>)(() => new NinePatchDrawable(null, Filled(new Color(250, 220, 40)), null, new Rect(4, 4, 4, 4), null));
+        Host.Values[Tile] = (Func<object>)(() => new BitmapDrawable(null, Filled(new Color(150, 90, 40))));
+    }
+
+    static Bitmap Filled(Color colour)
+    {
+        var b = Bitmap.CreateBitmap(16, 16, Bitmap.Config.Argb8888);
+        using (var c = new Canvas(b)) c.DrawColor(colour);
+        return b;
     }
 }
 
-/// <summary>The app's home screen holding the web view.</summary>
-class Home : DortaZa.Activity
+/// <summary>The app's home screen, holding the web view.</summary>
+class ShellScreen : DortaZa.Activity
 {
-    public const int Layout = 20, WebId = 21;
-    static Home() { Host.Layouts[Layout] = c => { var f = new FrameLayout(c); f.AddView(new SystemWebView(c) { Id = WebId }); return f; }; }
+    public const int Layout = 300, WebId = 301;
+    static ShellScreen() { Host.Layouts[Layout] = c => { var f = new FrameLayout(c); f.AddView(new SystemWebView(c) { Id = WebId }); return f; }; }
 }
 
-class Shell : ErpAppWebFragment
+/// <summary>The app's web shell fragment.</summary>
+class ShellFragment : ErpAppWebFragment
 {
-    public int HomeLoaded;
-
+    public bool HomeLoaded;
     public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
     {
-        FragmentView = inflater.Inflate(Home.Layout, container);
-        Initialize(FragmentView, Home.WebId, () => HomeLoaded++);
+        FragmentView = inflater.Inflate(ShellScreen.Layout, container);
+        Initialize(FragmentView, ShellScreen.WebId, () => HomeLoaded = true);
         return FragmentView;
     }
 }

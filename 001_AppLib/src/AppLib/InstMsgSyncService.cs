@@ -216,6 +216,7 @@ namespace AppLib
                 GetMeta(out source, out publicSource);
                 if (string.IsNullOrEmpty(source) && string.IsNullOrEmpty(publicSource))
                     return 2;
+                syncState = DataAccessLayer.GetItem<SyncState>(syncState.Key);
             }
 
             source += ResourceStringDecryptor.ReadDecryptedString(5172);
@@ -1079,7 +1080,8 @@ namespace AppLib
 
                             using (Stream responseStream = response.GetResponseStream())
                             {
-                                responseStream.ReadTimeout = 20000;
+                                if (responseStream.CanTimeout)
+                                    responseStream.ReadTimeout = 20000;
 
                                 using (FileStream fileStream = File.Create(tempFilePath))
                                 {
@@ -1127,7 +1129,7 @@ namespace AppLib
                                     FileSyncService.GetFileChecksum(tempFilePath) != fileChksm)
                                 {
                                     File.Delete(tempFilePath);
-                                    return HttpStatusCode.RequestedRangeNotSatisfiable;
+                                    return HttpStatusCode.Conflict;
                                 }
 
                                 if (File.Exists(filePath))
