@@ -281,9 +281,8 @@ namespace AppLib
                         SimpleAlert = null;
                         ExecuteImagePost(dstImgFileName, dstImgFilePath, dstTnImgFilePath);
 
-                        // tnBmp is null when decoding failed, and both button handlers dispose it
-                        // without a check.
-                        tnBmp.Dispose();
+                        // tnBmp is null when the picked file could not be decoded.
+                        tnBmp?.Dispose();
                     });
 
                     SimpleAlert.SetNegativeButton("취소", (o, e) =>
@@ -300,7 +299,7 @@ namespace AppLib
                             File.Delete(dstTnImgFilePath);
                         }
 
-                        tnBmp.Dispose();
+                        tnBmp?.Dispose();
 
                         Finish();
                     });
