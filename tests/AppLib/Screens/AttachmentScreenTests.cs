@@ -101,14 +101,16 @@ namespace AppLibTests.Screens
             Assert.Empty(Directory.GetFiles(Temp));
         }
 
-        [Fact]
-        public void A2_CancelAtThePhotoPromptDeletesTheCopiesAndCloses()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void A2_CancelAtThePhotoPromptDeletesTheCopiesAndCloses(bool readable)
         {
             Grant();
-            string src = File("p.png", Image(50, 40, SKEncodedImageFormat.Png));
+            string src = File("p.png", readable ? Image(50, 40, SKEncodedImageFormat.Png) : Encoding.UTF8.GetBytes("not an image"));
             var a = Host.Launch<PhotoScreen>();
             Assert.True(Pick(src));
-            Assert.Equal(2, Directory.GetFiles(Temp).Length);
+            Assert.Equal(readable ? 2 : 1, Directory.GetFiles(Temp).Length);
             Tap(DialogButtonType.Negative);
             Assert.True(a.IsFinishing);
             Assert.Empty(Directory.GetFiles(Temp));
