@@ -102,7 +102,9 @@ namespace Stubs.Server
             app.MapGet("/content/index.html", () => Results.Bytes(home, "text/html"));
             app.MapGet("/messages", () => Results.Json(Messages));
 
-            app.Start();
+            // Started and stopped off the caller's context: a booted Android stand-in's main thread
+            // only runs queued work when its run pumps it.
+            Task.Run(() => app.StartAsync()).GetAwaiter().GetResult();
             BaseUrl = app.Urls.First().TrimEnd('/');
         }
 
@@ -167,7 +169,7 @@ namespace Stubs.Server
 
         public void Dispose()
         {
-            app.StopAsync().GetAwaiter().GetResult();
+            Task.Run(() => app.StopAsync()).GetAwaiter().GetResult();
             ((IDisposable)app).Dispose();
         }
     }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Android.App;
 using Android.Content;
 using Android.Graphics;
@@ -106,11 +105,7 @@ namespace AppLibTests.Screens
 
         protected ServerTest()
         {
-            // the server starts and stops off the app's main-thread context, which only runs when the test pumps it
-            var main = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(null);
             Server = StubServer.Start(System.IO.Path.Combine(Dir, "server"));
-            SynchronizationContext.SetSynchronizationContext(main);
             Temp = Directory.CreateDirectory(System.IO.Path.Combine(Dir, "tmp")).FullName;
             var s = App.MainAppState;
             (s.ApiUrl, s.InstCode, s.AppInternalVersion, s.TempStoragePath) = (Server.ApiUrl, "INST", 42, Temp);
@@ -121,7 +116,6 @@ namespace AppLibTests.Screens
 
         public new void Dispose()
         {
-            SynchronizationContext.SetSynchronizationContext(null);
             Server.Dispose();
             base.Dispose();
         }
