@@ -244,7 +244,14 @@ namespace AppLib
             HttpStatusCode httpStatus = InstMsgSyncService.DownloadFile(shellState.StorageUrl + shellState.MessageStorageId + DataLayerMessages.UploadDirMessageAttachments + p.ResId, filePath, p.Key, DownloadProgressMessageHandler, shellState.WebRequestFileSync, true, fileChecksum);
             shellState.BeingDownloadedPostId = string.Empty;
 
-            if (httpStatus == HttpStatusCode.OK)
+            if (IsCurrentPostInterrupted) //Cancelled while downloading: whatever the download gave is dropped.
+            {
+                File.Delete(filePath);
+                p.State = (int)PostFileState.OnDevice_Downloading_Cancelled;
+                dalObj.SaveItem<Post>(p);
+                DownloadProgressMessageHandler(p.Key, (int)PostFileState.OnDevice_Downloading_Cancelled);
+            }
+            else if (httpStatus == HttpStatusCode.OK)
             {
                 try
                 {

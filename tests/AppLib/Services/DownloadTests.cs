@@ -137,6 +137,25 @@ namespace AppLibTests.Services
         }
 
         [Fact]
+        public void CancelDuringTheDownloadEndsThePostCancelledWithNoFile()
+        {
+            gate.Reset();
+            Post("Slow", PostType.Text, new byte[] { 1, 2, 3 });
+
+            Send(DataLayerMessages.ProcessTypeAdd, "Slow");
+            Assert.True(Host.RunUntil(() => storage.Count == 1));
+            Send(DataLayerMessages.ProcessTypeCancel, "Slow");
+            Host.RunPending();
+            gate.Set();
+            RunToEnd();
+
+            Assert.Equal(PostFileState.OnDevice_Downloading_Cancelled, StateOf("Slow"));
+            Assert.Equal(-5, ProgressOf("Slow").Last());
+            Assert.Empty(Directory.GetFiles(State.MessageFilesPath, "Slow*"));
+            Assert.Equal(0, Count("DownloadQueue"));
+        }
+
+        [Fact]
         public void CancelToAnIdleServiceMarksThePostAndStops()
         {
             Post("P1", PostType.Image, Jpeg());
