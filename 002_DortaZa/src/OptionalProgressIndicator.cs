@@ -75,6 +75,10 @@ namespace DortaZa
                     onProgressKilled();
                 }
                 Toast.MakeText(activity, "progress cancelled", ToastLength.Short).Show();
+                if (lockOrientation)
+                {
+                    PlatformUtils.ReleaseScreenOrientationLock(activity);
+                }
             }
         }
     }

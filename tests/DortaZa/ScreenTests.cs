@@ -258,7 +258,7 @@ namespace DortaZaTests
             Assert.False(Host.LastDialog.IsShowing);
             Assert.Equal(user ? 1 : 0, killed);
             Assert.Equal(user ? "progress cancelled" : null, Host.LastToast?.Text);
-            if (!user) Assert.Equal(ScreenOrientation.Unspecified, a.RequestedOrientation);
+            Assert.Equal(ScreenOrientation.Unspecified, a.RequestedOrientation);
         }
 
         [Fact]
