@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Xml;
 using System.Xml.Linq;
 using Android.App;
 using Android.OS;
@@ -233,7 +234,7 @@ namespace Android.Content
         {
             this.file = file;
             if (!File.Exists(file)) return;
-            foreach (var e in XElement.Load(file).Elements())
+            foreach (var e in XElement.Load(file, LoadOptions.PreserveWhitespace).Elements())
             {
                 string k = (string)e.Attribute("name"), v = (string)e.Attribute("value");
                 switch (e.Name.LocalName)
@@ -258,19 +259,25 @@ namespace Android.Content
         {
             lock (map)
             {
-                if (clear) map.Clear();
+                var next = clear ? new Dictionary<string, object>() : new Dictionary<string, object>(map);
                 foreach (var c in changes)
-                    if (c.Value == null) map.Remove(c.Key); else map[c.Key] = c.Value;
+                    if (c.Value == null) next.Remove(c.Key); else next[c.Key] = c.Value;
                 var root = new XElement("map");
-                foreach (var p in map)
+                foreach (var p in next)
                 {
                     var name = p.Value is string ? "string" : p.Value is bool ? "boolean" : p.Value is int ? "int" : "long";
                     var e = new XElement(name, new XAttribute("name", p.Key));
                     if (p.Value is string s) e.Value = s; else e.Add(new XAttribute("value", p.Value.ToString().ToLowerInvariant()));
                     root.Add(e);
                 }
+                // Written to memory first, so a value XML refuses leaves the file and the map as they were;
+                // line breaks as entities, so a value reads back exactly.
+                var xml = new MemoryStream();
+                using (var w = XmlWriter.Create(xml, new XmlWriterSettings { Indent = true, NewLineHandling = NewLineHandling.Entitize })) root.Save(w);
                 Directory.CreateDirectory(Path.GetDirectoryName(file));
-                root.Save(file);
+                File.WriteAllBytes(file, xml.ToArray());
+                map.Clear();
+                foreach (var p in next) map[p.Key] = p.Value;
                 return true;
             }
         }

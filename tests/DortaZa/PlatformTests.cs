@@ -19,11 +19,11 @@ namespace DortaZaTests
         [Fact]
         public void PreferencesAreKeptAcrossReadsAndARestart()
         {
-            Assert.True(PlatformUtils.SetStringPreference("p", "s", "v"));
+            Assert.True(PlatformUtils.SetStringPreference("p", "s", "  \r\n"));
             Assert.True(PlatformUtils.SetBoolPreference("p", "b", true));
             Assert.True(PlatformUtils.SetIntPreference("p", "i", 42));
             Host.Boot(new TestApp(), Dir);
-            Assert.Equal(("v", true, 42), (PlatformUtils.GetStringPreference("p", "s", "d"), PlatformUtils.GetBoolPreference("p", "b", false), PlatformUtils.GetIntPreference("p", "i", 0)));
+            Assert.Equal(("  \r\n", true, 42), (PlatformUtils.GetStringPreference("p", "s", "d"), PlatformUtils.GetBoolPreference("p", "b", false), PlatformUtils.GetIntPreference("p", "i", 0)));
             Assert.Equal(("d", false, -1), (PlatformUtils.GetStringPreference("p", "x", "d"), PlatformUtils.GetBoolPreference("q", "b", false), PlatformUtils.GetIntPreference("p", "y", -1)));
         }
 
