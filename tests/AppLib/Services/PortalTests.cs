@@ -47,13 +47,16 @@ namespace AppLibTests.Services
             Assert.Equal(new[] { Intent.ActionView + " http://127.0.0.1:1/other" }, Opened());
         }
 
-        // The portal's own marker is hidden-184: with no prefixes given, every link goes outside, in both forms.
+        // The portal's own marker is hidden-184: with no prefixes given, every link goes outside, in both forms,
+        // also one whose path or query names the marker.
         [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public void WithoutPrefixesEveryLinkGoesOutside(bool requestForm)
+        [InlineData(true, "portal/home")]
+        [InlineData(false, "portal/home")]
+        [InlineData(true, "search?q=hidden-184")]
+        [InlineData(false, "hidden-184/home")]
+        public void WithoutPrefixesEveryLinkGoesOutside(bool requestForm, string path)
         {
-            string url = server.Url + "portal/home";
+            string url = server.Url + path;
             bool taken = requestForm ? TakeAsRequest(url) : client.ShouldOverrideUrlLoading(view, url);
 
             Assert.True(taken);

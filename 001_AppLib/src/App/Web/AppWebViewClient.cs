@@ -66,9 +66,9 @@ namespace App.Web
         /// </summary>
         public override bool ShouldOverrideUrlLoading(Android.Webkit.WebView e, string v)
         {
-            // A URL counts as internal if it contains the built-in marker or starts with one of
-            // the external prefixes, compared without case.
-            bool x = v.Contains(ResourceStringDecryptor.ReadDecryptedString(184));
+            // A URL counts as internal if its scheme and host contain the built-in marker or it
+            // starts with one of the external prefixes, compared without case.
+            bool x = Uri.TryCreate(v, UriKind.Absolute, out Uri u) && u.GetComponents(UriComponents.SchemeAndServer, UriFormat.Unescaped).Contains(ResourceStringDecryptor.ReadDecryptedString(184));
 
             if (!x && GetExternalUrlPrefixes() != null)
                 x = GetExternalUrlPrefixes().Any(f => v.StartsWith(f, StringComparison.OrdinalIgnoreCase));
@@ -105,7 +105,7 @@ namespace App.Web
         public override bool ShouldOverrideUrlLoading(Android.Webkit.WebView e, IWebResourceRequest v)
         {
             string x = v.Url.ToString();
-            bool y = x.Contains(ResourceStringDecryptor.ReadDecryptedString(184));
+            bool y = Uri.TryCreate(x, UriKind.Absolute, out Uri u) && u.GetComponents(UriComponents.SchemeAndServer, UriFormat.Unescaped).Contains(ResourceStringDecryptor.ReadDecryptedString(184));
 
             if (!y && GetExternalUrlPrefixes() != null)
                 y = GetExternalUrlPrefixes().Any(bi => x.StartsWith(bi, StringComparison.OrdinalIgnoreCase));
