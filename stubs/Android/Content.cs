@@ -156,6 +156,8 @@ namespace Android.Content
         public string Type { get; set; }
         public ActivityFlags Flags { get; set; }
         public ComponentName Component { get; set; }
+        /// <summary>The only app a broadcast is delivered to; the stand-in's receivers are all the app's own.</summary>
+        public string Package { get; private set; }
 
         public Intent SetAction(string action) { Action = action; return this; }
         /// <summary>As on Android, setting the type alone clears the data.</summary>
@@ -163,6 +165,7 @@ namespace Android.Content
         public Intent SetDataAndType(Uri data, string type) { Data = data; Type = type; return this; }
         public Intent AddFlags(ActivityFlags flags) { Flags |= flags; return this; }
         public Intent SetClass(Context packageContext, System.Type type) { Component = new ComponentName(packageContext, type); return this; }
+        public Intent SetPackage(string packageName) { Package = packageName; return this; }
 
         Intent Put(string name, object value) { (extras ?? (extras = new Bundle())).Put(name, value); return this; }
         public Intent PutExtra(string name, string value) { return Put(name, value); }

@@ -62,6 +62,7 @@ namespace AppLib
 
                 intent.PutExtra("code", code);
                 intent.PutExtra("key", key);
+                intent.SetPackage(PackageName);
 
                 // Receivers inside the app are delivered before this call returns, ahead of any
                 // system-wide send.
@@ -91,6 +92,9 @@ namespace AppLib
         {
             try
             {
+                // System-wide sends reach only this app's receivers.
+                intent.SetPackage(PackageName);
+
                 // In this overload, strategy 4 goes system-wide only and skips local delivery.
                 if (backupStrategy == 4)
                 {

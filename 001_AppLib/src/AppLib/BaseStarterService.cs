@@ -67,8 +67,9 @@ namespace AppLib
                 Intent intent = new Intent(action);
 
                 intent.PutExtra("code", code);
+                intent.SetPackage(PackageName);
 
-                // Sent system-wide with no receiver permission.
+                // Sent system-wide, but only to this app's receivers.
                 SendOrderedBroadcast(intent, null);
             }
             catch (Exception)

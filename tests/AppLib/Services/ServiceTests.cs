@@ -90,16 +90,18 @@ namespace AppLibTests.Services
 
             Assert.Equal(local, Local.Count == 1);
             Assert.Equal(global, Host.Broadcasts.Count == 1);
+            Assert.All(Host.Broadcasts, b => Assert.Equal(Host.PackageName, b.Package));
             var sent = Local.Concat(Host.Broadcasts).First();
             if (!intentForm)
                 Assert.Equal((200, "K1"), (sent.GetIntExtra("code", 0), sent.GetStringExtra("key")));
         }
 
         [Fact]
-        public void StarterServiceCompletionGoesSystemWide()
+        public void StarterServiceCompletionGoesSystemWideToTheAppOnly()
         {
             new FileSyncService().BroadcastCompletion("Done", 416);
-            Assert.Equal(416, Assert.Single(Host.Broadcasts).GetIntExtra("code", 0));
+            var sent = Assert.Single(Host.Broadcasts);
+            Assert.Equal((416, Host.PackageName), (sent.GetIntExtra("code", 0), sent.Package));
         }
 
         Post AddPost(InstituteDal dal, string key, PostType type, int minute, bool withFiles)
