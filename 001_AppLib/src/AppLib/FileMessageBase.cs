@@ -148,11 +148,11 @@ namespace AppLib
 					return;
 				}
 
-				string fileName = fileData.FileName;
+				string fileName = System.IO.Path.GetFileName(fileData.FileName);
 				string dstFilePath = System.IO.Path.Combine(TempStoragePath, fileName);
 
-				// The picked file is copied into temp storage under its own name, so a file with
-				// the same name there is overwritten.
+				// The picked file is copied into temp storage under its own name, without any folder
+				// part, so a file with the same name there is overwritten.
 				System.IO.File.WriteAllBytes(dstFilePath, fileData.DataArray);
 
 				// The dialog callbacks send the file through this captured reference.
