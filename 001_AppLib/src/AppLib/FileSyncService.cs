@@ -13,7 +13,7 @@ using DortaZa;
 
 namespace AppLib
 {
-    [Service(Exported = true, Enabled = true)]
+    [Service(Exported = false, Enabled = true)]
     public class FileSyncService : BaseStarterService
     {
         InstituteDal dalObj;

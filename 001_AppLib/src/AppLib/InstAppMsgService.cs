@@ -7,7 +7,7 @@ using DortaZa;
 
 namespace AppLib
 {
-    [Service(Exported = true, Enabled = true)]
+    [Service(Exported = false, Enabled = true)]
     public class InstAppMsgService : BaseIntentService
     {
         public InstAppMsgService() : base("InstAppMsgService")

@@ -12,7 +12,7 @@ using Uri = System.Uri;
 
 namespace AppLib
 {
-    [Service(Enabled = true, Exported = true)]
+    [Service(Enabled = true, Exported = false)]
     public class InstMsgSyncService : BaseIntentService
     {
         private InstituteDal DataAccessLayer;
