@@ -1118,7 +1118,7 @@ namespace AppLib
                                     fileStream.Flush();
                                     fileStream.Close();
 
-                                    if (totalBytesRead != contentLength)
+                                    if (contentLength > 0 && totalBytesRead != contentLength)
                                     {
                                         File.Delete(tempFilePath);
                                         return HttpStatusCode.Conflict;
@@ -1147,11 +1147,11 @@ namespace AppLib
             }
             catch (WebException webException)
             {
-                File.Delete(filePath);
+                File.Delete(tempFilePath);
 
                 if (webException.Response != null)
                 {
-                    HttpWebResponse errorResponse = webException.Response as HttpWebResponse;
+                    using HttpWebResponse errorResponse = webException.Response as HttpWebResponse;
 
                     if (resetConnectionOnError &&
                         (int)errorResponse.StatusCode != 404 && (int)errorResponse.StatusCode != 401 &&
@@ -1168,7 +1168,7 @@ namespace AppLib
                         {
                         }
 
-                        return DownloadFile(url, filePath, postId, progressHandler, cwr, false, "");
+                        return DownloadFile(url, filePath, postId, progressHandler, cwr, false, fileChksm);
                     }
 
                     if ((int)errorResponse.StatusCode == 404)
@@ -1187,12 +1187,12 @@ namespace AppLib
                     {
                     }
 
-                    return DownloadFile(url, filePath, postId, progressHandler, cwr, false, "");
+                    return DownloadFile(url, filePath, postId, progressHandler, cwr, false, fileChksm);
                 }
             }
             catch (System.Exception)
             {
-                File.Delete(filePath);
+                File.Delete(tempFilePath);
             }
 
             return statusCode;

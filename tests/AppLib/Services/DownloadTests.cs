@@ -22,6 +22,7 @@ namespace AppLibTests.Services
         readonly TestServer storage;
         readonly List<(string post, int state)> progress = new List<(string, int)>();
         readonly InstituteDal dal;
+        bool chunked;
 
         public DownloadTests()
         {
@@ -29,7 +30,8 @@ namespace AppLibTests.Services
             {
                 if (c.Request.Url.AbsolutePath.EndsWith("/slow")) gate.Wait(10000);
                 byte[] data;
-                if (files.TryGetValue(c.Request.Url.AbsolutePath, out data)) TestServer.Send(c, 200, data);
+                if (files.TryGetValue(c.Request.Url.AbsolutePath, out data) && chunked) { c.Response.SendChunked = true; c.Response.OutputStream.Write(data); }
+                else if (data != null) TestServer.Send(c, 200, data);
                 else TestServer.Send(c, 404, "");
             });
             State.StorageUrlFormat = storage.Url;
@@ -101,6 +103,19 @@ namespace AppLibTests.Services
             Assert.Equal(PostFileState.OnDevice_Downloading_Error, StateOf("P1"));
             Assert.Empty(Directory.GetFiles(State.MessageFilesPath, "P1*"));
             Assert.False(File.Exists(FileOf("P1", State.ThumbnailImagesPath)));
+        }
+
+        [Fact]
+        public void AnAttachmentServedWithoutItsLengthIsDownloaded()
+        {
+            chunked = true;
+            Post("P1", PostType.Text, new byte[] { 1, 2, 3 });
+
+            Send(DataLayerMessages.ProcessTypeAdd, "P1");
+            RunToEnd();
+
+            Assert.Equal(PostFileState.OnDevice_Downloading_Completed, StateOf("P1"));
+            Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(FileOf("P1")));
         }
 
         [Fact]
