@@ -1041,11 +1041,12 @@ namespace AppLib
         {
             try
             {
-                using (StreamReader sr = new StreamReader(this.RootActivity.Assets.Open(assetFilePath)))
+                using (Stream asset = this.RootActivity.Assets.Open(assetFilePath))
+                using (MemoryStream content = new MemoryStream())
                 {
-                    string content = sr.ReadToEnd();
+                    asset.CopyTo(content);
 
-                    return System.Text.Encoding.ASCII.GetBytes(content);
+                    return content.ToArray();
                 }
             }
             catch (System.Exception ubex)

@@ -52,6 +52,16 @@ namespace AppLibTests.WebShell
         }
 
         [Fact]
+        public void AnAppAssetIsReadAsItsBytes()
+        {
+            Start();
+            byte[] png = { 0x89, (byte)'P', (byte)'N', (byte)'G', 0x0D, 0x0A, 0x1A, 0x0A, 0, 0xFF };
+            Directory.CreateDirectory(Host.AssetsDir);
+            File.WriteAllBytes(Path.Combine(Host.AssetsDir, "logo.png"), png);
+            Assert.Equal(png, Shell.GetLocalAssetFile("logo.png"));
+        }
+
+        [Fact]
         public void LinksOfTheBundleStayInTheViewAndOthersGoOutside()
         {
             StartWithBundle();
