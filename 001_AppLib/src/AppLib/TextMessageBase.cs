@@ -1057,8 +1057,8 @@ namespace AppLib {
                     // The preview copy uses JPEG quality 80. The rendered source uses quality 70.
                     Imaging.CompressBitmapToFileEx(outImage, mImgFilePath, Bitmap.CompressFormat.Jpeg, 80);
                 }
-                outImage.Recycle();
-                outImage.Dispose();
+                outImage?.Recycle();
+                outImage?.Dispose();
 
                 // The dialog may have been dismissed while decoding was awaited. In that case the
                 // preview is not updated.
