@@ -39,7 +39,11 @@ namespace AppLib
             BroadcastCompletion(ResourceStringDecryptor.ReadDecryptedString(4844), 1, 200, "");
 
             if (DataAccessLayer == null)
+            {
+                AppState.IsMsgSyncCallInProgress = false;
+                BroadcastCompletion(ResourceStringDecryptor.ReadDecryptedString(4888), 1, 200, "");
                 return;
+            }
 
             if (!string.IsNullOrEmpty(ServiceCommand))
             {
@@ -885,7 +889,7 @@ namespace AppLib
             {
                 if (webException.Response != null)
                 {
-                    HttpWebResponse errorResponse = webException.Response as HttpWebResponse;
+                    using HttpWebResponse errorResponse = webException.Response as HttpWebResponse;
 
                     if (errorResponse.StatusCode == HttpStatusCode.Forbidden
                         || errorResponse.StatusCode == HttpStatusCode.Unauthorized)
@@ -985,7 +989,7 @@ namespace AppLib
             {
                 if (webException.Response != null)
                 {
-                    HttpWebResponse errorResponse = webException.Response as HttpWebResponse;
+                    using HttpWebResponse errorResponse = webException.Response as HttpWebResponse;
 
                     if (resetConnectionOnError &&
                         (int)errorResponse.StatusCode != 404 && (int)errorResponse.StatusCode != 401 &&
