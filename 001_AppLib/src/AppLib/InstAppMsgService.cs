@@ -30,7 +30,7 @@ namespace AppLib
                 {
                     case DataLayerMessages.ProcessCommandAppPostClear:
                         {
-                            string PostId = intent.GetStringExtra(DataLayerMessages.ExtraKeyClearPostId);
+                            string PostId = intent.GetStringExtra(DataLayerMessages.ExtraKeyClearPostId) ?? "";
                             string Sql;
                             if (string.IsNullOrEmpty(PostId))
                             {
