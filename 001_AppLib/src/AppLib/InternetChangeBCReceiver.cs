@@ -16,17 +16,17 @@ namespace AppLib
         {
             try
             {
-                // Acts only once some connection exists, then disables itself first so later
-                // connectivity broadcasts do not start the sync again.
+                // Acts only once some connection exists, then, once the sync has started, disables
+                // itself so later connectivity broadcasts do not start the sync again.
                 if (Global.GetInternetConnectionType() != enmInternetConnectionType.icNone)
                 {
+                    Intent ixt = new Intent(context, typeof(InstMsgSyncService)).PutExtra(ResourceStringDecryptor.ReadDecryptedString(346), ResourceStringDecryptor.ReadDecryptedString(356));
+                    context.StartService(ixt);
                     ComponentName receiver = new ComponentName(context, Class.FromType(typeof(InternetChangeBCReceiver)));
                     // DontKillApp keeps the running process alive while the component state
                     // changes.
                     context.PackageManager.SetComponentEnabledSetting(receiver, 
                         global::Android.Content.PM.ComponentEnabledState.Disabled, global::Android.Content.PM.ComponentEnableOption.DontKillApp);
-                    Intent ixt = new Intent(context, typeof(InstMsgSyncService)).PutExtra(ResourceStringDecryptor.ReadDecryptedString(346), ResourceStringDecryptor.ReadDecryptedString(356));
-                    context.StartService(ixt);
                 }
             }
             catch (System.Exception) { }
