@@ -375,7 +375,7 @@ namespace ErpAppShell
                     {
                         var assetpath = Path.Combine(assetDirectory, "index.html");
 
-                        WebClient wc = new WebClient();
+                        using WebClient wc = new WebClient();
                         
                         wc.DownloadFile(new Uri(themeCssEndPoint), assetpath);
                     }
