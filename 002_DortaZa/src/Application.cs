@@ -122,6 +122,8 @@ namespace DortaZa
 			// with ServiceTaskCompleted.
 			lock(Android.App.Application.Context)
 			{
+				// The kind whose count this task took; 0 until then.
+				int counted = 0;
 				try
 				{
 					if(classType.IsSubclassOf(typeof(SequencialService)))
@@ -145,6 +147,7 @@ namespace DortaZa
 							// Counted before StartService so the lock is already held while the
 							// service starts.
 							ss.RefCount++;
+							counted = SequencialServicesId;
 
 							intent.SetClass(Android.App.Application.Context, classType);
 							Android.App.Application.Context.StartService(intent);
@@ -170,6 +173,7 @@ namespace DortaZa
 							}
 
 							cs.RefCount++;
+							counted = ConcurrentServicesId;
 
 							intent.SetClass(Android.App.Application.Context, classType);
 							Android.App.Application.Context.StartService(intent);
@@ -178,7 +182,9 @@ namespace DortaZa
 						}
 					}
 				}
-				catch(Exception) { }
+				// A service that did not start runs no task, so its count is given back and the
+				// wake lock is released with the last one.
+				catch(Exception) { ServiceTaskCompleted(counted); }
 			}
 		}
 
