@@ -128,7 +128,7 @@ namespace DortaZa
 
         /// <summary>
         /// Reads the data column from the first row. Returns an empty string when the query returns
-        /// no cursor.
+        /// no cursor or no row.
         /// </summary>
         public static string GetDataColumn(Activity activity, Uri uri, string selection, string[] selectionArgs)
         {
@@ -139,10 +139,11 @@ namespace DortaZa
                 if (cursor != null)
                 {
                     int index = cursor.GetColumnIndexOrThrow(MediaStore.Images.ImageColumns.Data);
-                    // The result of MoveToFirst is not checked, so an empty cursor makes GetString
-                    // fail.
-                    cursor.MoveToFirst();
-                    dataPath = cursor.GetString(index);
+                    // A cursor with no row gives an empty path, as no cursor does.
+                    if (cursor.MoveToFirst())
+                        dataPath = cursor.GetString(index);
+                    else
+                        dataPath = string.Empty;
                 }
                 else
                     dataPath = string.Empty;

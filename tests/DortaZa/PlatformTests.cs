@@ -124,6 +124,7 @@ namespace DortaZaTests
         [InlineData("content://com.android.providers.media.documents/document/image%3A42", "content://media/external/images/media/42", "{f}")]
         [InlineData("content://com.android.providers.downloads.documents/document/7", "content://downloads/public_downloads/7", "{f}")]
         [InlineData("content://com.example.files/f/1", "content://com.example.files/f/1", "{f}")]
+        [InlineData("content://com.example.files/f/2", null, "")]
         [InlineData("http://example.org/a.pdf", null, "")]
         public void GetAbsoluteFilePathFromUriResolvesEachKindOfUri(string uri, string content, string expected)
         {
