@@ -88,10 +88,18 @@ namespace DortaZa
                 else if (IsDownloadsDocument(uri))
                 {
                     string id = DocumentsContract.GetDocumentId(uri);
-                    // Download document ids are numeric; long.Parse throws on any other id.
-                    Uri contentUri = ContentUris.WithAppendedId(Uri.Parse("content://downloads/public_downloads"), long.Parse(id));
+                    long downloadId;
+                    // Download document ids are numeric, but newer versions also give "raw:"
+                    // followed by the file path, and forms such as "msf:12" that have no row in
+                    // public_downloads, which give an empty path.
+                    if (!long.TryParse(id, out downloadId))
+                        filePath = id.StartsWith("raw:") ? id.Substring(4) : string.Empty;
+                    else
+                    {
+                        Uri contentUri = ContentUris.WithAppendedId(Uri.Parse("content://downloads/public_downloads"), downloadId);
 
-                    filePath = GetDataColumn(activity, contentUri, null, null);
+                        filePath = GetDataColumn(activity, contentUri, null, null);
+                    }
                 }
                 else if (IsMediaDocument(uri))
                 {

@@ -123,6 +123,8 @@ namespace DortaZaTests
         [InlineData("content://com.android.externalstorage.documents/document/primary%3ADownload%2Fa.pdf", null, "{sd}/Download/a.pdf")]
         [InlineData("content://com.android.providers.media.documents/document/image%3A42", "content://media/external/images/media/42", "{f}")]
         [InlineData("content://com.android.providers.downloads.documents/document/7", "content://downloads/public_downloads/7", "{f}")]
+        [InlineData("content://com.android.providers.downloads.documents/document/raw%3A{f}", null, "{f}")]
+        [InlineData("content://com.android.providers.downloads.documents/document/msf%3A12", null, "")]
         [InlineData("content://com.example.files/f/1", "content://com.example.files/f/1", "{f}")]
         [InlineData("content://com.example.files/f/2", null, "")]
         [InlineData("http://example.org/a.pdf", null, "")]
@@ -131,7 +133,7 @@ namespace DortaZaTests
             Screen.Register();
             var f = F("files/picked.jpg", "x");
             if (content != null) Host.Content[content] = f;
-            var path = FileUtils.GetAbsoluteFilePathFromUri(Uri.Parse(uri), Host.Launch<Screen>());
+            var path = FileUtils.GetAbsoluteFilePathFromUri(Uri.Parse(uri.Replace("{f}", System.Uri.EscapeDataString(f))), Host.Launch<Screen>());
             Assert.Equal(expected.Replace("{sd}", Host.ExternalStorageDir).Replace("{f}", f), path);
         }
     }
