@@ -99,7 +99,7 @@ namespace Android.App
         /// <summary>Rows of the content the host knows (Host.Content: URI to file), with the file path as "_data".</summary>
         public Android.Database.ICursor ManagedQuery(Uri uri, string[] projection, string selection, string[] selectionArgs, string sortOrder)
         {
-            if (uri == null) return null;
+            if (uri == null) throw new Java.Lang.NullPointerException("uri");
             string key = uri.ToString();
             if (selection == "_id=?" && selectionArgs != null && selectionArgs.Length == 1) key = key.TrimEnd('/') + "/" + selectionArgs[0];
             var cursor = new Android.Database.MatrixCursor(projection);

@@ -51,6 +51,11 @@ namespace Java.Lang
     {
         public RuntimeException(string message) : base(message) { }
     }
+
+    public partial class NullPointerException : RuntimeException
+    {
+        public NullPointerException(string message) : base(message) { }
+    }
 }
 
 namespace Java.IO
