@@ -107,7 +107,8 @@ namespace DortaZa
                     string[] split = docId.Split(':');
                     string type = split[0];
 
-                    // Stays null for any type other than image, video or audio.
+                    // Stays null for any type other than image, video or audio, which then gives an
+                    // empty path.
                     Uri contentUri = null;
                     if ("image".Equals(type, StringComparison.OrdinalIgnoreCase))
                         contentUri = MediaStore.Images.Media.ExternalContentUri;
@@ -119,7 +120,7 @@ namespace DortaZa
                     string selection = "_id=?";
                     string[] selectionArgs = new string[]{split[1]};
 
-                    filePath = GetDataColumn(activity, contentUri, selection, selectionArgs);
+                    filePath = contentUri == null ? string.Empty : GetDataColumn(activity, contentUri, selection, selectionArgs);
                 }
                 else
                     filePath = string.Empty;

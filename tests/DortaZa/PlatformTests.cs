@@ -122,6 +122,7 @@ namespace DortaZaTests
         [InlineData("file:///x/a%20b.pdf", null, "/x/a b.pdf")]
         [InlineData("content://com.android.externalstorage.documents/document/primary%3ADownload%2Fa.pdf", null, "{sd}/Download/a.pdf")]
         [InlineData("content://com.android.providers.media.documents/document/image%3A42", "content://media/external/images/media/42", "{f}")]
+        [InlineData("content://com.android.providers.media.documents/document/document%3A42", null, "")]
         [InlineData("content://com.android.providers.downloads.documents/document/7", "content://downloads/public_downloads/7", "{f}")]
         [InlineData("content://com.android.providers.downloads.documents/document/raw%3A{f}", null, "{f}")]
         [InlineData("content://com.android.providers.downloads.documents/document/msf%3A12", null, "")]
