@@ -384,7 +384,7 @@ namespace DortaZa
                 {
                     // With no response at all, for example a timeout or DNS failure, the download
                     // is tried once more with resetting off.
-                    return DownloadFile(url, filePath,transferId, progressHandler,wr ,false);
+                    return DownloadFile(url, filePath,transferId, progressHandler,wr ,false, fileChksm);
                 }
                 else
                 {
@@ -396,7 +396,7 @@ namespace DortaZa
                         if (resetConnectionOnError && (int)wres.StatusCode != 404 && (int)wres.StatusCode != 401 && (int)wres.StatusCode != 500 && (int)wres.StatusCode != 403)
                         {
                             
-                            return DownloadFile(url, filePath, transferId, progressHandler, wr, false);
+                            return DownloadFile(url, filePath, transferId, progressHandler, wr, false, fileChksm);
                         }
                         else
                         {
@@ -407,7 +407,7 @@ namespace DortaZa
                     else
                     {
                         if (resetConnectionOnError)
-                            return DownloadFile(url, filePath, transferId, progressHandler, wr, false);
+                            return DownloadFile(url, filePath, transferId, progressHandler, wr, false, fileChksm);
 
                         return 10002;
                     }

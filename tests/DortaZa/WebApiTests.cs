@@ -209,11 +209,14 @@ namespace DortaZaTests
         [InlineData("wrong", 10005)]
         [InlineData("short", 10001)]
         [InlineData("missing", 404)]
+        [InlineData("wrong after a retry", 10005)]
         public void ADownloadReplacesTheOldFileOnlyWhenCompleteAndVerifiedAndLeavesNoPartFile(string kind, int code)
         {
+            int n = 0;
             using (var s = new TestServer(c =>
             {
                 if (kind == "missing") { TestServer.Send(c, 404, "no"); return; }
+                if (kind.EndsWith("retry") && Interlocked.Increment(ref n) == 1) { TestServer.Send(c, 502, "no"); return; }
                 if (kind != "short") { TestServer.Send(c, 200, Data); return; }
                 c.Response.ContentLength64 = Data.Length;
                 c.Response.OutputStream.Write(Data, 0, 1000);
@@ -221,8 +224,8 @@ namespace DortaZaTests
                 c.Response.Abort();
             }))
             {
-                var sum = kind == "wrong" ? new string('0', 64) : Convert.ToHexStringLower(SHA256.HashData(Data));
-                Assert.Equal(code, new ThingsApi(s.Url).DownloadFile(s.Url + "f.bin", Target("old"), fileChksm: sum));
+                var sum = kind.StartsWith("wrong") ? new string('0', 64) : Convert.ToHexStringLower(SHA256.HashData(Data));
+                Assert.Equal(code, new ThingsApi(s.Url).DownloadFile(s.Url + "f.bin", Target("old"), resetConnectionOnError: kind.EndsWith("retry"), fileChksm: sum));
                 Assert.Equal(code == 200 ? Data : Encoding.UTF8.GetBytes("old"), File.ReadAllBytes(Target()));
                 Assert.False(File.Exists(Target() + ".dwnld"));
             }
