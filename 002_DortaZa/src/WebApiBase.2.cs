@@ -212,6 +212,10 @@ namespace DortaZa
                         ResultCode = 10002;
                     }
                 }
+
+                // An error response holds its connection until it is closed.
+                if (webResponse != null)
+                    webResponse.Close();
             }
             catch (Exception ex)
             {
@@ -388,7 +392,8 @@ namespace DortaZa
                 }
                 else
                 {
-                    HttpWebResponse wres = wex.Response as HttpWebResponse;
+                    // Disposed on leaving this block, so the error response frees its connection.
+                    using HttpWebResponse wres = wex.Response as HttpWebResponse;
                     if (wres != null)
                     {
 
