@@ -80,10 +80,11 @@ namespace DortaZa
                     string[] split = docId.Split(':');
                     string type = split[0];
 
+                    // Any other volume, such as an SD card, is mounted under /storage by its id.
                     if ("primary".Equals(type, StringComparison.OrdinalIgnoreCase))
                         filePath = Android.OS.Environment.ExternalStorageDirectory + "/" + split[1];
                     else
-                        filePath = Android.OS.Environment.ExternalStorageDirectory + "/" + split[1];
+                        filePath = "/storage/" + type + "/" + split[1];
                 }
                 else if (IsDownloadsDocument(uri))
                 {

@@ -121,6 +121,7 @@ namespace DortaZaTests
         [Theory]
         [InlineData("file:///x/a%20b.pdf", null, "/x/a b.pdf")]
         [InlineData("content://com.android.externalstorage.documents/document/primary%3ADownload%2Fa.pdf", null, "{sd}/Download/a.pdf")]
+        [InlineData("content://com.android.externalstorage.documents/document/1234-ABCD%3ADCIM%2Fa.jpg", null, "/storage/1234-ABCD/DCIM/a.jpg")]
         [InlineData("content://com.android.providers.media.documents/document/image%3A42", "content://media/external/images/media/42", "{f}")]
         [InlineData("content://com.android.providers.media.documents/document/document%3A42", null, "")]
         [InlineData("content://com.android.providers.downloads.documents/document/7", "content://downloads/public_downloads/7", "{f}")]
