@@ -453,6 +453,9 @@ namespace DortaZa {
             bool cancelOnTouchOutside = false, 
             bool enableDimScreenWakeLock = false
         ) {
+            // One still showing is finished first, with its wake lock, as only the new one stays
+            // within reach of FinishProgressIndicator and OnStop.
+            FinishProgressIndicator();
             // The cancel callback carries actionId, so the override can tell which operation was
             // abandoned.
             _progressIndicator = new ProgressIndicator(this, actionId, isCancelable, cancelOnTouchOutside, enableDimScreenWakeLock, HandleProgressIndicatorCanceled);

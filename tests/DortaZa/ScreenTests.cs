@@ -140,6 +140,7 @@ namespace DortaZaTests
         [InlineData("finish", false)]
         [InlineData("stop", false)]
         [InlineData("back", true)]
+        [InlineData("another", false)]
         public void TheProgressIndicatorLocksUntilItEndsAndOnlyAUserCancelIsReported(string end, bool reported)
         {
             var a = Host.Launch<Screen>();
@@ -152,11 +153,12 @@ namespace DortaZaTests
             Assert.Equal("still", d.Message);
             if (end == "finish") a.FinishProgressIndicator();
             else if (end == "stop") { a.PerformPause(); a.PerformStop(); }
+            else if (end == "another") a.ShowProgressIndicator(8, "next");
             else d.OnBackPressed();
             Host.RunPending();
             a.FinishProgressIndicator();
             Host.RunPending();
-            Assert.False(d.IsShowing || wl.IsHeld);
+            Assert.False(Showing().Any() || wl.IsHeld);
             Assert.Equal(ScreenOrientation.Unspecified, a.RequestedOrientation);
             Assert.Equal(reported ? new[] { "canceled:7" } : new string[0], a.Calls);
         }
