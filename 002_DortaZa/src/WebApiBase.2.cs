@@ -187,11 +187,14 @@ namespace DortaZa
                     }
                     catch (Exception) { }
 
+                    // A reset within a 401 retry gives that retry's flag back, so only the first
+                    // call reports OnCallCompleted.
+                    bool wasRetryRequest = isRetryRequest;
                     isRetryRequest = true;
                     // Passing false for resetConnectionOnError ensures this retry cannot trigger
                     // another reset.
                     Execute(wr, false,15);
-                    isRetryRequest = false;
+                    isRetryRequest = wasRetryRequest;
                 }
                 else
                 {
