@@ -212,7 +212,7 @@ namespace DortaZa
 
             try
             {
-                var inputStream = new FileStream(filePath, FileMode.Open);
+                var inputStream = new FileStream(filePath, FileMode.Open, FileAccess.Read);
 
                 stream = inputStream;
                 stream.Position = 0;
