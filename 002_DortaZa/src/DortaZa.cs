@@ -249,8 +249,8 @@ namespace DortaZa
             }
             catch (global::System.Exception)
             {
-                // On failure the field may already hold a created but unacquired lock; a later
-                // call then returns true at the early check.
+                // A lock created but not acquired is dropped, so a later call tries again.
+                WakeLock = null;
                 rpResult = false;
             }
 
