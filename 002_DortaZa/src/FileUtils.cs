@@ -80,18 +80,27 @@ namespace DortaZa
                     string[] split = docId.Split(':');
                     string type = split[0];
 
+                    // Any other volume, such as an SD card, is mounted under /storage by its id.
                     if ("primary".Equals(type, StringComparison.OrdinalIgnoreCase))
                         filePath = Android.OS.Environment.ExternalStorageDirectory + "/" + split[1];
                     else
-                        filePath = Android.OS.Environment.ExternalStorageDirectory + "/" + split[1];
+                        filePath = "/storage/" + type + "/" + split[1];
                 }
                 else if (IsDownloadsDocument(uri))
                 {
                     string id = DocumentsContract.GetDocumentId(uri);
-                    // Download document ids are numeric; long.Parse throws on any other id.
-                    Uri contentUri = ContentUris.WithAppendedId(Uri.Parse("content://downloads/public_downloads"), long.Parse(id));
+                    long downloadId;
+                    // Download document ids are numeric, but newer versions also give "raw:"
+                    // followed by the file path, and forms such as "msf:12" that have no row in
+                    // public_downloads, which give an empty path.
+                    if (!long.TryParse(id, out downloadId))
+                        filePath = id.StartsWith("raw:") ? id.Substring(4) : string.Empty;
+                    else
+                    {
+                        Uri contentUri = ContentUris.WithAppendedId(Uri.Parse("content://downloads/public_downloads"), downloadId);
 
-                    filePath = GetDataColumn(activity, contentUri, null, null);
+                        filePath = GetDataColumn(activity, contentUri, null, null);
+                    }
                 }
                 else if (IsMediaDocument(uri))
                 {
@@ -99,7 +108,8 @@ namespace DortaZa
                     string[] split = docId.Split(':');
                     string type = split[0];
 
-                    // Stays null for any type other than image, video or audio.
+                    // Stays null for any type other than image, video or audio, which then gives an
+                    // empty path.
                     Uri contentUri = null;
                     if ("image".Equals(type, StringComparison.OrdinalIgnoreCase))
                         contentUri = MediaStore.Images.Media.ExternalContentUri;
@@ -111,7 +121,7 @@ namespace DortaZa
                     string selection = "_id=?";
                     string[] selectionArgs = new string[]{split[1]};
 
-                    filePath = GetDataColumn(activity, contentUri, selection, selectionArgs);
+                    filePath = contentUri == null ? string.Empty : GetDataColumn(activity, contentUri, selection, selectionArgs);
                 }
                 else
                     filePath = string.Empty;
@@ -128,7 +138,7 @@ namespace DortaZa
 
         /// <summary>
         /// Reads the data column from the first row. Returns an empty string when the query returns
-        /// no cursor.
+        /// no cursor or no row.
         /// </summary>
         public static string GetDataColumn(Activity activity, Uri uri, string selection, string[] selectionArgs)
         {
@@ -139,10 +149,11 @@ namespace DortaZa
                 if (cursor != null)
                 {
                     int index = cursor.GetColumnIndexOrThrow(MediaStore.Images.ImageColumns.Data);
-                    // The result of MoveToFirst is not checked, so an empty cursor makes GetString
-                    // fail.
-                    cursor.MoveToFirst();
-                    dataPath = cursor.GetString(index);
+                    // A cursor with no row gives an empty path, as no cursor does.
+                    if (cursor.MoveToFirst())
+                        dataPath = cursor.GetString(index);
+                    else
+                        dataPath = string.Empty;
                 }
                 else
                     dataPath = string.Empty;
@@ -201,7 +212,7 @@ namespace DortaZa
 
             try
             {
-                var inputStream = new FileStream(filePath, FileMode.Open);
+                var inputStream = new FileStream(filePath, FileMode.Open, FileAccess.Read);
 
                 stream = inputStream;
                 stream.Position = 0;

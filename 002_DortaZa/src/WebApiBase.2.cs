@@ -187,11 +187,14 @@ namespace DortaZa
                     }
                     catch (Exception) { }
 
+                    // A reset within a 401 retry gives that retry's flag back, so only the first
+                    // call reports OnCallCompleted.
+                    bool wasRetryRequest = isRetryRequest;
                     isRetryRequest = true;
                     // Passing false for resetConnectionOnError ensures this retry cannot trigger
                     // another reset.
                     Execute(wr, false,15);
-                    isRetryRequest = false;
+                    isRetryRequest = wasRetryRequest;
                 }
                 else
                 {
@@ -212,6 +215,10 @@ namespace DortaZa
                         ResultCode = 10002;
                     }
                 }
+
+                // An error response holds its connection until it is closed.
+                if (webResponse != null)
+                    webResponse.Close();
             }
             catch (Exception ex)
             {
@@ -384,11 +391,12 @@ namespace DortaZa
                 {
                     // With no response at all, for example a timeout or DNS failure, the download
                     // is tried once more with resetting off.
-                    return DownloadFile(url, filePath,transferId, progressHandler,wr ,false);
+                    return DownloadFile(url, filePath,transferId, progressHandler,wr ,false, fileChksm);
                 }
                 else
                 {
-                    HttpWebResponse wres = wex.Response as HttpWebResponse;
+                    // Disposed on leaving this block, so the error response frees its connection.
+                    using HttpWebResponse wres = wex.Response as HttpWebResponse;
                     if (wres != null)
                     {
 
@@ -396,7 +404,7 @@ namespace DortaZa
                         if (resetConnectionOnError && (int)wres.StatusCode != 404 && (int)wres.StatusCode != 401 && (int)wres.StatusCode != 500 && (int)wres.StatusCode != 403)
                         {
                             
-                            return DownloadFile(url, filePath, transferId, progressHandler, wr, false);
+                            return DownloadFile(url, filePath, transferId, progressHandler, wr, false, fileChksm);
                         }
                         else
                         {
@@ -407,7 +415,7 @@ namespace DortaZa
                     else
                     {
                         if (resetConnectionOnError)
-                            return DownloadFile(url, filePath, transferId, progressHandler, wr, false);
+                            return DownloadFile(url, filePath, transferId, progressHandler, wr, false, fileChksm);
 
                         return 10002;
                     }

@@ -121,16 +121,21 @@ namespace DortaZaTests
         [Theory]
         [InlineData("file:///x/a%20b.pdf", null, "/x/a b.pdf")]
         [InlineData("content://com.android.externalstorage.documents/document/primary%3ADownload%2Fa.pdf", null, "{sd}/Download/a.pdf")]
+        [InlineData("content://com.android.externalstorage.documents/document/1234-ABCD%3ADCIM%2Fa.jpg", null, "/storage/1234-ABCD/DCIM/a.jpg")]
         [InlineData("content://com.android.providers.media.documents/document/image%3A42", "content://media/external/images/media/42", "{f}")]
+        [InlineData("content://com.android.providers.media.documents/document/document%3A42", null, "")]
         [InlineData("content://com.android.providers.downloads.documents/document/7", "content://downloads/public_downloads/7", "{f}")]
+        [InlineData("content://com.android.providers.downloads.documents/document/raw%3A{f}", null, "{f}")]
+        [InlineData("content://com.android.providers.downloads.documents/document/msf%3A12", null, "")]
         [InlineData("content://com.example.files/f/1", "content://com.example.files/f/1", "{f}")]
+        [InlineData("content://com.example.files/f/2", null, "")]
         [InlineData("http://example.org/a.pdf", null, "")]
         public void GetAbsoluteFilePathFromUriResolvesEachKindOfUri(string uri, string content, string expected)
         {
             Screen.Register();
             var f = F("files/picked.jpg", "x");
             if (content != null) Host.Content[content] = f;
-            var path = FileUtils.GetAbsoluteFilePathFromUri(Uri.Parse(uri), Host.Launch<Screen>());
+            var path = FileUtils.GetAbsoluteFilePathFromUri(Uri.Parse(uri.Replace("{f}", System.Uri.EscapeDataString(f))), Host.Launch<Screen>());
             Assert.Equal(expected.Replace("{sd}", Host.ExternalStorageDir).Replace("{f}", f), path);
         }
     }
