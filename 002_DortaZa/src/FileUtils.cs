@@ -90,11 +90,10 @@ namespace DortaZa
                 {
                     string id = DocumentsContract.GetDocumentId(uri);
                     long downloadId;
-                    // Download document ids are numeric, but newer versions also give "raw:"
-                    // followed by the file path, and forms such as "msf:12" that have no row in
-                    // public_downloads, which give an empty path.
+                    // Only a numeric download id has a row in public_downloads; any other id, such
+                    // as "msf:12", gives an empty path.
                     if (!long.TryParse(id, out downloadId))
-                        filePath = id.StartsWith("raw:") ? id.Substring(4) : string.Empty;
+                        filePath = string.Empty;
                     else
                     {
                         Uri contentUri = ContentUris.WithAppendedId(Uri.Parse("content://downloads/public_downloads"), downloadId);

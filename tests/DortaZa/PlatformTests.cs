@@ -125,7 +125,6 @@ namespace DortaZaTests
         [InlineData("content://com.android.providers.media.documents/document/image%3A42", "content://media/external/images/media/42", "{f}")]
         [InlineData("content://com.android.providers.media.documents/document/document%3A42", null, "")]
         [InlineData("content://com.android.providers.downloads.documents/document/7", "content://downloads/public_downloads/7", "{f}")]
-        [InlineData("content://com.android.providers.downloads.documents/document/raw%3A{f}", null, "{f}")]
         [InlineData("content://com.android.providers.downloads.documents/document/msf%3A12", null, "")]
         [InlineData("content://com.example.files/f/1", "content://com.example.files/f/1", "{f}")]
         [InlineData("content://com.example.files/f/2", null, "")]
