@@ -397,12 +397,12 @@ namespace DortaZa {
 
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnAlertPositiveBtnSelected(int v) {
+		private void OnAlertPositiveBtnSelected(int actionId) {
             // The pending state is cleared first, so the alert counts as answered and is not
             // re-shown on the next resume or saved on the next save. This holds even if the
             // override below throws.
             ClearAlertProcessingState();
-            OnAlertButtonTapped(AlertButton.Positive, v);
+            OnAlertButtonTapped(AlertButton.Positive, actionId);
             // The reference is dropped after the callback, so OnStop does not try to dismiss a
             // dialog that is already closing.
             _alert = null;
@@ -412,17 +412,17 @@ namespace DortaZa {
         }
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnAlertNegativeBtnSelected(int v) {
+		private void OnAlertNegativeBtnSelected(int actionId) {
             ClearAlertProcessingState();
-            OnAlertButtonTapped(AlertButton.Negative, v);
+            OnAlertButtonTapped(AlertButton.Negative, actionId);
             _alert = null;
             ReleaseScreenOrientationLock();
         }
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnAlertNeutralBtnSelected(int v) {
+		private void OnAlertNeutralBtnSelected(int actionId) {
             ClearAlertProcessingState();
-            OnAlertButtonTapped(AlertButton.Neutral, v);
+            OnAlertButtonTapped(AlertButton.Neutral, actionId);
             _alert = null;
             ReleaseScreenOrientationLock();
         }
@@ -434,8 +434,8 @@ namespace DortaZa {
         }
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void HandleAlertDismissed(int v) {
-            OnAlertDismissed(v);
+		private void HandleAlertDismissed(int actionId) {
+            OnAlertDismissed(actionId);
             ReleaseScreenOrientationLock();
         }
 
@@ -463,8 +463,8 @@ namespace DortaZa {
         }
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void HandleProgressIndicatorCanceled(int v) {
-            this.OnProgressIndicatorCanceled(v);
+		private void HandleProgressIndicatorCanceled(int actionId) {
+            this.OnProgressIndicatorCanceled(actionId);
             // The reference is cleared after the override runs, so FinishProgressIndicator and
             // OnStop then do nothing for this indicator.
             _progressIndicator = null;
@@ -528,10 +528,10 @@ namespace DortaZa {
                 }
             } else if (this.Resources.Configuration.Orientation == Android.Content.Res.Orientation.Landscape) {
                 // Rotations 0 and 90 map to Landscape, and 180 and 270 map to ReverseLandscape.
-                var n = this.WindowManager.DefaultDisplay.Rotation;
-                if (n == SurfaceOrientation.Rotation0 || n == SurfaceOrientation.Rotation90) {
+                var rotation = this.WindowManager.DefaultDisplay.Rotation;
+                if (rotation == SurfaceOrientation.Rotation0 || rotation == SurfaceOrientation.Rotation90) {
                     this.RequestedOrientation = ScreenOrientation.Landscape;
-                } else if (n == SurfaceOrientation.Rotation180 || n == SurfaceOrientation.Rotation270) {
+                } else if (rotation == SurfaceOrientation.Rotation180 || rotation == SurfaceOrientation.Rotation270) {
                     this.RequestedOrientation = ScreenOrientation.ReverseLandscape;
                 }
             } else if (this.Resources.Configuration.Orientation == Android.Content.Res.Orientation.Square) {
@@ -586,7 +586,7 @@ namespace DortaZa {
             Android.Support.V7.Widget.Toolbar toolbar = FindViewById<Android.Support.V7.Widget.Toolbar>(toolbarResId);
             SetSupportActionBar(toolbar);
             // 0 means no custom indicator is set, and the theme's default up arrow stays.
-            if (upIndicatorResId != 0x0) {
+            if (upIndicatorResId != 0) {
                 SupportActionBar.SetHomeAsUpIndicator(upIndicatorResId);
             }
             SupportActionBar.SetDisplayHomeAsUpEnabled(displayHomeAsUp);

@@ -85,8 +85,7 @@ namespace DortaZa
         {
             get
             {
-                var rpValue = (string.IsNullOrEmpty(StoredCloudStorageId)) ? "Default" : StoredCloudStorageId;
-                return rpValue;
+                return (string.IsNullOrEmpty(StoredCloudStorageId)) ? "Default" : StoredCloudStorageId;
             }
         }
         public string StorageUrl
@@ -234,7 +233,7 @@ namespace DortaZa
             // never stack acquisitions and one ReleaseWakeLock undoes them.
             if (WakeLock != null) return true;
 
-            bool rpResult = true;
+            bool acquired = true;
             try
             {
 
@@ -251,10 +250,10 @@ namespace DortaZa
             {
                 // A lock created but not acquired is dropped, so a later call tries again.
                 WakeLock = null;
-                rpResult = false;
+                acquired = false;
             }
 
-            return rpResult;
+            return acquired;
         }
 
 

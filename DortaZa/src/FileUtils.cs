@@ -211,16 +211,12 @@ namespace DortaZa
 
             try
             {
-                var inputStream = new FileStream(filePath, FileMode.Open, FileAccess.Read);
-
-                stream = inputStream;
+                stream = new FileStream(filePath, FileMode.Open, FileAccess.Read);
                 stream.Position = 0;
                 byte[] checksumValue = new SHA256Managed().ComputeHash(stream);
                 for (var index = 0; index < checksumValue.Length; index++)
                 {
-                    var c = checksumValue[index];
-
-                    checksum += string.Format("{0:x2}", c);
+                    checksum += string.Format("{0:x2}", checksumValue[index]);
                 }
             }
             catch (Exception e)

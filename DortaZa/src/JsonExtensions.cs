@@ -182,33 +182,33 @@ namespace DortaZa
                 if (type != null)
                 {
                     var nullableType = Nullable.GetUnderlyingType(type);
-                    var type2 = nullableType != null ? nullableType : type;
-                    if (type2.TypeHandle.Equals(typeof(bool).TypeHandle))
+                    var valueType = nullableType != null ? nullableType : type;
+                    if (valueType.TypeHandle.Equals(typeof(bool).TypeHandle))
                     {
                         obj.Set(name, Convert.ToBoolean(value, System.Globalization.CultureInfo.InvariantCulture));
                     }
-                    else if (type2.TypeHandle.Equals(typeof(int).TypeHandle) ||
-                                type2.TypeHandle.Equals(typeof(uint).TypeHandle) ||
-                                type2.TypeHandle.Equals(typeof(byte).TypeHandle) ||
-                                type2.TypeHandle.Equals(typeof(sbyte).TypeHandle) ||
-                                type2.TypeHandle.Equals(typeof(short).TypeHandle) ||
-                                type2.TypeHandle.Equals(typeof(ushort).TypeHandle) ||
-                                type2.TypeHandle.Equals(typeof(double).TypeHandle) ||
-                                type2.TypeHandle.Equals(typeof(float).TypeHandle) ||
-                                type2.TypeHandle.Equals(typeof(decimal).TypeHandle) ||
-                                type2.TypeHandle.Equals(typeof(uint).TypeHandle))
+                    else if (valueType.TypeHandle.Equals(typeof(int).TypeHandle) ||
+                                valueType.TypeHandle.Equals(typeof(uint).TypeHandle) ||
+                                valueType.TypeHandle.Equals(typeof(byte).TypeHandle) ||
+                                valueType.TypeHandle.Equals(typeof(sbyte).TypeHandle) ||
+                                valueType.TypeHandle.Equals(typeof(short).TypeHandle) ||
+                                valueType.TypeHandle.Equals(typeof(ushort).TypeHandle) ||
+                                valueType.TypeHandle.Equals(typeof(double).TypeHandle) ||
+                                valueType.TypeHandle.Equals(typeof(float).TypeHandle) ||
+                                valueType.TypeHandle.Equals(typeof(decimal).TypeHandle) ||
+                                valueType.TypeHandle.Equals(typeof(uint).TypeHandle))
                     {
                         // Every JSON number is a double. The narrow integer types convert exactly,
                         // while decimal and float values are rounded to the nearest double.
                         var d = Convert.ToDouble(value, System.Globalization.CultureInfo.InvariantCulture);
                         obj.Set(name, d);
                     }
-                    else if (type2.TypeHandle.Equals(typeof(long).TypeHandle) ||
-                                type2.TypeHandle.Equals(typeof(ulong).TypeHandle))
+                    else if (valueType.TypeHandle.Equals(typeof(long).TypeHandle) ||
+                                valueType.TypeHandle.Equals(typeof(ulong).TypeHandle))
                     {
                         // long and ulong can exceed the 2^53 range a double holds exactly, so they
                         // are checked before storing, unlike the narrower integer types above.
-                        if (!CheckNumericTypeASafeConversionTypeB(value, type2))
+                        if (!ConvertsExactlyThroughDouble(value, valueType))
                         {
                             // Throwing here means a caller never receives a rounded number when it
                             // wrote a long or ulong.
@@ -218,10 +218,10 @@ namespace DortaZa
                         var d = Convert.ToDouble(value, System.Globalization.CultureInfo.InvariantCulture);
                         obj.Set(name, d);
                     }
-                    else if (type2.TypeHandle.Equals(typeof(string).TypeHandle)
-                                || type2.TypeHandle.Equals(typeof(char).TypeHandle))
+                    else if (valueType.TypeHandle.Equals(typeof(string).TypeHandle)
+                                || valueType.TypeHandle.Equals(typeof(char).TypeHandle))
                     {
-                        if (type2.TypeHandle.Equals(typeof(string).TypeHandle))
+                        if (valueType.TypeHandle.Equals(typeof(string).TypeHandle))
                         {
                             obj.Set(name, value as string);
                         } else
@@ -230,11 +230,11 @@ namespace DortaZa
                             obj.Set(name, value.ToString());
                         }
                     }
-                    else if (type2.TypeHandle.Equals(typeof(DateTime).TypeHandle))
+                    else if (valueType.TypeHandle.Equals(typeof(DateTime).TypeHandle))
                     {
                         obj.Set(name, ((DateTime)value).ToIsoString());
                     }
-                    else if (type2.TypeHandle.Equals(typeof(DateTimeOffset).TypeHandle))
+                    else if (valueType.TypeHandle.Equals(typeof(DateTimeOffset).TypeHandle))
                     {
                         // Only the clock time in DateTime is written; the offset is not part of
                         // the stored text.
@@ -271,7 +271,7 @@ namespace DortaZa
         /// True if safelly convertable.
         /// </returns>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        static bool CheckNumericTypeASafeConversionTypeB(object v, System.Type type)
+        static bool ConvertsExactlyThroughDouble(object v, System.Type type)
         {
             // The value is converted straight to the target type and also through a double and
             // back; the two agree only when the double holds it exactly. For example,

@@ -10,22 +10,21 @@ namespace DortaZa
 		protected override void OnResume ()
 		{
 			base.OnResume ();
-			var activity = this;
 			// Refresh data after the activity is set, this helps to view faster after app start
 			Task.Run (() => {
 				try {
 					var adapter = ListViewControl.Adapter;
-					var lvAdapter = adapter.GetType ();
+					var adapterType = adapter.GetType ();
 
 					// Members are looked up by name, so renaming QueryAdapterData, Data or Update
 					// breaks the refresh silently.
-					object newData = lvAdapter.GetMethod ("QueryAdapterData").Invoke (adapter, null);
+					object newData = adapterType.GetMethod ("QueryAdapterData").Invoke (adapter, null);
 					// Data and Update must be applied on the UI thread, since the adapter notifies
 					// the ListView.
 					RunOnUiThread(() => {
-						lvAdapter.GetProperty ("Data").SetValue (adapter, newData);
-						lvAdapter.GetMethod ("Update").Invoke (adapter, null);
-						activity.OnListViewRefreshed();
+						adapterType.GetProperty ("Data").SetValue (adapter, newData);
+						adapterType.GetMethod ("Update").Invoke (adapter, null);
+						OnListViewRefreshed();
 
 						Task.Run (() => {
 							System.GC.Collect();

@@ -14,22 +14,21 @@ namespace DortaZa
 		public override void OnResume ()
 		{
 			base.OnResume ();
-			var fragment = this;
 
 			// Refresh data after the activity is set, this helps to view faster after app start
 			Task.Run (() => {
 				try {
 					var adapter = ListViewControl.Adapter;
-					var lvAdapter = adapter.GetType ();
+					var adapterType = adapter.GetType ();
 					// Found by name on the adapter's runtime type, so the adapter must expose
 					// QueryAdapterData, Data and Update.
-					object newData = lvAdapter.GetMethod ("QueryAdapterData").Invoke (adapter, null);
+					object newData = adapterType.GetMethod ("QueryAdapterData").Invoke (adapter, null);
 					Activity.RunOnUiThread (() => {
 						// Setting Data clears the previous list before swapping, then Update
 						// notifies the view.
-						lvAdapter.GetProperty ("Data").SetValue (adapter, newData);
-						lvAdapter.GetMethod ("Update").Invoke (adapter, null);
-						fragment.OnListViewRefreshed ();
+						adapterType.GetProperty ("Data").SetValue (adapter, newData);
+						adapterType.GetMethod ("Update").Invoke (adapter, null);
+						OnListViewRefreshed ();
 						Task.Run (() => {
 							System.GC.Collect ();
 							System.GC.Collect ();

@@ -10,17 +10,17 @@ namespace DortaZa
 		readonly OnProgressIndicatorCanceled _uponCanceled;
 		ProgressDialog _progressDialog;
 		PowerManager.WakeLock _wakeLock;
-		bool _smoothFlag;
+		bool _isCancelable;
 		bool _outsideCancelFlag;
 		bool _screenOnFlag;
-		bool _canceled;
-		int _returnValue;
+		bool _reportCancel;
+		int _actionId;
 
 		public ProgressIndicator(Activity activity, int actionId, bool isCancelable, bool cancelOnTouchOutside, bool keepScreenOn, OnProgressIndicatorCanceled uponCanceled)
 		{
 			_activity = activity;
-			_returnValue = actionId;
-			_smoothFlag = isCancelable;
+			_actionId = actionId;
+			_isCancelable = isCancelable;
 			_outsideCancelFlag = cancelOnTouchOutside;
 			_screenOnFlag = keepScreenOn;
 			_uponCanceled = uponCanceled;
@@ -46,9 +46,9 @@ namespace DortaZa
 			}
 
 			// The flag is true while the dialog is up, so a dismiss or cancel from the user fires
-			// the callback with _returnValue.
-			_canceled = true;
-			_progressDialog = ProgressDialog.Show(_activity, string.Empty, message, true, _smoothFlag);
+			// the callback with _actionId.
+			_reportCancel = true;
+			_progressDialog = ProgressDialog.Show(_activity, string.Empty, message, true, _isCancelable);
 			_progressDialog.SetCanceledOnTouchOutside(_outsideCancelFlag);
 			_progressDialog.DismissEvent += OnDialogDismissEvent;
 			_progressDialog.CancelEvent += OnDialogCancelEvent;
@@ -69,7 +69,7 @@ namespace DortaZa
 		public void Cancel()
 		{
 			CleanUp();
-			_canceled = false;
+			_reportCancel = false;
 		}
 
 		void CleanUp()
@@ -101,15 +101,15 @@ namespace DortaZa
 				CleanUp();
 				// CleanUp may run twice when cancel is followed by dismiss; every step checks for
 				// null, and the flag stops a second callback.
-				if (!_canceled || _uponCanceled == null)
+				if (!_reportCancel || _uponCanceled == null)
 				{
 					break;
 				}
-				_uponCanceled(_returnValue);
+				_uponCanceled(_actionId);
 				break;
 			}
 
-			_canceled = false;
+			_reportCancel = false;
 		}
 
 		void OnDialogCancelEvent(object sender, EventArgs e)
@@ -117,7 +117,7 @@ namespace DortaZa
 			while (true)
 			{
 				CleanUp();
-				if (!_canceled)
+				if (!_reportCancel)
 				{
 					break;
 				}
@@ -125,9 +125,9 @@ namespace DortaZa
 				{
 					if (_uponCanceled != null)
 					{
-						_uponCanceled(_returnValue);
+						_uponCanceled(_actionId);
 					}
-					_canceled = false;
+					_reportCancel = false;
 					return;
 				}
 			}
