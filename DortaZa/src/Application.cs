@@ -14,11 +14,11 @@ namespace DortaZa
 	{
 		#region Class members
 
-		const int SequencialServicesId = 1001;
-		const int ConcurrentServicesId = 1002;
+		internal const int SequencialServicesId = 1001;
+		internal const int ConcurrentServicesId = 1002;
 
-		const string EventStatusExtraKey = "event_status";
-		const string EventStatusHandledLocally = "handled_locally";
+		internal const string EventStatusExtraKey = "event_status";
+		internal const string EventStatusHandledLocally = "handled_locally";
 		const string SequencialWakeLockTag = "SequencialServicesWakeLock";
 		const string ConcurrentWakeLockTag = "ConcurrentServicesWakeLock";
 
@@ -91,19 +91,19 @@ namespace DortaZa
 				// extra is read below.
 				LocalBroadcastManager.GetInstance(Android.App.Application.Context).SendBroadcastSync(eventIntent);
 
-				bool t;
+				bool sendGlobal;
 
 				// A local receiver marks the event handled by setting "event_status" to
 				// "handled_locally" on this same intent; only then does GlobalIfNoLocalHandlerExit
 				// skip the global receiver.
 				if(strategy == EventFlowStrategy.Both)
-					t = true;
+					sendGlobal = true;
 				else if(strategy == EventFlowStrategy.GlobalIfNoLocalHandlerExit)
-					t = eventIntent.GetStringExtra(EventStatusExtraKey) != EventStatusHandledLocally;
+					sendGlobal = eventIntent.GetStringExtra(EventStatusExtraKey) != EventStatusHandledLocally;
 				else
-					t = false;
+					sendGlobal = false;
 
-				if(t)
+				if(sendGlobal)
 				{
 					if(this.GlobalEventReceiver != null)
 					{

@@ -34,7 +34,7 @@ namespace DortaZa
 
                 // Exceptions are swallowed so completion is always reported; the service stops
                 // only when the app says so.
-                if ((Application as Application).ServiceTaskCompleted(1002))
+                if ((Application as Application).ServiceTaskCompleted(DortaZa.Application.ConcurrentServicesId))
                     StopSelfResult(this.startId);
             });
 

@@ -25,7 +25,7 @@ namespace DortaZa
             {
                 // Every intent is marked handled locally before the callback sees it, so
                 // Application.SendEvent's GlobalIfNoLocalHandlerExit skips the global receiver.
-                intent.PutExtra("event_status", "handled_locally");
+                intent.PutExtra(Application.EventStatusExtraKey, Application.EventStatusHandledLocally);
 
                 // Without both an activity and a callback, the event is tagged and then dropped.
                 if (_activity != null && _eventCallback != null)

@@ -217,7 +217,7 @@ namespace DortaZa
                     // declared in the manifest whose paths cover filePath; otherwise GetUriForFile
                     // throws. The method has no catch, so that exception reaches the caller,
                     // unlike the two-argument overload.
-                    Uri tempUri = Android.Support.V4.Content.FileProvider.GetUriForFile((act as Android.Content.Context), (act as Android.Content.Context).ApplicationContext.PackageName + ".provider", file);
+                    Uri tempUri = Android.Support.V4.Content.FileProvider.GetUriForFile(act, act.ApplicationContext.PackageName + ".provider", file);
                     intent.SetDataAndType (tempUri, mimeType);
                     // The content URI is only readable by the receiving app because of this grant;
                     // without it the viewer is refused access to the file.
@@ -265,7 +265,7 @@ namespace DortaZa
                     using (Java.IO.File file = new Java.IO.File (filePath))
                     {
                         Intent intent = new Intent (Intent.ActionView);
-                        Uri tempUri = Android.Support.V4.Content.FileProvider.GetUriForFile((act as Android.Content.Context), (act as Android.Content.Context).ApplicationContext.PackageName + ".provider", file);
+                        Uri tempUri = Android.Support.V4.Content.FileProvider.GetUriForFile(act, act.ApplicationContext.PackageName + ".provider", file);
                         intent.SetDataAndType (tempUri, mimeType);
                         intent.AddFlags (ActivityFlags.GrantReadUriPermission);
                         act.StartActivity(Intent.CreateChooser(intent, "שתף עם"));

@@ -24,7 +24,7 @@ namespace DortaZa
             {
             }
 
-            (Application as Application).ServiceTaskCompleted(1001);
+            (Application as Application).ServiceTaskCompleted(DortaZa.Application.SequencialServicesId);
         }
 
         protected virtual void ExecuteBackgroundTask(Intent intent) { }

@@ -160,7 +160,7 @@ namespace DortaZa
                 {
                     ResultCode = (int)SocketError.ConnectionRefused;
                 }
-                else if (!isRetryRequest && webResponse != null && (int)webResponse.StatusCode == 401)
+                else if (!isRetryRequest && webResponse != null && webResponse.StatusCode == HttpStatusCode.Unauthorized)
                 {
                     ResultCode = 401;
                     if (this.ShouldRetryOnAuthFailure())
@@ -174,8 +174,8 @@ namespace DortaZa
                 }
                 
                 else if (resetConnectionOnError && (webResponse == null ||
-                    (int)webResponse.StatusCode != 404 && (int)webResponse.StatusCode != 403 &&
-                     !((int)webResponse.StatusCode == 401)))
+                    webResponse.StatusCode != HttpStatusCode.NotFound && webResponse.StatusCode != HttpStatusCode.Forbidden &&
+                     !(webResponse.StatusCode == HttpStatusCode.Unauthorized)))
                 {
                     try
                     {
@@ -401,7 +401,7 @@ namespace DortaZa
                     {
 
                         // 404, 401, 500 and 403 are treated as final and are not retried.
-                        if (resetConnectionOnError && (int)wres.StatusCode != 404 && (int)wres.StatusCode != 401 && (int)wres.StatusCode != 500 && (int)wres.StatusCode != 403)
+                        if (resetConnectionOnError && wres.StatusCode != HttpStatusCode.NotFound && wres.StatusCode != HttpStatusCode.Unauthorized && wres.StatusCode != HttpStatusCode.InternalServerError && wres.StatusCode != HttpStatusCode.Forbidden)
                         {
                             
                             return DownloadFile(url, filePath, transferId, progressHandler, wr, false, fileChksm);
