@@ -49,23 +49,23 @@ namespace ErpAppShell
             return "KEY_SALT_PLACEHOLDER";
         }
 
-        public override bool ShouldOverrideUrlLoading(Android.Webkit.WebView e, string v)
+        public override bool ShouldOverrideUrlLoading(Android.Webkit.WebView view, string url)
         {
-            if(v.StartsWith(PROTOCOL_PREFIX, StringComparison.OrdinalIgnoreCase))
+            if(url.StartsWith(PROTOCOL_PREFIX, StringComparison.OrdinalIgnoreCase))
             {
                 return false;
             }
             if (fragment != null)
             {
-                fragment.OpenExternalUrl(v);
+                fragment.OpenExternalUrl(url);
             }
 
             return true;
         }
 
-        public override bool ShouldOverrideUrlLoading(Android.Webkit.WebView e, IWebResourceRequest v)
+        public override bool ShouldOverrideUrlLoading(Android.Webkit.WebView view, IWebResourceRequest request)
         {
-            string url = v.Url.ToString();
+            string url = request.Url.ToString();
             if (url.StartsWith(PROTOCOL_PREFIX, StringComparison.OrdinalIgnoreCase)) return false;
             else if (fragment != null)
             {
@@ -75,25 +75,25 @@ namespace ErpAppShell
             return true;
         }
 
-        public override void OnReceivedSslError(Android.Webkit.WebView e, SslErrorHandler v, Android.Net.Http.SslError x)
+        public override void OnReceivedSslError(Android.Webkit.WebView view, SslErrorHandler handler, Android.Net.Http.SslError error)
         {
-            v.Cancel();
+            handler.Cancel();
         }
 
-        public override void OnPageFinished(Android.Webkit.WebView e, string v)
+        public override void OnPageFinished(Android.Webkit.WebView view, string url)
         {
-            base.OnPageFinished(e, v);
-            if (v == LOADED_PAGE_URL)
+            base.OnPageFinished(view, url);
+            if (url == LOADED_PAGE_URL)
             {
                 onHomePageLoaded();
             }
         }
 
-        public override WebResourceResponse ShouldInterceptRequest(Android.Webkit.WebView e, string v)
+        public override WebResourceResponse ShouldInterceptRequest(Android.Webkit.WebView view, string url)
         {
-            if (v.StartsWith(PROTOCOL_PREFIX, StringComparison.OrdinalIgnoreCase))
+            if (url.StartsWith(PROTOCOL_PREFIX, StringComparison.OrdinalIgnoreCase))
             {
-                string pathSegment = new Uri(v).AbsolutePath;
+                string pathSegment = new Uri(url).AbsolutePath;
                 byte[] pageContent = null;
                 if (pathSegment == PxErp.Constants.HomePageRelativePath)
                 {
@@ -162,7 +162,7 @@ namespace ErpAppShell
                 return null;
             }
 
-            var appDataDirPath = Path.Combine(PlatformUtils.GetAppDataDirectoryPath(), "assets");
+            var appDataDirPath = Path.Combine(PlatformUtils.GetAppDataDirectoryPath(), ApiRoutes.AssetDirectoryName);
             if (!Directory.Exists(appDataDirPath))
             {
                 return null;
@@ -200,7 +200,7 @@ namespace ErpAppShell
             int version           = 0;
             try
             {
-                var ver = File.ReadAllText(Path.Combine(PlatformUtils.GetAppDataDirectoryPath(), "assets", "version"));
+                var ver = File.ReadAllText(Path.Combine(PlatformUtils.GetAppDataDirectoryPath(), ApiRoutes.AssetDirectoryName, "version"));
                 if (!string.IsNullOrEmpty(ver))
                 {
                     version = int.Parse(ver);
@@ -218,7 +218,7 @@ namespace ErpAppShell
         {
             try
             {
-                File.WriteAllText(Path.Combine(PlatformUtils.GetAppDataDirectoryPath(),"assets","version"), version.ToString());
+                File.WriteAllText(Path.Combine(PlatformUtils.GetAppDataDirectoryPath(),ApiRoutes.AssetDirectoryName,"version"), version.ToString());
             }
             catch (Exception ex)
             {
@@ -250,9 +250,9 @@ namespace ErpAppShell
                 {
                     aesAlg.KeySize = 256;
                     aesAlg.BlockSize = 128;
-                    var key1 = new Rfc2898DeriveBytes(key, salt, 1000);
-                    aesAlg.Key = key1.GetBytes(aesAlg.KeySize / 8);
-                    aesAlg.IV = key1.GetBytes(aesAlg.BlockSize / 8);
+                    var derivedKey = new Rfc2898DeriveBytes(key, salt, 1000);
+                    aesAlg.Key = derivedKey.GetBytes(aesAlg.KeySize / 8);
+                    aesAlg.IV = derivedKey.GetBytes(aesAlg.BlockSize / 8);
                     aesAlg.Mode = CipherMode.CBC;
                         
                     using (CryptoStream csEncrypt = new CryptoStream(msEncrypt, aesAlg.CreateEncryptor(), CryptoStreamMode.Write))
@@ -279,9 +279,9 @@ namespace ErpAppShell
                     {
                         aesAlg.KeySize = 256;
                         aesAlg.BlockSize = 128;
-                        var key1 = new Rfc2898DeriveBytes(key, salt, 1000);
-                        aesAlg.Key = key1.GetBytes(aesAlg.KeySize / 8);
-                        aesAlg.IV = key1.GetBytes(aesAlg.BlockSize / 8);
+                        var derivedKey = new Rfc2898DeriveBytes(key, salt, 1000);
+                        aesAlg.Key = derivedKey.GetBytes(aesAlg.KeySize / 8);
+                        aesAlg.IV = derivedKey.GetBytes(aesAlg.BlockSize / 8);
                         aesAlg.Mode = CipherMode.CBC;
                         using (CryptoStream cs = new CryptoStream(output, aesAlg.CreateDecryptor(), CryptoStreamMode.Write))
                         {
@@ -355,15 +355,15 @@ namespace ErpAppShell
             try
             {
                 var downloadResult = await new AppLib.GetUpdatesUrl("", 1, "").DownloadFileAsync(serverEndPoint, zippedFilePath,"POST",progressHandler, null);
-                if(downloadResult == 200)
+                if(downloadResult == AppLib.TuneConstants.HTTP_CODE_200)
                 {
                     var assetDirectory = Path.Combine(PlatformUtils.GetAppDataDirectoryPath(), ApiRoutes.AssetDirectoryName);
                     if(Directory.Exists(assetDirectory))
                     {
-                        var filez =new DirectoryInfo(assetDirectory).GetFiles();
-                        for (int i = 0; i < filez.Length; i++)
+                        var files =new DirectoryInfo(assetDirectory).GetFiles();
+                        for (int i = 0; i < files.Length; i++)
                         {
-                            filez[i].Delete();
+                            files[i].Delete();
                         }
 
                     }

@@ -23,26 +23,26 @@ namespace App.Web
 
         string baseUrl;
         public string GetBaseUrl() { return baseUrl; }
-        public void SetBaseUrl(string e) { baseUrl = e; }
+        public void SetBaseUrl(string value) { baseUrl = value; }
 
         string homeUrl;
         public string GetHomeUrl() { return homeUrl; }
-        public void SetHomeUrl(string e) { homeUrl = e; }
+        public void SetHomeUrl(string value) { homeUrl = value; }
 
         string loginUrl;
         public string GetLoginUrl() { return loginUrl; }
-        public void SetLoginUrl(string e) { loginUrl = e; }
+        public void SetLoginUrl(string value) { loginUrl = value; }
 
         string logoutUrl;
         public string GetLogoutUrl() { return logoutUrl; }
-        public void SetLogoutUrl(string e) { logoutUrl = e; }
+        public void SetLogoutUrl(string value) { logoutUrl = value; }
 
         /// <summary>
         /// May be null; then only the built-in host check decides whether a link stays inside.
         /// </summary>
         List<string> externalUrlPrefixes;
         public List<string> GetExternalUrlPrefixes() { return externalUrlPrefixes; }
-        public void SetExternalUrlPrefixes(List<string> e) { externalUrlPrefixes = e; }
+        public void SetExternalUrlPrefixes(List<string> value) { externalUrlPrefixes = value; }
 
 
         #endregion
@@ -50,10 +50,10 @@ namespace App.Web
 
         #region Constructor
 
-        public AppWebViewClient(SystemWebViewEngine e, AppLib.ErpAppWebFragment v)
-            : base(e)
+        public AppWebViewClient(SystemWebViewEngine engine, AppLib.ErpAppWebFragment hostFragment)
+            : base(engine)
         {
-            HostFragment = v;
+            HostFragment = hostFragment;
         }
 
         #endregion
@@ -64,33 +64,33 @@ namespace App.Web
         /// <summary>
         /// Returning true stops the WebView from loading the URL; false lets it load in place.
         /// </summary>
-        public override bool ShouldOverrideUrlLoading(Android.Webkit.WebView e, string v)
+        public override bool ShouldOverrideUrlLoading(Android.Webkit.WebView view, string url)
         {
             // A URL counts as internal if its scheme and host contain the built-in marker or it
             // starts with one of the external prefixes, compared without case.
-            bool x = Uri.TryCreate(v, UriKind.Absolute, out Uri u) && u.GetComponents(UriComponents.SchemeAndServer, UriFormat.Unescaped).Contains(ResourceStringDecryptor.ReadDecryptedString(184));
+            bool isInternal = Uri.TryCreate(url, UriKind.Absolute, out Uri uri) && uri.GetComponents(UriComponents.SchemeAndServer, UriFormat.Unescaped).Contains(ResourceStringDecryptor.ReadDecryptedString(184));
 
-            if (!x && GetExternalUrlPrefixes() != null)
-                x = GetExternalUrlPrefixes().Any(f => v.StartsWith(f, StringComparison.OrdinalIgnoreCase));
+            if (!isInternal && GetExternalUrlPrefixes() != null)
+                isInternal = GetExternalUrlPrefixes().Any(prefix => url.StartsWith(prefix, StringComparison.OrdinalIgnoreCase));
 
             // Internal URLs that end in one of these suffixes are still sent outside, so those
             // links never load inside the WebView.
-            if (x &&
-                (v.EndsWith(ResourceStringDecryptor.ReadDecryptedString(216), StringComparison.OrdinalIgnoreCase) ||
-                 v.EndsWith(ResourceStringDecryptor.ReadDecryptedString(228), StringComparison.OrdinalIgnoreCase) ||
-                 v.EndsWith(ResourceStringDecryptor.ReadDecryptedString(240), StringComparison.OrdinalIgnoreCase) ||
-                 v.EndsWith(ResourceStringDecryptor.ReadDecryptedString(254), StringComparison.OrdinalIgnoreCase) ||
-                 v.EndsWith(ResourceStringDecryptor.ReadDecryptedString(266), StringComparison.OrdinalIgnoreCase) ||
-                 v.EndsWith(ResourceStringDecryptor.ReadDecryptedString(280), StringComparison.OrdinalIgnoreCase) ||
-                 v.EndsWith(ResourceStringDecryptor.ReadDecryptedString(292), StringComparison.OrdinalIgnoreCase)))
-                x = false;
+            if (isInternal &&
+                (url.EndsWith(ResourceStringDecryptor.ReadDecryptedString(216), StringComparison.OrdinalIgnoreCase) ||
+                 url.EndsWith(ResourceStringDecryptor.ReadDecryptedString(228), StringComparison.OrdinalIgnoreCase) ||
+                 url.EndsWith(ResourceStringDecryptor.ReadDecryptedString(240), StringComparison.OrdinalIgnoreCase) ||
+                 url.EndsWith(ResourceStringDecryptor.ReadDecryptedString(254), StringComparison.OrdinalIgnoreCase) ||
+                 url.EndsWith(ResourceStringDecryptor.ReadDecryptedString(266), StringComparison.OrdinalIgnoreCase) ||
+                 url.EndsWith(ResourceStringDecryptor.ReadDecryptedString(280), StringComparison.OrdinalIgnoreCase) ||
+                 url.EndsWith(ResourceStringDecryptor.ReadDecryptedString(292), StringComparison.OrdinalIgnoreCase)))
+                isInternal = false;
 
-            if (!x)
+            if (!isInternal)
             {
                 // With no host fragment the URL is dropped, but true is still returned, so the
                 // WebView never loads it itself.
                 if (HostFragment != null)
-                    HostFragment.OpenExternalUrl(v);
+                    HostFragment.OpenExternalUrl(url);
                 return true;
             }
 
@@ -102,29 +102,29 @@ namespace App.Web
         /// Same rules as the string overload; both must be kept in step, because the WebView calls
         /// only one of them depending on the platform level.
         /// </summary>
-        public override bool ShouldOverrideUrlLoading(Android.Webkit.WebView e, IWebResourceRequest v)
+        public override bool ShouldOverrideUrlLoading(Android.Webkit.WebView view, IWebResourceRequest request)
         {
-            string x = v.Url.ToString();
-            bool y = Uri.TryCreate(x, UriKind.Absolute, out Uri u) && u.GetComponents(UriComponents.SchemeAndServer, UriFormat.Unescaped).Contains(ResourceStringDecryptor.ReadDecryptedString(184));
+            string url = request.Url.ToString();
+            bool isInternal = Uri.TryCreate(url, UriKind.Absolute, out Uri uri) && uri.GetComponents(UriComponents.SchemeAndServer, UriFormat.Unescaped).Contains(ResourceStringDecryptor.ReadDecryptedString(184));
 
-            if (!y && GetExternalUrlPrefixes() != null)
-                y = GetExternalUrlPrefixes().Any(bi => x.StartsWith(bi, StringComparison.OrdinalIgnoreCase));
+            if (!isInternal && GetExternalUrlPrefixes() != null)
+                isInternal = GetExternalUrlPrefixes().Any(prefix => url.StartsWith(prefix, StringComparison.OrdinalIgnoreCase));
 
-            if (y)
+            if (isInternal)
             {
-                if (x.EndsWith(ResourceStringDecryptor.ReadDecryptedString(216), StringComparison.OrdinalIgnoreCase) ||
-                    x.EndsWith(ResourceStringDecryptor.ReadDecryptedString(228), StringComparison.OrdinalIgnoreCase) ||
-                    x.EndsWith(ResourceStringDecryptor.ReadDecryptedString(240), StringComparison.OrdinalIgnoreCase) ||
-                    x.EndsWith(ResourceStringDecryptor.ReadDecryptedString(254), StringComparison.OrdinalIgnoreCase) ||
-                    x.EndsWith(ResourceStringDecryptor.ReadDecryptedString(266), StringComparison.OrdinalIgnoreCase) ||
-                    x.EndsWith(ResourceStringDecryptor.ReadDecryptedString(280), StringComparison.OrdinalIgnoreCase) ||
-                    x.EndsWith(ResourceStringDecryptor.ReadDecryptedString(292), StringComparison.OrdinalIgnoreCase))
-                    y = false;
+                if (url.EndsWith(ResourceStringDecryptor.ReadDecryptedString(216), StringComparison.OrdinalIgnoreCase) ||
+                    url.EndsWith(ResourceStringDecryptor.ReadDecryptedString(228), StringComparison.OrdinalIgnoreCase) ||
+                    url.EndsWith(ResourceStringDecryptor.ReadDecryptedString(240), StringComparison.OrdinalIgnoreCase) ||
+                    url.EndsWith(ResourceStringDecryptor.ReadDecryptedString(254), StringComparison.OrdinalIgnoreCase) ||
+                    url.EndsWith(ResourceStringDecryptor.ReadDecryptedString(266), StringComparison.OrdinalIgnoreCase) ||
+                    url.EndsWith(ResourceStringDecryptor.ReadDecryptedString(280), StringComparison.OrdinalIgnoreCase) ||
+                    url.EndsWith(ResourceStringDecryptor.ReadDecryptedString(292), StringComparison.OrdinalIgnoreCase))
+                    isInternal = false;
             }
-            if (!y)
+            if (!isInternal)
             {
                 if (HostFragment != null)
-                    HostFragment.OpenExternalUrl(x);
+                    HostFragment.OpenExternalUrl(url);
                 return true;
             }
             return false;
@@ -134,52 +134,52 @@ namespace App.Web
         /// Reports the failed request URL before the base handling runs; this fires for any failed
         /// resource, not only the main page.
         /// </summary>
-        public override void OnReceivedError(Android.Webkit.WebView e, Android.Webkit.IWebResourceRequest v, Android.Webkit.WebResourceError x)
+        public override void OnReceivedError(Android.Webkit.WebView view, Android.Webkit.IWebResourceRequest request, Android.Webkit.WebResourceError error)
         {
             if (InternetErrorCallback != null)
-                InternetErrorCallback(v.Url.ToString());
-            base.OnReceivedError(e, v, x);
+                InternetErrorCallback(request.Url.ToString());
+            base.OnReceivedError(view, request, error);
         }
 
         /// <summary>
         /// Every certificate error cancels the load; no page with an SSL error is ever shown.
         /// </summary>
-        public override void OnReceivedSslError(WebView e, SslErrorHandler v, Android.Net.Http.SslError x)
+        public override void OnReceivedSslError(WebView view, SslErrorHandler handler, Android.Net.Http.SslError error)
         {
-            v.Cancel();
+            handler.Cancel();
         }
 
         /// <summary>
         /// Returning null lets the WebView fetch every request itself.
         /// </summary>
-        public override WebResourceResponse ShouldInterceptRequest(WebView e, string v) { return null; }
+        public override WebResourceResponse ShouldInterceptRequest(WebView view, string url) { return null; }
 
         #endregion
 
         /// <summary>
         /// Called when the WebView page has started to load.
         /// </summary>
-        /// <param name="e">
+        /// <param name="view">
         /// View that initiated the callback.
         /// </param>
-        /// <param name="v">
+        /// <param name="url">
         /// The URL of the page being loaded.
         /// </param>
-        /// <param name="x">A Bitmap containing the favicon for the given URL, will be null if no favicon is available. Note that this may be non-null and yet the size of this Bitmap will be 0.</param>
-        public override void OnPageStarted(WebView e, string v, Android.Graphics.Bitmap x)
+        /// <param name="favicon">A Bitmap containing the favicon for the given URL, will be null if no favicon is available. Note that this may be non-null and yet the size of this Bitmap will be 0.</param>
+        public override void OnPageStarted(WebView view, string url, Android.Graphics.Bitmap favicon)
         {
             // The base handler runs first so the page-start callback sees state it has already
             // updated.
-            base.OnPageStarted(e, v, x);
+            base.OnPageStarted(view, url, favicon);
             if (PageStartCallback != null)
-                PageStartCallback(v);
+                PageStartCallback(url);
         }
 
-        public override void OnPageFinished(WebView e, string v)
+        public override void OnPageFinished(WebView view, string url)
         {
-            base.OnPageFinished(e, v);
+            base.OnPageFinished(view, url);
             if (PageFinishCallback != null)
-                PageFinishCallback(v);
+                PageFinishCallback(url);
         }
     }
 }
