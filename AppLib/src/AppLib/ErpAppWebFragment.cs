@@ -17,10 +17,10 @@ namespace AppLib
 {
     public class ErpAppWebFragment : Fragment
     {
-        CordovaWebViewImpl mOldCordovaWebView = null;
+        CordovaWebViewImpl mCordovaWebView = null;
         SystemWebView mSystemWebView = null;
 
-        ErpWebViewClient mContentView = null;
+        ErpWebViewClient mWebViewClient = null;
         private int _PackVersion = 0;
         private string _HomePageName;
         private string _WebSource;
@@ -32,11 +32,11 @@ namespace AppLib
         private string _StorageUrl;
         private string _VolatileStorageId;
         private string _TempStoragePath;
-        ErpAppWebFragmentCordovaInterface mOldCordovaInterface = null;
+        ErpAppWebFragmentCordovaInterface mCordovaInterface = null;
 
         Activity _RootActivity = null;
         View _FragmentView = null;
-        StrictProgressIndicator mPGSIndicator = null;
+        StrictProgressIndicator mProgressIndicator = null;
 
         public int PackVersion { get { return _PackVersion; } set { _PackVersion = value; } }
         public string HomePageName { get { return _HomePageName; } set { _HomePageName = value; } }
@@ -59,7 +59,7 @@ namespace AppLib
 
         public ErpAppWebFragment()
         {
-            mOldCordovaInterface = new ErpAppWebFragmentCordovaInterface(this);
+            mCordovaInterface = new ErpAppWebFragmentCordovaInterface(this);
         }
 
         public virtual void OnSetAppCloseMode(int mode)
@@ -134,33 +134,33 @@ namespace AppLib
             this.mSystemWebView.Visibility = ViewStates.Invisible;
             SystemWebViewEngine engine = new SystemWebViewEngine(this.mSystemWebView);
 
-            this.mOldCordovaWebView = new CordovaWebViewImpl(engine);
+            this.mCordovaWebView = new CordovaWebViewImpl(engine);
 
-            mContentView = new ErpWebViewClient(this, engine, this.PackVersion, this.HomePageName, delOnContentLoaded);
-            this.mSystemWebView.SetWebViewClient(mContentView);
+            mWebViewClient = new ErpWebViewClient(this, engine, this.PackVersion, this.HomePageName, delOnContentLoaded);
+            this.mSystemWebView.SetWebViewClient(mWebViewClient);
             
-            this.mOldCordovaWebView.Init(this.mOldCordovaInterface, configXml.PluginEntries, configXml.Preferences);
+            this.mCordovaWebView.Init(this.mCordovaInterface, configXml.PluginEntries, configXml.Preferences);
 
             //---clear cahce before login page initial load start
-            this.mOldCordovaWebView.ClearCache();
+            this.mCordovaWebView.ClearCache();
         }
 
         public bool ResourcePrepared
         {
             get
             {
-                return this.mContentView.IsResourceMapLoaded;
+                return this.mWebViewClient.IsResourceMapLoaded;
             }
         }
 
         public void PrepareResources()
         {
-            this.mContentView.LoadResourceMap();
+            this.mWebViewClient.LoadResourceMap();
         }
 
         public void LoadUrl()
         {
-            this.mOldCordovaWebView.LoadUrl(this.WebSource);
+            this.mCordovaWebView.LoadUrl(this.WebSource);
         }
 
         public void SetBrowserVisibility(ViewStates state)
@@ -179,7 +179,7 @@ namespace AppLib
 
         public async Task<string> DownloadThemeAsync(string serverEndPoint, string themeCssEndPoint, FileTransferProgressIndicator progressHandler)
         {
-            return await this.mContentView.DownloadThemeAsync(serverEndPoint, themeCssEndPoint, progressHandler);
+            return await this.mWebViewClient.DownloadThemeAsync(serverEndPoint, themeCssEndPoint, progressHandler);
         }
 
         //---directly open locally stored resource file
@@ -214,8 +214,8 @@ namespace AppLib
             localFilePath = System.IO.Path.Combine(localFilePath, resFileName);
             if (System.IO.File.Exists(localFilePath) == false)
             {
-                this.mPGSIndicator = new StrictProgressIndicator(this.RootActivity);
-                this.mPGSIndicator.Show("Retrieving file");
+                this.mProgressIndicator = new StrictProgressIndicator(this.RootActivity);
+                this.mProgressIndicator.Show("Retrieving file");
 
                 string filePath = localFilePath;
 
@@ -241,10 +241,10 @@ namespace AppLib
                 ////---close progress indicator only after download completes
                 await task;
 
-                if (this.mPGSIndicator != null)
+                if (this.mProgressIndicator != null)
                 {
-                    this.mPGSIndicator.Cancel();
-                    this.mPGSIndicator = null;
+                    this.mProgressIndicator.Cancel();
+                    this.mProgressIndicator = null;
                 }
             }
 
@@ -401,8 +401,7 @@ namespace AppLib
                 var key = System.Text.Encoding.UTF8.GetBytes(this.GetPassphrase());
                 key = SHA256.Create().ComputeHash(key);
 
-                var combine = Convert.ToBase64String(this.EncryptBytes(System.Text.Encoding.UTF8.GetBytes(data), key));
-                return combine;
+                return Convert.ToBase64String(this.EncryptBytes(System.Text.Encoding.UTF8.GetBytes(data), key));
             }
             catch(System.Exception lex){
                 return "";
@@ -412,12 +411,12 @@ namespace AppLib
         //---decrypt
         public string DecryptData(string data){
              try{
-                var combine = Convert.FromBase64String(data);
+                var encrypted = Convert.FromBase64String(data);
                 var key = System.Text.Encoding.UTF8.GetBytes(this.GetPassphrase());
                 key = SHA256.Create().ComputeHash(key);
 
-                var hex = DecryptBytes(combine, key);
-                return System.Text.Encoding.UTF8.GetString(hex);
+                var clearBytes = DecryptBytes(encrypted, key);
+                return System.Text.Encoding.UTF8.GetString(clearBytes);
             }
             catch(System.Exception lex){
                 return "";
@@ -488,10 +487,10 @@ namespace AppLib
                 var key = System.Text.Encoding.UTF8.GetBytes(this.GetPassphrase());
                 key = SHA256.Create().ComputeHash(key);
 
-                var combine = EncryptBytes(System.Text.Encoding.UTF8.GetBytes(content), key);
+                var encrypted = EncryptBytes(System.Text.Encoding.UTF8.GetBytes(content), key);
 
                 folderPath = System.IO.Path.Combine(folderPath, dataName);
-                System.IO.File.WriteAllBytes(folderPath, combine);
+                System.IO.File.WriteAllBytes(folderPath, encrypted);
             }
             catch (System.Exception cex)
             {
@@ -586,13 +585,13 @@ namespace AppLib
                     string localFilePath = System.IO.Path.Combine(FileUtils.GetAppDataDirectoryPath(), "AppDataStorage", container, dataName);
                     if (System.IO.File.Exists(localFilePath) == true)
                     {
-                        var combine = System.IO.File.ReadAllBytes(localFilePath);
+                        var encrypted = System.IO.File.ReadAllBytes(localFilePath);
 
                         var key = System.Text.Encoding.UTF8.GetBytes(this.GetPassphrase());
                         key = SHA256.Create().ComputeHash(key);
 
-                        var hex = DecryptBytes(combine, key);
-                        content = System.Text.Encoding.UTF8.GetString(hex);
+                        var clearBytes = DecryptBytes(encrypted, key);
+                        content = System.Text.Encoding.UTF8.GetString(clearBytes);
                     }
                     else
                     {
@@ -606,9 +605,9 @@ namespace AppLib
                             key = SHA256.Create().ComputeHash(key);
 
                             //---encrypt for future
-                            var combine = EncryptBytes(System.Text.Encoding.UTF8.GetBytes(content), key);
+                            var encrypted = EncryptBytes(System.Text.Encoding.UTF8.GetBytes(content), key);
                             System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(localFilePath));
-                            System.IO.File.WriteAllBytes(localFilePath, combine);
+                            System.IO.File.WriteAllBytes(localFilePath, encrypted);
 
                             System.IO.File.Delete(oldFilePath);
                             break;
@@ -943,8 +942,8 @@ namespace AppLib
             {
                 try
                 {
-                    if ((int)Android.OS.Build.VERSION.SdkInt >= 24) {
-                        while (((Android.App.Activity)RootActivity).IsInMultiWindowMode)
+                    if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.N) {
+                        while (RootActivity.IsInMultiWindowMode)
                         {
                             result = "1";
                             break;
