@@ -5,7 +5,7 @@ namespace AppLib
 {
 	public class FileMessageBase : DortaZa.Activity
 	{
-		DortaZa.SimpleAlertDialog m_ssd = null;
+		DortaZa.SimpleAlertDialog m_confirmDialog = null;
 
 		ServerMsgToken m_msgToken = null;
 
@@ -55,9 +55,9 @@ namespace AppLib
 		{
 			base.OnStop();
 
-			if (m_ssd != null)
+			if (m_confirmDialog != null)
 			{
-				m_ssd.Dismiss();
+				m_confirmDialog.Dismiss();
 			}
 		}
 
@@ -74,7 +74,7 @@ namespace AppLib
 		{
 			// Below API 23 permissions are granted at install time, so the picker starts straight
 			// away.
-			if (((int)Android.OS.Build.VERSION.SdkInt) < 23)
+			if (Android.OS.Build.VERSION.SdkInt < Android.OS.BuildVersionCodes.M)
 			{
 				OnReadExternalDataPermission(0);
 				return;
@@ -155,9 +155,6 @@ namespace AppLib
 				// part, so a file with the same name there is overwritten.
 				System.IO.File.WriteAllBytes(dstFilePath, fileData.DataArray);
 
-				// The dialog callbacks send the file through this captured reference.
-				FileMessageBase ThisActivity = this;
-
 				string msg = "";
 
 				if (m_msgToken != null && !string.IsNullOrEmpty(m_msgToken.MsgPrefix))
@@ -165,21 +162,21 @@ namespace AppLib
 					msg += m_msgToken.MsgPrefix;
 				}
 
-				m_ssd = new DortaZa.SimpleAlertDialog(this, -1, string.Concat(msg, ResourceStringDecryptor.ReadDecryptedString(8196), fileName, ResourceStringDecryptor.ReadDecryptedString(8226)));
-				// m_ssd is cleared in both buttons so that OnStop does not dismiss a dialog that
+				m_confirmDialog = new DortaZa.SimpleAlertDialog(this, -1, string.Concat(msg, ResourceStringDecryptor.ReadDecryptedString(8196), fileName, ResourceStringDecryptor.ReadDecryptedString(8226)));
+				// m_confirmDialog is cleared in both buttons so that OnStop does not dismiss a dialog that
 				// has already closed.
-				m_ssd.SetPositiveButton("Ok", (s, a) =>
+				m_confirmDialog.SetPositiveButton("Ok", (s, a) =>
 				{
-					SendFile(ThisActivity, fileName, dstFilePath);
-					m_ssd = null;
+					SendFile(this, fileName, dstFilePath);
+					m_confirmDialog = null;
 				});
-				m_ssd.SetNegativeButton("Cancel", (s, a) =>
+				m_confirmDialog.SetNegativeButton("Cancel", (s, a) =>
 				{
-					m_ssd = null;
+					m_confirmDialog = null;
 					Finish();
 				});
 
-				m_ssd.Display(true, null);
+				m_confirmDialog.Display(true, null);
 			}
 			catch (Exception)
 			{
@@ -214,7 +211,7 @@ namespace AppLib
 
 			// On this early return and the next two the temp copy is left on disk and the screen
 			// stays open.
-			if (createResource.ResultCode != 200)
+			if (createResource.ResultCode != TuneConstants.HTTP_CODE_200)
 			{
 				progress.Cancel();
 				Android.Widget.Toast.MakeText(this, string.Format(ResourceStringDecryptor.ReadDecryptedString(8398), createResource.ResultCode), Android.Widget.ToastLength.Long).Show();
@@ -236,7 +233,7 @@ namespace AppLib
 
 			await initMsg.ExecuteAsync(appState.WebRequestSyncService.WebReq, true, 45);
 
-			if (initMsg.ResultCode != 200)
+			if (initMsg.ResultCode != TuneConstants.HTTP_CODE_200)
 			{
 				progress.Cancel();
 				Android.Widget.Toast.MakeText(this, string.Format(ResourceStringDecryptor.ReadDecryptedString(8398), initMsg.ResultCode), Android.Widget.ToastLength.Long).Show();
@@ -298,7 +295,7 @@ namespace AppLib
 				System.IO.File.Delete(filePath);
 			}
 
-			if (sendMsg.ResultCode != 200)
+			if (sendMsg.ResultCode != TuneConstants.HTTP_CODE_200)
 			{
 				Android.Widget.Toast.MakeText(this, string.Format(ResourceStringDecryptor.ReadDecryptedString(8398), sendMsg.ResultCode), Android.Widget.ToastLength.Long).Show();
 			}

@@ -182,10 +182,10 @@ namespace AppLib
                             imgFileName = Path.GetFileName(imgFilePath);
                             extName = "";
 
-                            int comOfs = imgFileName.LastIndexOf('.');
-                            if (comOfs > -1)
+                            int dotIndex = imgFileName.LastIndexOf('.');
+                            if (dotIndex > -1)
                             {
-                                extName = imgFileName.Substring(comOfs).Trim().ToLower();
+                                extName = imgFileName.Substring(dotIndex).Trim().ToLower();
                             }
 
                             // The extension is lower-cased and trimmed first, so ".JPG" and ".Png"
@@ -225,14 +225,13 @@ namespace AppLib
 
             if (result)
             {
-                DateTime utcnow = DateTime.UtcNow;
-                string utf = utcnow.ToString("yyyyMMddHHmmssfff");
+                string timestamp = DateTime.UtcNow.ToString("yyyyMMddHHmmssfff");
 
                 // A UTC timestamp to the millisecond names the copy. For example, 2024-01-02
                 // 03:04:05.678 gives "20240102030405678.jpg", and the thumbnail becomes
                 // "20240102030405678-tn.jpg". Two picks in the same millisecond would overwrite
                 // each other, because CopyFile is called with overwrite set to true.
-                string dstImgFileName = utf + extName;
+                string dstImgFileName = timestamp + extName;
                 string dstImgFilePath = Path.Combine(TempStoragePath, dstImgFileName);
 
                 DortaZa.FileUtils.CopyFile(imgFilePath, dstImgFilePath, true, false, true);
@@ -245,11 +244,10 @@ namespace AppLib
                 // user's original.
                 await Task.Run(() => { Imaging.CompressImageEx(dstImgFilePath); });
 
-                string dstTnImgFileName = utf + "-tn" + extName;
+                string dstTnImgFileName = timestamp + "-tn" + extName;
                 string dstTnImgFilePath = Path.Combine(TempStoragePath, dstTnImgFileName);
 
-                Bitmap tnBmp = null;
-                tnBmp = await Imaging.DecodeBitmapAsync(dstImgFilePath);
+                Bitmap tnBmp = await Imaging.DecodeBitmapAsync(dstImgFilePath);
 
                 if (tnBmp != null)
                 {
@@ -346,7 +344,7 @@ namespace AppLib
 
             await apiCreateMsgResource.ExecuteAsync(appState.WebRequestSyncService.WebReq, true, 45);
 
-            if (apiCreateMsgResource.ResultCode != 200)
+            if (apiCreateMsgResource.ResultCode != TuneConstants.HTTP_CODE_200)
             {
                 pInd.Cancel();
 
@@ -368,7 +366,7 @@ namespace AppLib
 
             await initPubMsg.ExecuteAsync(appState.WebRequestSyncService.WebReq, true, 45);
 
-            if (initPubMsg.ResultCode != 200)
+            if (initPubMsg.ResultCode != TuneConstants.HTTP_CODE_200)
             {
                 pInd.Cancel();
 
@@ -442,7 +440,7 @@ namespace AppLib
                 File.Delete(tnImgFilePath);
             }
 
-            if (sendPubMsg.ResultCode != 200)
+            if (sendPubMsg.ResultCode != TuneConstants.HTTP_CODE_200)
             {
                 Android.Widget.Toast.MakeText(this, string.Format("오류가 발생하였습니다. ({0})", sendPubMsg.ResultCode), Android.Widget.ToastLength.Long).Show();
             }

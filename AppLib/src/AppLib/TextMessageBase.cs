@@ -103,7 +103,7 @@ namespace AppLib {
         private bool mUseWatermark = false;
         private bool mSetWatermark = false;
         private int mWatermarkAlpha = 0;
-        private int mOrientation = 0;
+        private int mThemeIndex = 0;
         private CardStyle[] mCustomThemes;
         private string mAlign;
         private int mScreenHeight;
@@ -738,7 +738,7 @@ namespace AppLib {
         /// combined here.
         /// </summary>
         public void Init() {
-            if((int)Build.VERSION.SdkInt >= 11)
+            if(Build.VERSION.SdkInt >= BuildVersionCodes.Honeycomb)
                 SetFinishOnTouchOutside(false);
 
             InitThemes();
@@ -854,7 +854,7 @@ namespace AppLib {
         #region Methods
 
         /// <summary>
-        /// Order matters. mOrientation is both the spinner position and the index into this array,
+        /// Order matters. mThemeIndex is both the spinner position and the index into this array,
         /// so entries must stay in the same order as the spinner's data array (AdapterDataResId).
         /// Titles are also persisted as the saved theme preference, so renaming one drops users'
         /// saved choice.
@@ -1051,7 +1051,7 @@ namespace AppLib {
             if((mSessionMsgToken != null) && !string.IsNullOrEmpty(mSessionMsgToken.MsgPrefix))
                 msg = string.Concat(mSessionMsgToken.MsgPrefix, "(", msg, ")");
 
-            if(ProduceMsgImageFile(mImgSrcFilePath, msg, mSetWatermark, mCustomThemes[mOrientation])) {
+            if(ProduceMsgImageFile(mImgSrcFilePath, msg, mSetWatermark, mCustomThemes[mThemeIndex])) {
                 Bitmap outImage = await Imaging.DecodeBitmapAsync(mImgSrcFilePath);
                 if(outImage != null) {
                     // The preview copy uses JPEG quality 80. The rendered source uses quality 70.
@@ -1063,9 +1063,8 @@ namespace AppLib {
                 // The dialog may have been dismissed while decoding was awaited. In that case the
                 // preview is not updated.
                 if(View != null) {
-                    ImageView iv = IvPreviewImage;
                     Bitmap preview = await BitmapFactory.DecodeFileAsync(mImgFilePath);
-                    iv.SetImageBitmap(preview);
+                    IvPreviewImage.SetImageBitmap(preview);
                     IvPreviewImage.Visibility = ViewStates.Visible;
                     PbProgress.Visibility = ViewStates.Invisible;
                 }
@@ -1104,7 +1103,7 @@ namespace AppLib {
                                                appState.InstCode);
 
             await initMsgService.ExecuteAsync(appState.WebRequestSyncService.WebReq, true, 45);
-            if(initMsgService.ResultCode == 200) {
+            if(initMsgService.ResultCode == TuneConstants.HTTP_CODE_200) {
                 pi.ResetMessage("Sending...");
                 sendMsgService = new SendPublicMsg(appState.ApiUrl,
                                                    appState.AppInternalVersion,
@@ -1112,7 +1111,7 @@ namespace AppLib {
                 // The header starts with empty institution fields and group id 0. Token values
                 // replace these only when they are non-empty or non-zero. The whole header is
                 // serialised to JSON and encrypted.
-                MessageSession sessionMsgToken = new MessageSession() {
+                MessageSession msgSession = new MessageSession() {
                     AppPlatform = 1,
                     SessionKey = initMsgService.Out.sessionkey,
                     MsgGrpId = 0,
@@ -1121,16 +1120,16 @@ namespace AppLib {
                 };
                 if(mSessionMsgToken != null) {
                     if (!string.IsNullOrEmpty(mSessionMsgToken.InstKey)) {
-                        sessionMsgToken.InstKey = mSessionMsgToken.InstKey;
+                        msgSession.InstKey = mSessionMsgToken.InstKey;
                     }
                     if (!string.IsNullOrEmpty(mSessionMsgToken.InstCode)) {
-                        sessionMsgToken.InstCode = mSessionMsgToken.InstCode;
+                        msgSession.InstCode = mSessionMsgToken.InstCode;
                     }
                     if (mSessionMsgToken.MsgGrpId != 0) {
-                        sessionMsgToken.MsgGrpId = mSessionMsgToken.MsgGrpId;
+                        msgSession.MsgGrpId = mSessionMsgToken.MsgGrpId;
                     }
                 }
-                sendMsgService.In.msgHeader = Utils.EncryptSessionString(JsonConvert.SerializeObject(sessionMsgToken));
+                sendMsgService.In.msgHeader = Utils.EncryptSessionString(JsonConvert.SerializeObject(msgSession));
                 sendMsgService.In.msgType = "TEXT";
                 string msg = EtMessage.Text;
                 if ((mSessionMsgToken != null) && !string.IsNullOrEmpty(mSessionMsgToken.MsgPrefix))
@@ -1141,7 +1140,7 @@ namespace AppLib {
 
                 await sendMsgService.ExecuteAsync(appState.WebRequestSyncService.WebReq, true, 45);
                 pi.Cancel();
-                if(sendMsgService.ResultCode == 200) {
+                if(sendMsgService.ResultCode == TuneConstants.HTTP_CODE_200) {
                     Toast.MakeText(this.Application, "Message to a forum is not supported!", ToastLength.Short).Show();
                     this.Finish();
                     return true;
@@ -1181,7 +1180,7 @@ namespace AppLib {
                                                   appState.InstCode);
                 createRes.In.b64Data = Convert.ToBase64String(File.ReadAllBytes(imgFilePath));
                 await createRes.ExecuteAsync(appState.WebRequestSyncService.WebReq, true, 45);
-                if(createRes.ResultCode == 200) {
+                if(createRes.ResultCode == TuneConstants.HTTP_CODE_200) {
                     // A 200 with no resource name is treated as a failure, because the send step
                     // has nothing to refer to.
                     if (!string.IsNullOrEmpty(createRes.Out.postresname)) {
@@ -1190,12 +1189,12 @@ namespace AppLib {
                                                            appState.AppInternalVersion,
                                                            appState.InstCode);
                         await initMsgService.ExecuteAsync(appState.WebRequestSyncService.WebReq, true, 45);
-                        if(initMsgService.ResultCode == 200) {
+                        if(initMsgService.ResultCode == TuneConstants.HTTP_CODE_200) {
                             pi.ResetMessage("Sending...");
                             sendMsgService = new SendPublicMsg(appState.ApiUrl,
                                                                appState.AppInternalVersion,
                                                                appState.InstCode);
-                            MessageSession sessionMsgToken = new MessageSession(){
+                            MessageSession msgSession = new MessageSession(){
                                AppPlatform = 1,
                                SessionKey = initMsgService.Out.sessionkey,
                                MsgGrpId = 0,
@@ -1204,16 +1203,16 @@ namespace AppLib {
                             };
                             if(mSessionMsgToken != null) {
                                 if(!string.IsNullOrEmpty(mSessionMsgToken.InstKey)) {
-                                    sessionMsgToken.InstKey = mSessionMsgToken.InstKey;
+                                    msgSession.InstKey = mSessionMsgToken.InstKey;
                                 }
                                 if(!string.IsNullOrEmpty(mSessionMsgToken.InstCode)) {
-                                    sessionMsgToken.InstCode = mSessionMsgToken.InstCode;
+                                    msgSession.InstCode = mSessionMsgToken.InstCode;
                                 }
                                 if(mSessionMsgToken.MsgGrpId != 0) {
-                                    sessionMsgToken.MsgGrpId = mSessionMsgToken.MsgGrpId;
+                                    msgSession.MsgGrpId = mSessionMsgToken.MsgGrpId;
                                 }
                             }
-                            sendMsgService.In.msgHeader = Utils.EncryptSessionString(JsonConvert.SerializeObject(sessionMsgToken));
+                            sendMsgService.In.msgHeader = Utils.EncryptSessionString(JsonConvert.SerializeObject(msgSession));
                             sendMsgService.In.msgType = "BLOB";
                             sendMsgService.In.msgResId = createRes.Out.postresname;
                             sendMsgService.In.msgResName = imgFileName;
@@ -1224,7 +1223,7 @@ namespace AppLib {
 
                             await sendMsgService.ExecuteAsync(appState.WebRequestSyncService.WebReq, true, 45);
                             pi.Cancel();
-                            if(sendMsgService.ResultCode == 200) {
+                            if(sendMsgService.ResultCode == TuneConstants.HTTP_CODE_200) {
                                 // Temp files are removed only on success, so a failed send can be
                                 // retried with the same rendered image.
                                 if (File.Exists(imgFilePath)) {
@@ -1290,13 +1289,13 @@ namespace AppLib {
             }
 
             bool result = false;
-            using (var _p = new TextPaint()) {
+            using (var paint = new TextPaint()) {
                 // The theme's BackgroundColor is the text colour. The background itself is drawn
                 // below.
-                _p.Color = pTheme.BackgroundColor();
-                _p.TextSize = fontSize; //IN PIXELS
-                _p.TextAlign = Paint.Align.Left;
-                _p.AntiAlias = true;
+                paint.Color = pTheme.BackgroundColor();
+                paint.TextSize = fontSize; //IN PIXELS
+                paint.TextAlign = Paint.Align.Left;
+                paint.AntiAlias = true;
                 Android.Text.Layout.Alignment txtAlign;
                 // Any other value, including null before an alignment button is pressed, renders
                 // left-aligned.
@@ -1309,13 +1308,13 @@ namespace AppLib {
                 }
                 // Text wraps at the image width minus the theme's horizontal inset. Line spacing
                 // uses a multiplier of 1 plus 5 px extra.
-                using (StaticLayout _mTextLayout = new StaticLayout(caption, _p, imgW - pTheme.HorizontalInset(), txtAlign, 1, 5, true)) {
+                using (StaticLayout textLayout = new StaticLayout(caption, paint, imgW - pTheme.HorizontalInset(), txtAlign, 1, 5, true)) {
 
                     // calculate the height required
-                    int imgH1 = _mTextLayout.Height + pTheme.VerticalInset();
+                    int imgH = textLayout.Height + pTheme.VerticalInset();
 
                     // create destination bitmap for prerender
-                    using (Bitmap prerenderDst = Bitmap.CreateBitmap(imgW, imgH1, Bitmap.Config.Argb8888)) {
+                    using (Bitmap prerenderDst = Bitmap.CreateBitmap(imgW, imgH, Bitmap.Config.Argb8888)) {
                         if (prerenderDst != null) {
                             using (Canvas canvas = new Canvas(prerenderDst)) {
                                 // A fixed density keeps drawable scaling independent of the
@@ -1330,7 +1329,7 @@ namespace AppLib {
                                 } else if (pTheme.Size() == NOTE_BG_NINEPATCH) {
                                     // draw nine-patched ImageView background as bitmap
                                     using (NinePatchDrawable bg = (NinePatchDrawable)Resources.GetDrawable(pTheme.Weight())) {
-                                        bg.SetBounds(0, 0, imgW, imgH1);
+                                        bg.SetBounds(0, 0, imgW, imgH);
                                         bg.Draw(canvas);
                                     }
                                 } else if (pTheme.Size() == NOTE_BG_PATTERN) {
@@ -1340,7 +1339,7 @@ namespace AppLib {
                                     using (BitmapDrawable pattern = (BitmapDrawable)Resources.GetDrawable(pTheme.Weight())) {
                                         // The pattern is inset 7 px on every side, so a 7 px frame
                                         // of TipTileBorderColor remains visible.
-                                        pattern.SetBounds(7, 7, imgW - 7, imgH1 - 7);
+                                        pattern.SetBounds(7, 7, imgW - 7, imgH - 7);
                                         pattern.SetTileModeXY(Shader.TileMode.Repeat, Shader.TileMode.Repeat);
                                         pattern.Draw(canvas);
                                     }
@@ -1348,7 +1347,7 @@ namespace AppLib {
 
                                 // draw text layout to bitmap
                                 canvas.Translate(pTheme.Left(), pTheme.Top());
-                                _mTextLayout.Draw(canvas);
+                                textLayout.Draw(canvas);
 
                                 result = Imaging.CompressBitmapToFileEx(prerenderDst, imgFilePath, Bitmap.CompressFormat.Jpeg, 70);
                             }
@@ -1482,20 +1481,20 @@ namespace AppLib {
             Spinner.Adapter = Adapter;
             // Index 1 is the default unless the saved theme title matches an entry in
             // mCustomThemes.
-            mOrientation = 1;
+            mThemeIndex = 1;
 
             string pref = PlatformUtils.GetStringPreference(StrLib.DYN_INPUT_IMG, StrLib.BK_THEME, string.Empty);
             if (!string.IsNullOrEmpty(pref)) {
                 for (int j = 0; j < mCustomThemes.Length; ++j) {
                     if (mCustomThemes[j].Title() == pref) {
-                        mOrientation = j;
+                        mThemeIndex = j;
                         break;
                     }
                 }
             }
             // The handler is attached after the initial selection is set, so this call does not go
             // through OnSelectionConfirmTheme.
-            Spinner.SetSelection(mOrientation);
+            Spinner.SetSelection(mThemeIndex);
             Spinner.ItemSelected += OnSelectionConfirmTheme;
 
             this.IbLeft = View.FindViewById<ImageButton>(LeftBtnResId);
@@ -1518,7 +1517,7 @@ namespace AppLib {
             mDlgSending = null;
             View = null;
 
-            PlatformUtils.SetStringPreference(StrLib.DYN_INPUT_IMG, StrLib.BK_THEME, mCustomThemes[mOrientation].Title());
+            PlatformUtils.SetStringPreference(StrLib.DYN_INPUT_IMG, StrLib.BK_THEME, mCustomThemes[mThemeIndex].Title());
             if (mSetWatermark) {
                 PlatformUtils.SetIntPreference(StrLib.DYN_INPUT_IMG, "WatermarkAlpha", mWatermarkAlpha);
             }
@@ -1571,7 +1570,7 @@ namespace AppLib {
         /// in InitThemes.
         /// </summary>
         private async void OnSelectionConfirmTheme(object s, AdapterView.ItemSelectedEventArgs e) {
-            mOrientation = e.Position;
+            mThemeIndex = e.Position;
             if (!await LoadPreviewImage()) {
                 mDlgSending.Dismiss();
             }
@@ -1581,9 +1580,9 @@ namespace AppLib {
             // Only "CENTER" and "RIGHT" are checked by ProduceMsgImageFile. "LEFT" falls through
             // to normal alignment.
             mAlign = "LEFT";
-            ((ImageView)IbLeft).SetColorFilter(BtnColor);
-            ((ImageView)IbCenter).SetColorFilter(null);
-            ((ImageView)IbRight).SetColorFilter(null);
+            IbLeft.SetColorFilter(BtnColor);
+            IbCenter.SetColorFilter(null);
+            IbRight.SetColorFilter(null);
 
             if (!await LoadPreviewImage()) {
                 mDlgSending.Dismiss();
@@ -1592,9 +1591,9 @@ namespace AppLib {
 
         private async void OnClickIbCenter(object s, EventArgs e) {
             mAlign = "CENTER";
-            ((ImageView)IbCenter).SetColorFilter(BtnColor);
-            ((ImageView)IbLeft).SetColorFilter(null);
-            ((ImageView)IbRight).SetColorFilter(null);
+            IbCenter.SetColorFilter(BtnColor);
+            IbLeft.SetColorFilter(null);
+            IbRight.SetColorFilter(null);
 
             if (!await LoadPreviewImage()) {
                 mDlgSending.Dismiss();
@@ -1603,9 +1602,9 @@ namespace AppLib {
 
         private async void OnClickIbRight(object s, EventArgs e) {
             mAlign = "RIGHT";
-            ((ImageView)IbRight).SetColorFilter(BtnColor);
-            ((ImageView)IbLeft).SetColorFilter(null);
-            ((ImageView)IbCenter).SetColorFilter(null);
+            IbRight.SetColorFilter(BtnColor);
+            IbLeft.SetColorFilter(null);
+            IbCenter.SetColorFilter(null);
 
             if (!await LoadPreviewImage()) {
                 mDlgSending.Dismiss();
