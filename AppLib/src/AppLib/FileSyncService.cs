@@ -191,14 +191,14 @@ namespace AppLib
             shellState = appObj.MainAppState;
             dalObj = (InstituteDal)shellState.InstDal;
 
-            String ServiceProceesType = intent.GetStringExtra(DataLayerMessages.ExtraKeyProcessType);
+            String ServiceProcessType = intent.GetStringExtra(DataLayerMessages.ExtraKeyProcessType);
             String PostId = intent.GetStringExtra(DataLayerMessages.ExtraKeyPostId);
 
-            if (ServiceProceesType == DataLayerMessages.ProcessTypeAdd)
+            if (ServiceProcessType == DataLayerMessages.ProcessTypeAdd)
             {
                 AddTask(PostId, startId);
             }
-            else if (ServiceProceesType == DataLayerMessages.ProcessTypeCancel)
+            else if (ServiceProcessType == DataLayerMessages.ProcessTypeCancel)
             {
                 CancelTask(PostId, startId);
             }

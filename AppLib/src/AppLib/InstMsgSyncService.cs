@@ -36,12 +36,12 @@ namespace AppLib
             RegUser = AppState.GetRegisteredUserInfo();
 
             AppState.IsMsgSyncCallInProgress = true;
-            BroadcastCompletion(ResourceStringDecryptor.ReadDecryptedString(4844), 1, 200, "");
+            BroadcastCompletion(ResourceStringDecryptor.ReadDecryptedString(4844), 1, TuneConstants.HTTP_CODE_200, "");
 
             if (DataAccessLayer == null)
             {
                 AppState.IsMsgSyncCallInProgress = false;
-                BroadcastCompletion(ResourceStringDecryptor.ReadDecryptedString(4888), 1, 200, "");
+                BroadcastCompletion(ResourceStringDecryptor.ReadDecryptedString(4888), 1, TuneConstants.HTTP_CODE_200, "");
                 return;
             }
 
@@ -53,7 +53,7 @@ namespace AppLib
                 {
                     if (ServiceCommand == ResourceStringDecryptor.ReadDecryptedString(4948))
                     {
-                        if (Global.GetInternetConnectionType() == 0)
+                        if (Global.GetInternetConnectionType() == enmInternetConnectionType.icNone)
                         {
                             ComponentName receiver = new ComponentName(global::Android.App.Application.Context,
                                 Java.Lang.Class.FromType(typeof(InternetChangeBCReceiver)));
@@ -99,7 +99,7 @@ namespace AppLib
                         }
 
                         if (processedCount > 0)
-                            BroadcastCompletion(ResourceStringDecryptor.ReadDecryptedString(4600), 1, 200, "");
+                            BroadcastCompletion(ResourceStringDecryptor.ReadDecryptedString(4600), 1, TuneConstants.HTTP_CODE_200, "");
                     }
                 }
                 catch (System.Exception)
@@ -108,7 +108,7 @@ namespace AppLib
 
                 ReleaseWakeLock();
             }
-            else if (Global.GetInternetConnectionType() == 0)
+            else if (Global.GetInternetConnectionType() == enmInternetConnectionType.icNone)
             {
                 //if network connection was lost, do not continued and just exit. Sync will happen when Inet returns
                 if (intent.GetStringExtra(ResourceStringDecryptor.ReadDecryptedString(346)) ==
@@ -122,7 +122,7 @@ namespace AppLib
                 }
 
                 AppState.IsMsgSyncCallInProgress = false;
-                BroadcastCompletion(ResourceStringDecryptor.ReadDecryptedString(4888), 1, 200, "");
+                BroadcastCompletion(ResourceStringDecryptor.ReadDecryptedString(4888), 1, TuneConstants.HTTP_CODE_200, "");
 
                 return;
             }
@@ -146,7 +146,7 @@ namespace AppLib
             AppState.WebRequestSyncService.WebReq = null;
 
             AppState.IsMsgSyncCallInProgress = false;
-            BroadcastCompletion(ResourceStringDecryptor.ReadDecryptedString(4888), 1, 200, "");
+            BroadcastCompletion(ResourceStringDecryptor.ReadDecryptedString(4888), 1, TuneConstants.HTTP_CODE_200, "");
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -163,7 +163,7 @@ namespace AppLib
 
             gup.Execute(AppState.WebRequestSyncService.WebReq, true, 45);
 
-            if (gup.ResultCode != 200)
+            if (gup.ResultCode != TuneConstants.HTTP_CODE_200)
                 return;
 
             if (AppState.InstDal != null)
@@ -193,7 +193,7 @@ namespace AppLib
             }
 
             if (result == 2)
-                BroadcastCompletion(ResourceStringDecryptor.ReadDecryptedString(5130), 1, 200, "");
+                BroadcastCompletion(ResourceStringDecryptor.ReadDecryptedString(5130), 1, TuneConstants.HTTP_CODE_200, "");
 
             return result == 0;
         }
@@ -234,7 +234,7 @@ namespace AppLib
                     AppState.AppInternalVersion, AppState.InstCode);
                 bi.Execute(AppState.WebRequestSyncService.WebReq, true, 45);
 
-                if (bi.ResultCode != 200)
+                if (bi.ResultCode != TuneConstants.HTTP_CODE_200)
                     return 2;
 
                 baseIndex = bi.Out.bi;
@@ -255,7 +255,7 @@ namespace AppLib
                     AppState.AppInternalVersion, AppState.InstCode);
                 publicBi.Execute(AppState.WebRequestSyncService.WebReq, true, 45);
 
-                if (publicBi.ResultCode == 200)
+                if (publicBi.ResultCode == TuneConstants.HTTP_CODE_200)
                 {
                     publicBaseIndex = publicBi.Out.bi;
 
@@ -446,7 +446,7 @@ namespace AppLib
                 if (status != 2)
                     return 2;
 
-                UpdateSyncUpdateRecordUpdateRecordIfPostNotFound(record.Key);
+                UpdateSyncUpdateRecordIfPostNotFound(record.Key);
             }
 
             if (RecordReceivedFromInetCount > 0)
@@ -457,7 +457,7 @@ namespace AppLib
             else if (isPushNotification && resyncFlag)
             {
                 Intent resyncIntent = new Intent(ResourceStringDecryptor.ReadDecryptedString(5498));
-                resyncIntent.PutExtra(ResourceStringDecryptor.ReadDecryptedString(334), 200);
+                resyncIntent.PutExtra(ResourceStringDecryptor.ReadDecryptedString(334), TuneConstants.HTTP_CODE_200);
                 BroadcastCompletion(resyncIntent, 1);
             }
 
@@ -556,8 +556,8 @@ namespace AppLib
                 {
                     Post textPost = new Post();
 
-                    textPost.Type = 1;
-                    textPost.Direction = 1;
+                    textPost.Type = (int)PostType.Text;
+                    textPost.Direction = (int)PostFileDirection.In;
                     textPost.Version = JsonExtensions.AsString(JsonExtensions.Get(postJson,
                         ResourceStringDecryptor.ReadDecryptedString(6124)));
                     textPost.Key = JsonExtensions.AsString(JsonExtensions.Get(postJson,
@@ -580,7 +580,7 @@ namespace AppLib
                             ResourceStringDecryptor.ReadDecryptedString(6182)));
                     }
 
-                    textPost.State = -2;
+                    textPost.State = (int)PostFileState.OnDevice_Downloading_Completed;
                     textPost.PostedByUser = JsonExtensions.AsString(JsonExtensions.Get(postJson,
                         ResourceStringDecryptor.ReadDecryptedString(6192)));
                     textPost.PostedBy = JsonExtensions.AsString(JsonExtensions.Get(postJson,
@@ -594,7 +594,7 @@ namespace AppLib
                         return 2;
 
                     RecordReceivedFromInetCount++;
-                    BroadcastCompletion(ResourceStringDecryptor.ReadDecryptedString(4600), 1, 200, "");
+                    BroadcastCompletion(ResourceStringDecryptor.ReadDecryptedString(4600), 1, TuneConstants.HTTP_CODE_200, "");
 
                     return 0;
                 }
@@ -603,8 +603,8 @@ namespace AppLib
                 {
                     Post documentPost = new Post();
 
-                    documentPost.Type = 2;
-                    documentPost.Direction = 1;
+                    documentPost.Type = (int)PostType.Image;
+                    documentPost.Direction = (int)PostFileDirection.In;
                     documentPost.State = -6;
                     documentPost.Version = JsonExtensions.AsString(JsonExtensions.Get(postJson,
                         ResourceStringDecryptor.ReadDecryptedString(6124)));
@@ -666,10 +666,10 @@ namespace AppLib
                     {
                         int connectionType = Global.GetInternetConnectionType();
 
-                        if (connectionType != 0 &&
+                        if (connectionType != enmInternetConnectionType.icNone &&
                             (saveDocSetting == 1 ||
-                             (saveDocSetting == 2 && connectionType == 2) ||
-                             (saveDocSetting == 3 && connectionType == 1)))
+                             (saveDocSetting == 2 && connectionType == enmInternetConnectionType.icWiFi) ||
+                             (saveDocSetting == 3 && connectionType == enmInternetConnectionType.icMobile)))
                         {
                             Intent fileSyncIntent = new Intent(this, typeof(FileSyncService));
 
@@ -681,7 +681,7 @@ namespace AppLib
                         }
                     }
 
-                    BroadcastCompletion(ResourceStringDecryptor.ReadDecryptedString(4600), 1, 200, "");
+                    BroadcastCompletion(ResourceStringDecryptor.ReadDecryptedString(4600), 1, TuneConstants.HTTP_CODE_200, "");
 
                     return 0;
                 }
@@ -690,8 +690,8 @@ namespace AppLib
                 {
                     Post mediaPost = new Post();
 
-                    mediaPost.Type = 3;
-                    mediaPost.Direction = 1;
+                    mediaPost.Type = (int)PostType.Audio;
+                    mediaPost.Direction = (int)PostFileDirection.In;
                     mediaPost.State = -6;
                     mediaPost.Version = JsonExtensions.AsString(JsonExtensions.Get(postJson,
                         ResourceStringDecryptor.ReadDecryptedString(6124)));
@@ -756,10 +756,10 @@ namespace AppLib
                     {
                         int connectionType = Global.GetInternetConnectionType();
 
-                        if (connectionType != 0 &&
+                        if (connectionType != enmInternetConnectionType.icNone &&
                             (saveDocSetting == 1 ||
-                             (saveDocSetting == 2 && connectionType == 2) ||
-                             (saveDocSetting == 3 && connectionType == 1)))
+                             (saveDocSetting == 2 && connectionType == enmInternetConnectionType.icWiFi) ||
+                             (saveDocSetting == 3 && connectionType == enmInternetConnectionType.icMobile)))
                         {
                             Intent fileSyncIntent = new Intent(this, typeof(FileSyncService));
 
@@ -771,7 +771,7 @@ namespace AppLib
                         }
                     }
 
-                    BroadcastCompletion(ResourceStringDecryptor.ReadDecryptedString(4600), 1, 200, "");
+                    BroadcastCompletion(ResourceStringDecryptor.ReadDecryptedString(4600), 1, TuneConstants.HTTP_CODE_200, "");
 
                     return 0;
                 }
@@ -814,7 +814,7 @@ namespace AppLib
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void UpdateSyncUpdateRecordUpdateRecordIfPostNotFound(string recordKey)
+        private void UpdateSyncUpdateRecordIfPostNotFound(string recordKey)
         {
             SyncUpdate syncUpdate = DataAccessLayer.GetItem<SyncUpdate>(recordKey);
 
@@ -896,7 +896,7 @@ namespace AppLib
                         return ResourceStringDecryptor.ReadDecryptedString(5258);
 
                     if (resetConnectionOnError &&
-                        (int)errorResponse.StatusCode != 404 && (int)errorResponse.StatusCode != 500)
+                        errorResponse.StatusCode != HttpStatusCode.NotFound && errorResponse.StatusCode != HttpStatusCode.InternalServerError)
                     {
                         try
                         {
@@ -992,8 +992,8 @@ namespace AppLib
                     using HttpWebResponse errorResponse = webException.Response as HttpWebResponse;
 
                     if (resetConnectionOnError &&
-                        (int)errorResponse.StatusCode != 404 && (int)errorResponse.StatusCode != 401 &&
-                        (int)errorResponse.StatusCode != 500 && (int)errorResponse.StatusCode != 403)
+                        errorResponse.StatusCode != HttpStatusCode.NotFound && errorResponse.StatusCode != HttpStatusCode.Unauthorized &&
+                        errorResponse.StatusCode != HttpStatusCode.InternalServerError && errorResponse.StatusCode != HttpStatusCode.Forbidden)
                     {
                         try
                         {
@@ -1009,7 +1009,7 @@ namespace AppLib
                         return DownloadString(url, ref content, cwr, false);
                     }
 
-                    if ((int)errorResponse.StatusCode == 404)
+                    if (errorResponse.StatusCode == HttpStatusCode.NotFound)
                         statusCode = HttpStatusCode.NotFound;
                 }
                 else if (resetConnectionOnError)
@@ -1143,7 +1143,7 @@ namespace AppLib
                             }
                         }
 
-                        if ((int)((HttpWebResponse)response).StatusCode != 200)
+                        if (((HttpWebResponse)response).StatusCode != HttpStatusCode.OK)
                             File.Delete(filePath);
                         return ((HttpWebResponse)response).StatusCode;
                     }
@@ -1158,8 +1158,8 @@ namespace AppLib
                     using HttpWebResponse errorResponse = webException.Response as HttpWebResponse;
 
                     if (resetConnectionOnError &&
-                        (int)errorResponse.StatusCode != 404 && (int)errorResponse.StatusCode != 401 &&
-                        (int)errorResponse.StatusCode != 500 && (int)errorResponse.StatusCode != 403)
+                        errorResponse.StatusCode != HttpStatusCode.NotFound && errorResponse.StatusCode != HttpStatusCode.Unauthorized &&
+                        errorResponse.StatusCode != HttpStatusCode.InternalServerError && errorResponse.StatusCode != HttpStatusCode.Forbidden)
                     {
                         try
                         {
@@ -1175,7 +1175,7 @@ namespace AppLib
                         return DownloadFile(url, filePath, postId, progressHandler, cwr, false, fileChksm);
                     }
 
-                    if ((int)errorResponse.StatusCode == 404)
+                    if (errorResponse.StatusCode == HttpStatusCode.NotFound)
                         statusCode = HttpStatusCode.NotFound;
                 }
                 else if (resetConnectionOnError)

@@ -20,8 +20,8 @@ namespace AppLib
                 // itself so later connectivity broadcasts do not start the sync again.
                 if (Global.GetInternetConnectionType() != enmInternetConnectionType.icNone)
                 {
-                    Intent ixt = new Intent(context, typeof(InstMsgSyncService)).PutExtra(ResourceStringDecryptor.ReadDecryptedString(346), ResourceStringDecryptor.ReadDecryptedString(356));
-                    context.StartService(ixt);
+                    Intent syncIntent = new Intent(context, typeof(InstMsgSyncService)).PutExtra(ResourceStringDecryptor.ReadDecryptedString(346), ResourceStringDecryptor.ReadDecryptedString(356));
+                    context.StartService(syncIntent);
                     ComponentName receiver = new ComponentName(context, Class.FromType(typeof(InternetChangeBCReceiver)));
                     // DontKillApp keeps the running process alive while the component state
                     // changes.
