@@ -63,7 +63,7 @@ namespace AppLib {
         private ImageButton mIbRight;
         private int mRightBtnResId;
         private Color mBtnColor;
-        private Color mTipTitleBorderColor;
+        private Color mTipTileBorderColor;
         private int mYellowNoteResId;
         private int mYellowNoteTxtClrId;
         private int mBlueNoteResId;
@@ -410,10 +410,10 @@ namespace AppLib {
 
         public Color TipTileBorderColor {
             get {
-                return mTipTitleBorderColor;
+                return mTipTileBorderColor;
             }
             set {
-                mTipTitleBorderColor = value;
+                mTipTileBorderColor = value;
             }
         }
 
